@@ -209,7 +209,7 @@ namespace HuntMod.Core
         {
             p.SoundCues.Clear();
             p.SoundSequence = 0;
-            p.Role = HuntRole.Unassigned;
+            p.Role = HuntRole.None;
             ResetPetrify(p, 0f, false);
             p.DeathCurseTotal = 0f;
             p.CampProtected = p.SummitProtected = false;
@@ -254,7 +254,7 @@ namespace HuntMod.Core
             foreach (HuntPlayer p in eligible)
             {
                 state.EligibleVoters.Add(p.Actor);
-                p.Role = HuntRole.Unassigned;
+                p.Role = HuntRole.None;
             }
             state.VoteClosesAt = now + rules.VoteSeconds;
             state.Phase = HuntPhase.Voting;

@@ -37,7 +37,7 @@ public static class HuntHudPresentation
             return view;
         }
         var player = s.Find(actor);
-        if (player == null || !player.Connected || player.PendingRevive || player.Team == HuntTeam.Lobby)
+        if (player == null || !player.Connected || player.PendingRevive || player.Team == HuntTeam.None)
         {
             return view;
         }
@@ -75,10 +75,10 @@ public static class HuntHudPresentation
         var player = s == null ? null : s.Find(actor);
         if (!CampfireRules.Playing(s) || player == null || !player.Connected ||
             player.PendingRevive ||
-            player.Team == HuntTeam.Lobby)
+            player.Team == HuntTeam.None)
         {
-            // An empty string hides the role label outside a match and for players still in the
-            // lobby team.
+            // An empty string hides the role label outside a match and for players with no
+            // team.
             return "";
         }
         return "【" + HuntText.Role(player.Role) + "】";

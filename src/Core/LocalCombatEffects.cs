@@ -14,7 +14,7 @@ namespace HuntMod.Core {
             if (s == null || s.FlowOnly || (s.Phase != HuntPhase.Active && s.Phase != HuntPhase.HunterDelay && s.Phase != HuntPhase.Finished) ||
                 double.IsNaN(now) || double.IsInfinity(now) || now < 0) return null;
             HuntPlayer p = s.Find(actor);
-            if (p == null || !p.Connected || p.Team == HuntTeam.Unassigned || (s.Phase == HuntPhase.Finished && !p.SummitProtected)) return null;
+            if (p == null || !p.Connected || p.Team == HuntTeam.None || (s.Phase == HuntPhase.Finished && !p.SummitProtected)) return null;
             return p;
         }
         public static bool BurstProtected(HuntSnapshot s, int actor, double now) {

@@ -37,7 +37,7 @@ namespace HuntMod.Core {
             var player = state==null ? null : state.Find(actor);
             // Actor, native view and revive version must all match, so a hit aimed at an earlier
             // life is dropped. Protected players are never affected.
-            return nativeAlive && signal!=null && signal.Affect && signal.TargetActor==actor && signal.TargetView==nativeView && player!=null && player.Connected && !player.PendingRevive && player.Team!=HuntTeam.Unassigned && player.ReviveVersion==signal.TargetReviveVersion && !state.Protected(actor, now);
+            return nativeAlive && signal!=null && signal.Affect && signal.TargetActor==actor && signal.TargetView==nativeView && player!=null && player.Connected && !player.PendingRevive && player.Team!=HuntTeam.None && player.ReviveVersion==signal.TargetReviveVersion && !state.Protected(actor, now);
         }
     }
     public sealed class PropUseJournal {
