@@ -35,6 +35,7 @@ public interface IInteractible
 public class Item : MonoBehaviourPunCallbacks, IInteractible
 {
     /// <summary>What the HUD shows for the item.</summary>
+    [System.Serializable]
     public class ItemUIData
     {
         public string itemName = "";

@@ -385,7 +385,7 @@ namespace Photon.Pun
             GameObject go = StandInClone.Instantiate(prefab, null, false, position, rotation, copy =>
             {
                 PhotonView[] views = copy.GetComponentsInChildren<PhotonView>(true);
-                if (views.Length == 0) views = new[] { (PhotonView)StandInWorld.AddQuietly(copy, typeof(PhotonView)) };
+                if (views.Length == 0) views = new[] { (PhotonView)StandInObjects.AddQuietly(copy, typeof(PhotonView)) };
                 foreach (PhotonView v in views)
                 {
                     int id; do id = Math.Max(1, actor) * 1000 + ++PhotonNetwork.nextViewSerial; while (PhotonView.Find(id) != null);

@@ -40,8 +40,8 @@ namespace UnityEngine
             if (position.HasValue) copy.tf.position = position.Value;
             if (rotation.HasValue) copy.tf.rotation = rotation.Value;
             beforeWake?.Invoke(copy);
-            foreach (GameObject g in StandInWorld.Subtree(copy, false).ToList())
-                foreach (Component c in g.components.ToList()) if (!c.destroyed && !(c is Transform)) StandInWorld.Added(c);
+            foreach (GameObject g in StandInObjects.Subtree(copy, false).ToList())
+                foreach (Component c in g.components.ToList()) if (!c.destroyed && !(c is Transform)) StandInObjects.Added(c);
             return original is GameObject ? copy : (Object)map[original];
         }
 
@@ -55,7 +55,7 @@ namespace UnityEngine
             foreach (Component c in source.components)
             {
                 if (c is Transform || c.destroyed) continue;
-                Component d = StandInWorld.Create(c.GetType(), g);
+                Component d = StandInObjects.Create(c.GetType(), g);
                 g.components.Add(d);
                 map[c] = d; pairs.Add((c, d));
             }

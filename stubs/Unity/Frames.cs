@@ -147,24 +147,24 @@ namespace UnityEngine
             foreach (KeyCode k in Input.queuedUp) Input.up.Add(k);
             Input.queuedDown.Clear(); Input.queuedUp.Clear();
 
-            foreach (MonoBehaviour mb in Live()) if (!mb.started && mb.isActiveAndEnabled) { mb.started = true; StandInWorld.Send(mb, "Start"); }
+            foreach (MonoBehaviour mb in Live()) if (!mb.started && mb.isActiveAndEnabled) { mb.started = true; StandInObjects.Send(mb, "Start"); }
             fixedAccumulator += Time.deltaTime;
             float frameDelta = Time.deltaTime;
             while (Time.fixedDeltaTime > 0 && fixedAccumulator >= Time.fixedDeltaTime)
             {
                 fixedAccumulator -= Time.fixedDeltaTime; Time.fixedTime += Time.fixedDeltaTime; Time.deltaTime = Time.fixedDeltaTime;
-                foreach (MonoBehaviour mb in Live()) if (mb.started && mb.isActiveAndEnabled) StandInWorld.Send(mb, "FixedUpdate");
+                foreach (MonoBehaviour mb in Live()) if (mb.started && mb.isActiveAndEnabled) StandInObjects.Send(mb, "FixedUpdate");
             }
             Time.deltaTime = frameDelta;
-            foreach (MonoBehaviour mb in Live()) if (mb.started && mb.isActiveAndEnabled) StandInWorld.Send(mb, "Update");
+            foreach (MonoBehaviour mb in Live()) if (mb.started && mb.isActiveAndEnabled) StandInObjects.Send(mb, "Update");
             foreach (MonoBehaviour mb in Live()) foreach (Coroutine c in mb.routines.ToArray()) if (!mb.destroyed) c.Advance();
-            foreach (MonoBehaviour mb in Live()) if (mb.started && mb.isActiveAndEnabled) StandInWorld.Send(mb, "LateUpdate");
-            var due = StandInWorld.pendingDestroy.Where(p => p.due <= Time.time).ToList();
-            StandInWorld.pendingDestroy.RemoveAll(p => p.due <= Time.time);
-            foreach (var p in due) StandInWorld.Destroy(p.obj);
-            StandInWorld.Compact();
+            foreach (MonoBehaviour mb in Live()) if (mb.started && mb.isActiveAndEnabled) StandInObjects.Send(mb, "LateUpdate");
+            var due = StandInObjects.pendingDestroy.Where(p => p.due <= Time.time).ToList();
+            StandInObjects.pendingDestroy.RemoveAll(p => p.due <= Time.time);
+            foreach (var p in due) StandInObjects.Destroy(p.obj);
+            StandInObjects.Compact();
         }
-        static IEnumerable<MonoBehaviour> Live() { foreach (MonoBehaviour mb in StandInWorld.behaviours.ToArray()) if (!mb.destroyed) yield return mb; }
+        static IEnumerable<MonoBehaviour> Live() { foreach (MonoBehaviour mb in StandInObjects.behaviours.ToArray()) if (!mb.destroyed) yield return mb; }
 
         /// <summary>Steps frames of deltaTime until at least the given seconds have passed.</summary>
         public static void Run(float seconds, float deltaTime = DefaultDeltaTime) { int n = Math.Max(1, (int)Math.Ceiling(seconds / deltaTime - 1e-4)); for (int i = 0; i < n; i++) Step(deltaTime); }
@@ -184,9 +184,9 @@ namespace UnityEngine
         /// </summary>
         public static void Reset()
         {
-            foreach (GameObject g in StandInWorld.Roots()) StandInWorld.Destroy(g);
+            foreach (GameObject g in StandInObjects.Roots()) StandInObjects.Destroy(g);
             foreach (Object o in Object.live.ToArray()) o.destroyed = true;
-            StandInWorld.Clear();
+            StandInObjects.Clear();
             clock = unscaledClock = scaledClock = 0;
             Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = Time.fixedTime = 0f;
             Time.frameCount = 0; Time.timeScale = 1f; Time.fixedDeltaTime = 0.02f; fixedAccumulator = 0f;

@@ -48,10 +48,10 @@ namespace UnityEngine
         public override int GetHashCode() => instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
-        public static void Destroy(Object obj) { StandInWorld.Destroy(obj); }
-        public static void Destroy(Object obj, float t) { if (t <= 0f) StandInWorld.Destroy(obj); else if (!Gone(obj)) StandInWorld.DestroyLater(obj, Time.time + t); }
-        public static void DestroyImmediate(Object obj) { StandInWorld.Destroy(obj); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { StandInWorld.Destroy(obj); }
+        public static void Destroy(Object obj) { StandInObjects.Destroy(obj); }
+        public static void Destroy(Object obj, float t) { if (t <= 0f) StandInObjects.Destroy(obj); else if (!Gone(obj)) StandInObjects.DestroyLater(obj, Time.time + t); }
+        public static void DestroyImmediate(Object obj) { StandInObjects.Destroy(obj); }
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { StandInObjects.Destroy(obj); }
         public static void DontDestroyOnLoad(Object target) { if (target is Component c) target = c.gameObject; if (!Gone(target)) target.dontDestroyOnLoad = true; }
 
         public static T Instantiate<T>(T original) where T : Object => (T)StandInClone.Instantiate(original, null, false, null, null);
@@ -90,7 +90,7 @@ namespace UnityEngine
         {
             this.name = name;
             bool rect = components != null && components.Any(t => t != null && typeof(RectTransform).IsAssignableFrom(t));
-            tf = (Transform)StandInWorld.Create(rect ? typeof(RectTransform) : typeof(Transform), this);
+            tf = (Transform)StandInObjects.Create(rect ? typeof(RectTransform) : typeof(Transform), this);
             this.components.Add(tf);
             if (components != null) foreach (Type t in components) if (t != null && !typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
@@ -108,7 +108,7 @@ namespace UnityEngine
         {
             if (destroyed || active == value) return;
             bool before = activeInHierarchy; active = value;
-            if (before != activeInHierarchy) StandInWorld.ActivationChanged(this, !before);
+            if (before != activeInHierarchy) StandInObjects.ActivationChanged(this, !before);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -120,11 +120,11 @@ namespace UnityEngine
             if (typeof(Transform).IsAssignableFrom(componentType))
             {
                 if (componentType.IsInstanceOfType(tf)) return tf;
-                return StandInWorld.ReplaceTransform(this, componentType);
+                return StandInObjects.ReplaceTransform(this, componentType);
             }
-            Component c = StandInWorld.Create(componentType, this);
+            Component c = StandInObjects.Create(componentType, this);
             components.Add(c);
-            StandInWorld.Added(c);
+            StandInObjects.Added(c);
             return c;
         }
 
@@ -133,12 +133,12 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) { foreach (T t in StandInWorld.InChildren<T>(this, includeInactive)) return t; return default; }
+        public T GetComponentInChildren<T>(bool includeInactive) { foreach (T t in StandInObjects.InChildren<T>(this, includeInactive)) return t; return default; }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => StandInWorld.InChildren<T>(this, includeInactive).ToArray();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => StandInObjects.InChildren<T>(this, includeInactive).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) { foreach (T t in StandInWorld.InParents<T>(this, includeInactive)) return t; return default; }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => StandInWorld.InParents<T>(this, includeInactive).ToArray();
+        public T GetComponentInParent<T>(bool includeInactive) { foreach (T t in StandInObjects.InParents<T>(this, includeInactive)) return t; return default; }
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => StandInObjects.InParents<T>(this, includeInactive).ToArray();
 
         /// <summary>An active GameObject with this name (or "a/b" path from a root).</summary>
         public static GameObject Find(string name)
@@ -147,7 +147,7 @@ namespace UnityEngine
             if (name.Contains('/'))
             {
                 string[] parts = name.Trim('/').Split('/');
-                foreach (GameObject root in StandInWorld.Roots())
+                foreach (GameObject root in StandInObjects.Roots())
                     if (root.name == parts[0] && root.activeInHierarchy)
                     {
                         Transform t = parts.Length == 1 ? root.tf : root.tf.Find(string.Join("/", parts.Skip(1)));
@@ -210,8 +210,8 @@ namespace UnityEngine
                 enabledSelf = value;
                 if (this is MonoBehaviour mb && go != null && go.activeInHierarchy)
                 {
-                    if (value) { if (!mb.awoken) { mb.awoken = true; StandInWorld.Send(mb, "Awake"); } if (enabledSelf && !destroyed) StandInWorld.Send(mb, "OnEnable"); }
-                    else if (mb.awoken) StandInWorld.Send(mb, "OnDisable");
+                    if (value) { if (!mb.awoken) { mb.awoken = true; StandInObjects.Send(mb, "Awake"); } if (enabledSelf && !destroyed) StandInObjects.Send(mb, "OnEnable"); }
+                    else if (mb.awoken) StandInObjects.Send(mb, "OnDisable");
                 }
             }
         }
@@ -311,7 +311,7 @@ namespace UnityEngine
                 Vector3 ps = p == null ? Vector3.one : p.lossyScale;
                 localScl = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
             }
-            if (go != null && before != go.activeInHierarchy) StandInWorld.ActivationChanged(go, !before);
+            if (go != null && before != go.activeInHierarchy) StandInObjects.ActivationChanged(go, !before);
         }
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void Translate(Vector3 d) { position += rotation * d; }
@@ -420,7 +420,7 @@ namespace UnityEngine
     }
 
     /// <summary>The stand-in's object bookkeeping: creation, messages, activation, destruction.</summary>
-    internal static class StandInWorld
+    internal static class StandInObjects
     {
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         internal static readonly List<(Object obj, float due)> pendingDestroy = new List<(Object, float)>();
