@@ -9,7 +9,7 @@ using Zorro.Core;
 
 namespace HuntMod.Runtime
 {
-    public static class HuntApi
+    public static partial class HuntApi
     {
         internal static HuntPlugin Plugin;
 
@@ -262,9 +262,9 @@ namespace HuntMod.Runtime
                 !eater.data.dead && !eater.warping, now) ||
                 !used.Take(state, signal.ItemIdentity)) return false;
     
-            // Stone adds 0.25 poison and ice adds 0.5 cold. Any other ball kind only gets the
+            // The poison ball adds 0.25 poison and the ice ball 0.5 cold. Any other kind only gets the
             // status push below.
-            if (kind == HuntPropKind.StoneBall)
+            if (kind == HuntPropKind.PoisonBall)
                 eater.refs.afflictions.AddStatus(
                     CharacterAfflictions.STATUSTYPE.Poison, 0.25f, false);
             if (kind == HuntPropKind.IceBall)
@@ -538,8 +538,8 @@ namespace HuntMod.Runtime
             foreach (HuntPlayer player in state.Players)
             {
                 // && binds tighter than ||. Players already protected for this stage or a later
-                // one are skipped, along with dead, disconnected and pending-revive players.
-                if (player.Team == HuntTeam.Dead ||
+                // one are skipped, along with teamless, disconnected and pending-revive players.
+                if (player.Team == HuntTeam.None ||
                     player.CampProtected &&
                     player.CampProtectionStage >= state.Stage ||
                     player.PendingRevive || !player.Connected) continue;

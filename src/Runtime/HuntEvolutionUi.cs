@@ -26,7 +26,7 @@ internal sealed class HuntEvolutionUi : MonoBehaviour {
  readonly EvolutionChoiceVisibility visibility=new();
  float openedAt;long showing,awaiting;float submittedAt;
  void Update(){var plugin=HuntApi.Plugin;HuntSnapshot v=plugin==null?null:plugin.CurrentView;int actor=PhotonNetwork.LocalPlayer==null?0:PhotonNetwork.LocalPlayer.ActorNumber;HuntPlayer me=v?.Find(actor);
-   Character c=Character.localCharacter;bool active=plugin!=null&&plugin.isActiveAndEnabled&&plugin.Fresh&&plugin.AdapterReady&&EvolutionRules.Playing(v)&&me!=null&&me.Connected&&me.Loaded&&!me.PendingRevive&&me.Team!=HuntTeam.Spectator&&c!=null&&c.data!=null&&!c.data.dead&&!c.data.passedOut&&!c.data.fullyPassedOut&&!c.warping;
+   Character c=Character.localCharacter;bool active=plugin!=null&&plugin.isActiveAndEnabled&&plugin.Fresh&&plugin.AdapterReady&&EvolutionRules.Playing(v)&&me!=null&&me.Connected&&me.Loaded&&!me.PendingRevive&&me.Team!=HuntTeam.None&&c!=null&&c.data!=null&&!c.data.dead&&!c.data.passedOut&&!c.data.fullyPassedOut&&!c.warping;
    if(!active){Hide();if(reminder)reminder.gameObject.SetActive(false);return;}
    // The canvas is built only after the font resolves; until then nothing is shown.
    if(root==null&&HuntUiFont.Resolve()!=null)Build();if(root==null)return;
@@ -87,7 +87,7 @@ internal sealed class HuntEvolutionUi : MonoBehaviour {
  /// Ignored unless the panel holds input, an offer is on screen and no submission is pending;
  /// setting awaiting blocks double clicks until the offer changes or the timeout passes.
  /// </summary>
- void Choose(int index,bool skipOffer) { if(!Capturing||showing<=0||awaiting!=0||HuntApi.Plugin==null)return; awaiting=showing;submittedAt=Time.unscaledTime;visibility.Defer();HuntApi.Plugin.SubmitEvolution(skipOffer?CommandKind.SkipEvolution:CommandKind.Evolution,index,showing);Hide(); }
+ void Choose(int index,bool skipOffer) { if(!Capturing||showing<=0||awaiting!=0||HuntApi.Plugin==null)return; awaiting=showing;submittedAt=Time.unscaledTime;visibility.Defer();HuntApi.Plugin.SubmitEvolution(skipOffer?CommandKind.EvolutionSkip:CommandKind.EvolutionPick,index,showing);Hide(); }
  /// <summary>
  /// The root outlives scene loads, so it must be destroyed here.
  /// </summary>

@@ -332,7 +332,7 @@ namespace HuntMod.Runtime {
         /// </summary>
         private void Capture(bool value) {
             captureRequested = value;
-            HuntUiCursor.Set(CursorRequester.Flow, value);
+            HuntUiCursor.Set(HuntUiCursor.Intent.Flow, value);
         }
 
         /// <summary>

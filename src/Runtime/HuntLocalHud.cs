@@ -42,7 +42,7 @@ namespace HuntMod.Runtime
             HuntPlayer self = state.Find(Actor);
             // The avatar must be local, alive, not warping and owned by this actor, so rings are
             // never drawn for another player's character.
-            return adapter != null && self != null && self.Connected && !self.PendingRevive && self.Team != Team.None
+            return adapter != null && self != null && self.Connected && !self.PendingRevive && self.Team != HuntTeam.None
                 && character != null && character.IsLocal && character.data != null && !character.data.dead && !character.warping
                 && character.photonView != null && character.photonView.OwnerActorNr == Actor && adapter.IsLoaded(Actor);
         }

@@ -70,6 +70,10 @@ namespace HuntMod.Runtime
         {
             Logger.LogInfo(message);
         }
+        internal void Warn(string message)
+        {
+            Logger.LogWarning(message);
+        }
         bool IsHost { get { return PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient; } }
         int Me { get { return PhotonNetwork.LocalPlayer == null ? 0 : PhotonNetwork.LocalPlayer.ActorNumber; } }
         IHuntGameAdapter adapter = new PendingGameAdapter();

@@ -9,7 +9,7 @@ using UnityEngine;
 namespace HuntMod.Runtime;
 
 /// <summary>
-/// Tracks the banana and dart identities issued to each player. On the host it keeps inventories
+/// Tracks the knife and dart identities issued to each player. On the host it keeps inventories
 /// matching the loadout plan; on the local client it configures the held weapon and reports
 /// progress in receipts.
 /// </summary>
@@ -71,7 +71,7 @@ internal sealed class NativeEquipment
         foreach (HuntPlayer p in state.Players)
         {
             if (!registered.Add(p.Actor)) continue;
-            foreach (HuntWeapon weapon in new[] { HuntWeapon.Banana, HuntWeapon.Dart })
+            foreach (HuntWeapon weapon in new[] { HuntWeapon.Knife, HuntWeapon.Dart })
             {
                 Guid id = WeaponLoadout.Identity(state.Session, state.Run, state.Round, p.Actor, weapon);
                 if (!known.ContainsKey(id)) known.Add(id, new Bond { Actor = p.Actor, Weapon = weapon });
@@ -309,11 +309,11 @@ internal sealed class NativeEquipment
         data.HasData = true;
         data.Value = -1;
         item.usingTimePrimary = 1f;
-        if (bond.Weapon == HuntWeapon.Banana)
+        if (bond.Weapon == HuntWeapon.Knife)
         {
             item.overrideFeedAngle = true;
             item.overrideFeedAngleMinMax = new Vector2(0f, 180f);
-            // Bananas return here, so the dart settings below apply only to darts.
+            // Knives return here, so the dart settings below apply only to darts.
             return;
         }
         Action_RaycastDart dart = item.GetComponentInChildren<Action_RaycastDart>(true);

@@ -74,10 +74,10 @@ namespace HuntMod.Runtime
             HuntSnapshot state = HuntApi.Plugin.CurrentView;
             HuntPlayer player = state == null ? null : state.Find(Actor(ch));
             // A summit-protected player off the finale map is protected only while the campfire
-            // phase is playing: as a non-survivor at camp, during a burst, or in the hunter delay.
+            // phase is playing: as a teamed player at camp, during a burst, or in the hunter delay.
             // Every other case uses the combat effects.
             return player != null && player.SummitProtected && !NativeFinaleTracker.CurrentMap(state)
-                ? CampfireRules.Playing(state) ? ((player.Team != HuntTeam.Survivor) && player.CampProtected) || PhotonNetwork.Time < player.BurstUntil || state.HunterDelayProtected(Actor(ch), PhotonNetwork.Time) : false
+                ? CampfireRules.Playing(state) ? ((player.Team != HuntTeam.None) && player.CampProtected) || PhotonNetwork.Time < player.BurstUntil || state.HunterDelayProtected(Actor(ch), PhotonNetwork.Time) : false
                 : LocalCombatEffects.DamageProtected(state, Actor(ch), PhotonNetwork.Time);
         }
         /// <summary>
