@@ -29,9 +29,8 @@ namespace HuntMod.Runtime
                 Character ch = tag.Length == 0 || player.Actor == HuntHudContext.Actor ? null : NativeFlowAdapter.Find(player.Actor);
                 if (ch == null || ch.data == null || ch.data.dead || ch.warping) continue;
                 Vector3 head = ch.Head + Vector3.up * .5f, point = view.WorldToViewportPoint(head);
-                // A tag behind the camera or behind terrain is not drawn, so it never shows where
-                // the player cannot be seen.
-                if (point.z <= 0f || Physics.Linecast(view.transform.position, head, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore)) continue;
+                // A tag behind the camera is not drawn.
+                if (point.z <= 0f) continue;
                 TextMeshProUGUI tagLabel = Label(player.Actor);
                 tagLabel.rectTransform.anchorMin = tagLabel.rectTransform.anchorMax = new Vector2(point.x, point.y);
                 if (tagLabel.text != tag) tagLabel.text = tag;

@@ -9,7 +9,7 @@ using TMPro;
 using UnityEngine;
 using Zorro.Core;
 
-public static class StandInWorld
+public static partial class StandInWorld
 {
     /// <summary>The item ids the plugin asks the database for by number.</summary>
     public const ushort DaggerId = 173, BlowgunId = 70;
