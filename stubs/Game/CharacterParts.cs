@@ -302,7 +302,15 @@ public class CharacterItems : MonoBehaviour
     {
         currentSelectedSlot = slotID;
         Character ch = Body();
-        if (ch != null && ch.data != null && slotID.IsNone) ch.data.currentItem = null;
+        if (ch == null || ch.data == null) return;
+        if (ch.data.currentItem != null) { PhotonNetwork.Destroy(ch.data.currentItem.gameObject); ch.data.currentItem = null; }
+        // The slot's item is spawned in hand, owned by the character's player, carrying the slot's data.
+        ItemSlot slot = slotID.IsSome && ch.player != null ? ch.player.GetItemSlot(slotID.Value) : null;
+        if (slot == null || slot.IsEmpty() || slot.prefab == null) return;
+        GameObject spawned = PhotonStandIn.Spawn(Spawner.ItemFolder + slot.prefab.name, ch.Head, Quaternion.identity, ch.photonView.OwnerActorNr);
+        Item held = spawned == null ? null : spawned.GetComponent<Item>();
+        if (held == null) return;
+        held.data = slot.data; held.itemState = ItemState.Held; held.holderCharacter = held.trueHolderCharacter = ch; ch.data.currentItem = held;
     }
 
     /// <summary>Destroys the held item and empties its slot.</summary>
