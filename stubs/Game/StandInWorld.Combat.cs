@@ -38,7 +38,7 @@ public static partial class StandInWorld
     /// <summary>The game changes the character's native petrification.</summary>
     public static void SetPetrify(int actor, int amount) { Body(actor).data.SetPetrify(amount); }
 
-    sealed class PeerClient { internal long Sequence, Receipt; internal int Written = -1, WrittenVersion = -1, ProvedReset = -1; internal Guid Session; }
+    sealed class PeerClient { internal long Sequence, Receipt, Signal, Command, Cast; internal int Written = -1, WrittenVersion = -1, ProvedReset = -1; internal Guid Session; }
     static readonly Dictionary<int, PeerClient> peers = new Dictionary<int, PeerClient>();
 
     /// <summary>The last hunt state the host sent that reached the actor, or null.</summary>
@@ -65,7 +65,7 @@ public static partial class StandInWorld
         PeerSend(actor, new HuntPacket { Kind = PacketKind.Hello, Ready = true, FlowReady = true, Loaded = true });
         HuntSnapshot s = LastState(actor); HuntPlayer me = s == null ? null : s.Find(actor); Character ch = Body(actor);
         if (me == null || !s.Enabled || s.FlowOnly || s.Run < 1 || ch == null) return;
-        if (!peers.TryGetValue(actor, out PeerClient c) || c.Session != s.Session) peers[actor] = c = new PeerClient { Session = s.Session };
+        PeerClient c = Client(actor, s);
         int native = ch.data.petrifyAmount, balance = Math.Max(0, Math.Min(100, (int)Math.Round(me.Petrify, MidpointRounding.AwayFromZero)));
         HuntPetrifyReport report = new HuntPetrifyReport { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage, Epoch = me.PetrifyEpoch,
             BaseVersion = me.PetrifyVersion, ViewId = ch.photonView.ViewID, Before = native, After = native, Baseline = true };
@@ -82,5 +82,28 @@ public static partial class StandInWorld
         PeerSend(actor, new HuntPacket { Kind = PacketKind.Effects, Effects = new HuntEffectReceipt { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
             Sequence = ++c.Receipt, InventoryVersion = proved ? me.InventoryResetVersion : -1, LoadoutVersion = proved ? me.LoadoutVersion : -1,
             PetrifyVersion = shown ? me.PetrifyVersion : -1, PetrifyEpoch = shown ? me.PetrifyEpoch : -1, PetrifyAmount = shown ? balance : -1 } });
+    }
+
+    static PeerClient Client(int actor, HuntSnapshot s)
+    {
+        if (!peers.TryGetValue(actor, out PeerClient c) || c.Session != s.Session) peers[actor] = c = new PeerClient { Session = s.Session };
+        return c;
+    }
+
+    /// <summary>The remote peer starts its held weapon's use (primary: blowgun, secondary: knife) and its client tells the host the cast began.</summary>
+    public static void PeerCast(int actor, bool primary)
+    {
+        HuntSnapshot s = LastState(actor); PeerClient c = Client(actor, s); Item item = Body(actor).data.currentItem;
+        UseHeld(actor, primary); c.Cast = ++c.Signal;
+        PeerSend(actor, new HuntPacket { Kind = PacketKind.Cast, Cast = new HuntCastSignal { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
+            Sequence = c.Cast, CastId = c.Cast, Weapon = primary ? HuntWeapon.Dart : HuntWeapon.Knife, Identity = item.data.guid, ViewId = item.photonView.ViewID } });
+    }
+
+    /// <summary>The remote peer's finished cast: its client asks the host for the dart shot (primary) or knife hit on the target.</summary>
+    public static void PeerHit(int actor, bool primary, int target)
+    {
+        HuntSnapshot s = LastState(actor); PeerClient c = Client(actor, s); c.Command = Math.Max(c.Command, s.Find(actor).LastCommandSequence);
+        PeerSend(actor, new HuntPacket { Kind = PacketKind.Command, Command = new HuntCommand { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
+            VoteId = s.VoteId, Sequence = ++c.Command, CastId = c.Cast, Kind = primary ? CommandKind.DartShot : CommandKind.KnifeHit, TargetActor = target } });
     }
 }

@@ -116,7 +116,7 @@ public static partial class StandInWorld
         Template("ScoutCannonItem", 5, "Scout Cannon", typeof(Action_ConstructableScoutCannonScroll), typeof(Constructable)).GetComponentInChildren<Constructable>(true).constructedPrefab = placed;
         Template("ScoutEffigy", 6, "Scout Effigy", typeof(Action_Consume));
         Item dagger = Template("RitualDagger", DaggerId, "Ritual Dagger"); dagger.gameObject.AddComponent<RitualDaggerFeedBehavior>(); dagger.totalSecondaryUsingTime = 0.7f;
-        Template("Blowgun", BlowgunId, "Blowgun", typeof(Action_RaycastDart));
+        Item gun = Template("Blowgun", BlowgunId, "Blowgun"); Action_RaycastDart blowgun = gun.gameObject.AddComponent<Action_RaycastDart>(); blowgun.spawnTransform = gun.transform; blowgun.OnCastFinished = true; gun.RefreshCaches();
         GameObject pack = new GameObject("Fannypack", typeof(PhotonView)); pack.transform.SetParent(prefabs.transform, false);
         Backpack backpack = pack.AddComponent<Backpack>(); backpack.itemID = 7; ItemDatabase.Add(backpack);
         PhotonNetwork.RegisterPrefab("Fannypack", pack); PhotonNetwork.RegisterPrefab(Spawner.ItemFolder + "Fannypack", pack);

@@ -78,4 +78,22 @@ public class CombatJobTests
         Assert.Equal(40f, World.Player(2).Petrify);
         Assert.Empty(StandInFrames.Errors);
     }
+
+    [Fact]
+    public void Dart_from_a_remote_hunter_petrifies_and_slows_the_local_survivor_and_reaches_every_client()
+    {
+        using World w = Roles(1, false); Play(w, 31, 1);
+        StandInWorld.Equip(2, 1); StandInWorld.Face(2, -1, 0, 0); w.Run(.1f);
+        StandInWorld.PeerCast(2, true); Play(w, 1.5f, 1);
+        StandInWorld.PeerHit(2, true, 1); w.Run(.5f);
+        Assert.Equal(10f, World.Player(1).Petrify);
+        Assert.Contains(PhotonStandIn.SentRpcs, r => r.Method == "RPC_DartImpact" && r.Target == RpcTarget.All && (int)r.Args[0] == 1000);
+        Assert.Contains("被减速", World.Screen); Assert.Contains("攀爬消耗增加", World.Screen);
+        CharacterMovement move = StandInWorld.Body(1).GetComponent<CharacterMovement>(); float slowed = move.GetMovementForce();
+        Assert.True(World.Player(2).DartReadyAt - World.State.ServerTime > 55);
+        w.Run(5);
+        Assert.Equal(2 * slowed, move.GetMovementForce(), 3);
+        Assert.DoesNotContain("被减速", World.Screen);
+        Assert.Empty(StandInFrames.Errors);
+    }
 }
