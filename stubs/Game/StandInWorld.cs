@@ -73,6 +73,8 @@ public static partial class StandInWorld
         go.AddComponent<CharacterData>(); go.AddComponent<CharacterAfflictions>(); go.AddComponent<CharacterInput>();
         go.AddComponent<CharacterMovement>(); go.AddComponent<CharacterClimbing>(); go.AddComponent<CharacterRopeHandling>(); go.AddComponent<CharacterVineClimbing>();
         go.AddComponent<CharacterItems>(); go.AddComponent<CharacterCustomization>(); go.AddComponent<CharacterInteractible>();
+        GameObject mesh = new GameObject("Mesh"); mesh.transform.SetParent(go.transform, false); SkinnedMeshRenderer skin = mesh.AddComponent<SkinnedMeshRenderer>(); skin.sharedMaterial = new Material((Shader)null);
+        go.GetComponent<CharacterCustomization>().refs.PlayerRenderers = new Renderer[] { skin };
         GameObject owner = new GameObject("Player" + actor); owner.transform.SetParent(go.transform, false);
         PhotonView playerView = owner.AddComponent<PhotonView>(); playerView.OwnerActorNr = actor; playerView.ViewID = actor * 1000 + 1;
         owner.AddComponent<Player>();
