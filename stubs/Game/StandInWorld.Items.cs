@@ -56,4 +56,36 @@ public static partial class StandInWorld
 
     /// <summary>Whoever hangs on the newest placed handle lets go.</summary>
     public static void LetGo() { ClimbHandle[] handles = Object.FindObjectsOfType<ClimbHandle>(); handles[handles.Length - 1].LetGo(); }
+
+    static int boxViews = 7000;
+
+    /// <summary>
+    /// A box in the scene at that point (a scout statue when statue; luggage otherwise, an ancient
+    /// chest when its name holds "LuggageAncient") or, with spawner, a plain item spawner; items
+    /// names the prefabs it holds ("Snowball,Berry_Green" or mod items by their prefab names), one
+    /// spawn spot each.
+    /// </summary>
+    public static void AddBox(string name, bool statue, bool spawner, float x, float y, float z, string items)
+    {
+        GameObject go = new GameObject(name); go.transform.position = new Vector3(x, y, z);
+        go.AddComponent<Photon.Pun.PhotonView>().ViewID = ++boxViews;
+        Spawner box = spawner ? go.AddComponent<Spawner>() : statue ? go.AddComponent<RespawnChest>() : go.AddComponent<Luggage>();
+        foreach (string item in items.Split(','))
+        {
+            box.possibleItems.Add(Photon.Pun.PhotonNetwork.PrefabPool[Spawner.ItemFolder + item]);
+            GameObject spot = new GameObject("Spot"); spot.transform.SetParent(go.transform, false); box.spawnSpots.Add(spot.transform);
+        }
+    }
+
+    static Luggage Box(string name) => GameObject.Find(name).GetComponent<Luggage>();
+
+    /// <summary>The actor starts opening that box (its cast runs for its interact time).</summary>
+    public static void StartOpen(int actor, string name) => Box(name).Interact(Body(actor));
+    /// <summary>The actor's opening cast on that box completes.</summary>
+    public static void FinishOpen(int actor, string name) => Box(name).Interact_CastFinished(Body(actor));
+    /// <summary>The actor lets go of the opening cast before it completes.</summary>
+    public static void CancelOpen(int actor, string name) => Box(name).CancelCast(Body(actor));
+
+    /// <summary>The host's spawner of that name spawns its items at its spots.</summary>
+    public static void RunSpawner(string name) { Spawner spawner = GameObject.Find(name).GetComponent<Spawner>(); spawner.SpawnItems(spawner.spawnSpots); }
 }

@@ -106,4 +106,42 @@ public class ItemJobTests
         Assert.True(handle.broken); Assert.Null(handle.hanger);
         Assert.Empty(StandInFrames.Errors);
     }
+
+    static string[] SpawnedSince(int from) => PhotonStandIn.Spawned.Skip(from).Select(s => s.prefabName.Replace(Spawner.ItemFolder, "")).ToArray();
+    /// <summary>The host opens the box: the cast starts, runs its second and finishes; the host commits it.</summary>
+    static void Open(World w, string box) { StandInWorld.StartOpen(1, box); w.Run(1.1f); StandInWorld.FinishOpen(1, box); w.Run(0.3f); }
+
+    [Fact]
+    public void Loot_spawners_drop_mod_items_and_luggage_gets_native_items_back()
+    {
+        using World w = Match(1, true);
+        StandInWorld.AddBox("Spawner1", false, true, 0, 1, 2, "Snowball,Berry_Green,ClimbingSpike,ScoutCannonItem,ScoutEffigy");
+        StandInWorld.AddBox("Luggage1", false, false, 0, 1, 2, "HuntMod_PoisonBall,HuntMod_HuntingKnife,HuntMod_HunterBlowgun,HuntMod_ItalianCannon,Snowball");
+        int from = PhotonStandIn.Spawned.Count;
+        StandInWorld.RunSpawner("Spawner1");
+        string[] drops = SpawnedSince(from);
+        Assert.Matches("HuntMod_(Poison|Soil|Ice)Ball", drops[0]); Assert.Matches("HuntMod_(Recovery|Stone)Pill", drops[1]);
+        Assert.Equal(new[] { "HuntMod_BrittlePiton", "HuntMod_ItalianCannon", "HuntMod_ScoutStatue" }, drops.Skip(2));
+        from = PhotonStandIn.Spawned.Count; Open(w, "Luggage1");
+        Assert.Equal(new[] { "Snowball", "RitualDagger", "Blowgun", "ScoutCannonItem", "Snowball" }, SpawnedSince(from));
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    [Fact]
+    public void Evolution_boxes_open_through_the_host_and_ancient_chests_and_statues_grant_offers_without_items()
+    {
+        using World w = Match(1, true);
+        StandInWorld.AddBox("LuggageAncient1", false, false, 0, 1, 2, "Snowball");
+        StandInWorld.AddBox("Statue1", true, false, 1, 1, 2, "Snowball");
+        StandInWorld.StartOpen(1, "LuggageAncient1"); w.Run(0.5f); StandInWorld.CancelOpen(1, "LuggageAncient1"); StandInWorld.FinishOpen(1, "LuggageAncient1"); w.Run(1);
+        Assert.False(GameObject.Find("LuggageAncient1").GetComponent<Luggage>().IsOpen);
+        int from = PhotonStandIn.Spawned.Count;
+        Open(w, "LuggageAncient1");
+        Assert.True(GameObject.Find("LuggageAncient1").GetComponent<Luggage>().IsOpen);
+        Assert.Contains(PhotonStandIn.SentRpcs, r => r.Method == "OpenLuggageRPC");
+        Assert.Equal(new[] { EvolutionSource.AncientChest }, World.Player(1).EvolutionOffers.Select(o => o.Source));
+        Open(w, "Statue1"); Open(w, "LuggageAncient1");
+        Assert.Equal(new[] { EvolutionSource.AncientChest, EvolutionSource.ScoutStatue }, World.Player(1).EvolutionOffers.Select(o => o.Source));
+        Assert.Empty(SpawnedSince(from));
+    }
 }
