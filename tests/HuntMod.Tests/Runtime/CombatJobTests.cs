@@ -96,4 +96,91 @@ public class CombatJobTests
         Assert.DoesNotContain("被减速", World.Screen);
         Assert.Empty(StandInFrames.Errors);
     }
+
+    /// <summary>Peer 2 is the hunter, past the delay, knife in hand facing the local survivor.</summary>
+    static World Hunted()
+    {
+        World w = Roles(1, false); Play(w, 31, 1);
+        StandInWorld.Equip(2, 0); StandInWorld.Face(2, -1, 0, 0); w.Run(.1f);
+        return w;
+    }
+
+    static float Curse => StandInWorld.Body(1).refs.afflictions.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Curse];
+
+    [Fact]
+    public void Burst_follows_a_knife_gain_of_40_with_immunity_infinite_stamina_and_speed()
+    {
+        using World w = Hunted();
+        Character me = StandInWorld.Body(1); float walk = me.GetComponent<CharacterMovement>().GetMovementForce();
+        StandInWorld.PeerCast(2, false); Play(w, 1, 1); StandInWorld.PeerHit(2, false, 1); w.Run(.2f);
+        Assert.Equal(40, me.data.petrifyAmount);
+        Assert.False(me.infiniteStam);
+        w.Run(1.2f);
+        Assert.True(me.infiniteStam);
+        Assert.Equal(1.8f * walk, me.GetComponent<CharacterMovement>().GetMovementForce(), 3);
+        Assert.False(me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, .2f));
+        w.Run(5);
+        Assert.False(me.infiniteStam);
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    [Fact]
+    public void Petrify_sync_writes_the_host_balance_and_applies_native_changes_but_not_stale_reports()
+    {
+        using World w = Hunted();
+        StandInWorld.SetPetrify(1, 25); w.Run(1);
+        Assert.Equal(25f, World.Player(1).Petrify);
+        StandInWorld.SetPetrify(2, 30); Play(w, 1, 1);
+        Assert.Equal(30f, World.Player(2).Petrify);
+        HuntSnapshot s = World.State; HuntPlayer p = World.Player(2);
+        StandInWorld.SetPetrify(2, 90);
+        w.Send(2, new HuntPacket { Kind = PacketKind.Petrify, Petrify = new HuntPetrifyReport { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
+            Epoch = p.PetrifyEpoch, BaseVersion = p.PetrifyVersion - 1, ViewId = 2000, Before = 0, After = 90, LargestGain = 90, Sequence = p.PetrifyNativeAck } });
+        w.Run(1);
+        Assert.Equal(30f, World.Player(2).Petrify);
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    [Fact]
+    public void Native_death_makes_a_false_hunter_revived_2m_above_with_a_knife_and_a_second_death_curses()
+    {
+        using World w = Hunted();
+        Character me = StandInWorld.Body(1);
+        StandInWorld.Die(1); w.Run(.5f);
+        Assert.Equal(HuntRole.FalseHunter, World.Player(1).Role);
+        w.Run(3);
+        Assert.False(World.Player(1).PendingRevive);
+        Assert.False(me.data.dead);
+        Assert.Equal(new Vector3(0, 3, 0), me.Center);
+        Assert.Equal("猎刀,-,-", Slots(1));
+        Assert.Equal(0f, Curse);
+        StandInWorld.Die(1); w.Run(3);
+        Assert.Equal(10f, World.Player(1).DeathCurseTotal);
+        Assert.Equal(.1f, Curse, 3);
+        Assert.True(HuntApi.SetEnabled(false)); w.Run(1);
+        Assert.Equal(0f, Curse);
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    [Fact]
+    public void Petrify_reaching_100_turns_the_survivor_into_a_false_hunter()
+    {
+        using World w = Hunted();
+        StandInWorld.SetPetrify(1, 100); w.Run(1);
+        Assert.Equal(HuntRole.FalseHunter, World.Player(1).Role);
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    [Fact]
+    public void Protection_of_the_hunter_in_its_delay_blocks_native_status_damage_and_shows_the_shield()
+    {
+        using World w = Roles(1, true);
+        Assert.False(StandInWorld.Body(1).refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, .2f));
+        Assert.Equal(0f, StandInWorld.Body(1).refs.afflictions.currentStatuses[0]);
+        Assert.True(GUIManager.instance.bar.shield.activeSelf);
+        Play(w, 31, 1);
+        Assert.True(StandInWorld.Body(1).refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, .2f));
+        Assert.False(GUIManager.instance.bar.shield.activeSelf);
+        Assert.Empty(StandInFrames.Errors);
+    }
 }
