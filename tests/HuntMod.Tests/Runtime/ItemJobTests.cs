@@ -144,4 +144,28 @@ public class ItemJobTests
         Assert.Equal(new[] { EvolutionSource.AncientChest, EvolutionSource.ScoutStatue }, World.Player(1).EvolutionOffers.Select(o => o.Source));
         Assert.Empty(SpawnedSince(from));
     }
+
+    static MonoBehaviour[] Cards() => Object.FindObjectsOfType<MonoBehaviour>().Where(c => c is UnityEngine.EventSystems.IPointerClickHandler && c.name.StartsWith("Card")).ToArray();
+
+    [Fact]
+    public void Evolution_cards_remind_open_on_L_defer_on_Esc_and_a_click_picks_through_the_host()
+    {
+        using World w = Match(1, true);
+        StandInWorld.AddBox("LuggageAncient1", false, false, 0, 1, 2, "Snowball"); StandInWorld.AddBox("Statue1", true, false, 1, 1, 2, "Snowball");
+        Open(w, "LuggageAncient1"); Open(w, "Statue1");
+        Assert.Contains("进化待选2·按L打开", World.Screen);
+        w.Press(KeyCode.L); w.Run(0.1f);
+        Assert.Contains("猎人进化 · 三选一", World.Screen);
+        Assert.Equal(3, Cards().Length);
+        w.Press(KeyCode.Escape); w.Run(0.1f);
+        Assert.Empty(Cards()); Assert.Contains("进化待选2·按L打开", World.Screen);
+        w.Press(KeyCode.L); w.Run(0.1f);
+        ((UnityEngine.EventSystems.IPointerClickHandler)Cards()[1]).OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }); w.Run(0.3f);
+        Assert.Empty(Cards());
+        Assert.Equal(1, World.Player(1).EvolutionCards);
+        w.Press(KeyCode.L); w.Run(0.1f); w.Click("Skip"); w.Run(0.3f);
+        Assert.Empty(World.Player(1).EvolutionOffers); Assert.DoesNotContain("进化待选", World.Screen);
+        w.Command(2, CommandKind.EvolutionPick, false, 0, 12345);
+        Assert.Contains("evolution-offer-expired", World.SentTo(2).Select(p => p.Message));
+    }
 }
