@@ -192,13 +192,13 @@ namespace HuntMod.Runtime
             double now = PhotonNetwork.Time;
             if (IsHost && engine != null) {
                 if (now >= nextRoster) { nextRoster = now + .5; SyncRoster(now); }
+                long before = engine.Revision;
                 // While not ready, the engine is left as it is and the warning logs once, until
                 // the next Attach.
                 if (wanted && !AdapterReady) { if (!missingWarned) { missingWarned = true; Logger.LogWarning("Mode remains inactive: " + adapter.MissingFeatures); } }
                 else if (wanted != engine.Enabled) engine.SetEnabled(Me, wanted, now);
-                long before = engine.Revision;
                 engine.Tick(now);
-                // The tick broadcasts only when it actually changed the revision.
+                // The wish and the tick broadcast only when they actually changed the revision.
                 if (engine.Revision != before) Broadcast("");
                 DrainCombat(now);
                 // Only the host's Y key opens a vote, and only in AwaitingVote outside the pause
