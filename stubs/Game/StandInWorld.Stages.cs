@@ -10,4 +10,29 @@ public static partial class StandInWorld
 
     /// <summary>The map moves on to that segment.</summary>
     public static void GoToSegment(int segment) { Singleton<MapHandler>.Instance.GoToSegment((Segment)segment); }
+
+    /// <summary>The local player's character reaches that progress point and its title shows.</summary>
+    public static void ReachProgressPoint(int index) { MountainProgressHandler handler = Singleton<MountainProgressHandler>.Instance; handler.TriggerReached(handler.progressPoints[index], true); }
+
+    /// <summary>The actor takes a flare in hand: the game's flare item (its template made once) in the third slot, equipped.</summary>
+    public static void HoldFlare(int actor)
+    {
+        if (!ItemDatabase.TryGetItem(FlareId, out Item flare)) flare = Template("Flare", FlareId, "Flare", typeof(Flare));
+        Body(actor).player.itemSlots[2].SetItem(flare, new ItemInstanceData(System.Guid.NewGuid())); Equip(actor, 2);
+    }
+    public const ushort FlareId = 32;
+
+    static Flare HeldFlare(int actor) => Body(actor).data.currentItem.GetComponentInChildren<Flare>(true);
+
+    /// <summary>The actor lights the flare in hand.</summary>
+    public static void LightFlare(int actor) { HeldFlare(actor).LightFlare(); }
+
+    /// <summary>A remote peer's own game lights the flare in its hand (no hunt client asks the host): its Lit data syncs.</summary>
+    public static void PeerFlareLit(int actor) { Body(actor).data.currentItem.GetData<BoolItemData>(DataEntryKey.Lit).Value = true; }
+
+    /// <summary>The lit flare in the actor's hand calls the helicopter.</summary>
+    public static void SummonHelicopter(int actor) { HeldFlare(actor).TriggerHelicopter(); }
+
+    /// <summary>The game prepares its closing cinematic.</summary>
+    public static void EndCutscene() { Singleton<PeakHandler>.Instance.PrepareEndCutscene(); }
 }

@@ -35,7 +35,9 @@ public static partial class StandInWorld
             PhotonView view = root.AddComponent<PhotonView>(); view.ViewID = 900 + i;
             map.segments[i] = new MapSegment { segmentParent = segment, campfireRoot = root };
         }
-        new GameObject("MountainProgressHandler").AddComponent<MountainProgressHandler>().peakHeight = 450f;
+        MountainProgressHandler progress = new GameObject("MountainProgressHandler").AddComponent<MountainProgressHandler>(); progress.peakHeight = 450f;
+        progress.progressPoints = new MountainProgressHandler.ProgressPoint[5];
+        for (int i = 0; i < 5; i++) progress.progressPoints[i] = new MountainProgressHandler.ProgressPoint { title = i == 4 ? "Peak" : "Point" + (i + 1), height = i == 4 ? 450f : 100f * (i + 1) };
         new GameObject("PeakHandler", typeof(PeakHandler));
         new GameObject("Interaction", typeof(Interaction));
         GameObject camera = new GameObject("MainCamera", typeof(Camera), typeof(MainCamera), typeof(MainCameraMovement)) { tag = "MainCamera" };

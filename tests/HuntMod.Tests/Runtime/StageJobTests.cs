@@ -9,13 +9,13 @@ namespace HuntMod.Tests.Runtime;
 public class StageJobTests
 {
     /// <summary>A full match in Active: the expedition, everyone ready, the vote passed and the 30 s hunter delay over.</summary>
-    static World Match(int peers = 2)
+    static World Match(int peers = 2, bool localHunter = true)
     {
         World w = new World(peers); w.BeginExpedition();
         Settle(w, peers);
         w.Press(KeyCode.Y); w.Run(0.5f);
-        HuntApi.Vote(true);
-        for (int a = 2; a <= peers + 1; a++) w.Command(a, CommandKind.Vote, false);
+        HuntApi.Vote(localHunter);
+        for (int a = 2; a <= peers + 1; a++) w.Command(a, CommandKind.Vote, !localHunter && a == 2);
         Settle(w, peers);
         Assert.True(World.State.Phase == HuntPhase.HunterDelay, World.State.Phase + " " + HuntApi.LastMessage);
         Settle(w, peers, 31);
@@ -25,6 +25,13 @@ public class StageJobTests
 
     /// <summary>Runs the world while every remote peer's client answers each half second.</summary>
     static void Settle(World w, int peers, float seconds = 2) { for (float t = 0; t < seconds; t += .5f) { for (int a = 2; a <= peers + 1; a++) StandInWorld.PeerStep(a); w.Run(.5f); } }
+
+    /// <summary>Every exit campfire lit and the map moved on, up to the summit stage (segment 4).</summary>
+    static void Summit(World w, int peers = 2)
+    {
+        for (int i = 0; i < 4; i++) { StandInWorld.LightCampfire(i, true); StandInWorld.GoToSegment(i + 1); Settle(w, peers, 1); }
+        Assert.Equal((5, HuntPhase.HunterDelay), (World.State.Stage, World.State.Phase));
+    }
 
     static Color Glow(int actor) => StandInWorld.Body(actor).refs.customization.refs.PlayerRenderers[0].sharedMaterial.GetColor(CharacterCustomization.StatusColor);
 
@@ -71,5 +78,62 @@ public class StageJobTests
         me.refs.afflictions.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Poison] = 0.2f; w.Run(1);
         Assert.Equal(0.2f, me.refs.afflictions.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Poison]);
         Assert.Empty(StandInFrames.Errors);
+    }
+
+    [Fact]
+    public void The_summit_title_protects_a_survivor_at_the_peak_from_death_and_refuses_a_hunter()
+    {
+        using World w = Match(2, localHunter: false);
+        Summit(w);
+        StandInWorld.MoveCharacter(1, 0, 460, 0); StandInWorld.ReachProgressPoint(4); w.Run(0.5f);
+        Assert.True(World.Player(1).SummitProtected);
+        StandInWorld.Die(1); w.Run(0.5f);
+        Assert.False(StandInWorld.Body(1).data.dead);
+        StandInWorld.MoveCharacter(2, 0, 460, 2); HuntApi.HostEnterSummit(2, World.State.StageKey);
+        Assert.Equal("not-summit-survivor", HuntApi.LastMessage);
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    /// <summary>On the summit stage in Active, the local hunter lights a flare at the peak and calls the helicopter; returns the summon time.</summary>
+    static double Finale(World w)
+    {
+        Summit(w); Settle(w, 2, 30);
+        StandInWorld.MoveCharacter(1, 0, 460, 0); StandInWorld.HoldFlare(1); StandInWorld.LightFlare(1); w.Run(0.5f);
+        double summon = Photon.Pun.PhotonNetwork.Time; StandInWorld.SummonHelicopter(1); w.Run(0.5f);
+        return summon;
+    }
+
+    [Fact]
+    public void The_summit_flare_and_helicopter_finish_the_match_for_the_higher_total_and_T_closes_the_result()
+    {
+        using World w = Match();
+        double summon = Finale(w);
+        Assert.Equal((HuntPhase.Finished, 1, 4, HuntTeam.Survivors), (World.State.Phase, World.State.HunterScore, World.State.SurvivorScore, World.State.Winner));
+        Assert.Equal(summon + 30, World.State.ResultClosesAt, 1);
+        Assert.Contains("求生获胜", World.Screen);
+        w.Press(KeyCode.T); w.Run(0.2f);
+        Assert.DoesNotContain("求生获胜", World.Screen);
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    [Fact]
+    public void The_result_banner_shows_winner_scores_and_countdown_until_the_end_cutscene()
+    {
+        using World w = Match();
+        Finale(w); w.Run(5);
+        string screen = World.Screen;
+        Assert.Contains("猎人模式 · 最终结果", screen); Assert.Contains("求生获胜", screen); Assert.Contains("1   ：   4", screen); Assert.Contains("按T继续（25s后自动关闭）", screen);
+        StandInWorld.EndCutscene(); w.Run(0.2f);
+        Assert.DoesNotContain("猎人模式 · 最终结果", World.Screen);
+    }
+
+    [Fact]
+    public void A_helicopter_called_by_a_flare_the_host_never_permitted_suspends_the_match()
+    {
+        using World w = Match();
+        Summit(w);
+        StandInWorld.MoveCharacter(2, 0, 460, 0); StandInWorld.HoldFlare(2); StandInWorld.PeerFlareLit(2);
+        StandInWorld.SummonHelicopter(2); w.Run(11);
+        Assert.Equal((HuntPhase.Suspended, "native-adapter-failed"), (World.State.Phase, HuntApi.LastMessage));
     }
 }
