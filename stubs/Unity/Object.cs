@@ -351,8 +351,8 @@ namespace UnityEngine
         public Vector3 anchoredPosition3D { get => new Vector3(anchored.x, anchored.y, localZ); set { anchored = value; localZ = value.z; } }
 
         Rect ParentRect => parentTf is RectTransform p ? p.rect : new Rect(0, 0, Screen.width, Screen.height);
-        /// <summary>Size: the anchors' share of the parent rect plus sizeDelta.</summary>
-        Vector2 Size { get { Rect pr = ParentRect; return new Vector2(pr.width * (anchorMaxV.x - anchorMinV.x) + sizeDeltaV.x, pr.height * (anchorMaxV.y - anchorMinV.y) + sizeDeltaV.y); } }
+        /// <summary>Size: the anchors' share of the parent rect plus sizeDelta; a root screen-space overlay canvas covers the screen.</summary>
+        Vector2 Size { get { if (!(parentTf is RectTransform) && GetComponent<Canvas>() is Canvas c && c.renderMode == RenderMode.ScreenSpaceOverlay) return new Vector2(Screen.width, Screen.height); Rect pr = ParentRect; return new Vector2(pr.width * (anchorMaxV.x - anchorMinV.x) + sizeDeltaV.x, pr.height * (anchorMaxV.y - anchorMinV.y) + sizeDeltaV.y); } }
         public Rect rect { get { Vector2 s = Size; return new Rect(-pivotV.x * s.x, -pivotV.y * s.y, s.x, s.y); } }
         /// <summary>The local position is the anchor reference point in the parent rect plus anchoredPosition.</summary>
         Vector2 AnchorPoint

@@ -16,8 +16,7 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        /// <summary>Lays the canvases out: a root screen-space overlay canvas covers the screen.</summary>
-        public static void ForceUpdateCanvases() { foreach (Canvas c in Object.FindObjectsOfType<Canvas>()) if (c.renderMode == RenderMode.ScreenSpaceOverlay && c.transform is RectTransform r && !(r.parent is RectTransform)) r.sizeDelta = new Vector2(Screen.width, Screen.height); }
+        public static void ForceUpdateCanvases() { }
     }
 
     public sealed class CanvasGroup : Behaviour

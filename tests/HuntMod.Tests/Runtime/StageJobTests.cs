@@ -15,7 +15,7 @@ public class StageJobTests
         Settle(w, peers);
         w.Press(KeyCode.Y); w.Run(0.5f);
         HuntApi.Vote(localHunter);
-        for (int a = 2; a <= peers + 1; a++) w.Command(a, CommandKind.Vote, !localHunter && a == 2);
+        for (int a = 2; a <= peers + 1; a++) w.Command(a, CommandKind.Vote, a == 2 && (!localHunter || peers >= 5));
         Settle(w, peers);
         Assert.True(World.State.Phase == HuntPhase.HunterDelay, World.State.Phase + " " + HuntApi.LastMessage);
         Settle(w, peers, 31);
@@ -135,5 +135,49 @@ public class StageJobTests
         StandInWorld.MoveCharacter(2, 0, 460, 0); StandInWorld.HoldFlare(2); StandInWorld.PeerFlareLit(2);
         StandInWorld.SummonHelicopter(2); w.Run(11);
         Assert.Equal((HuntPhase.Suspended, "native-adapter-failed"), (World.State.Phase, HuntApi.LastMessage));
+    }
+
+    [Fact]
+    public void Back_at_the_airport_the_host_returns_to_lobby_and_a_new_run_restarts_the_expedition()
+    {
+        using World w = Match(0);
+        StandInWorld.ReturnToAirport(); w.Run(1);
+        Assert.Equal((HuntPhase.Lobby, 1), (World.State.Phase, World.State.Run));
+        StandInWorld.StartRun(); w.Run(1);
+        Assert.Equal((HuntPhase.AwaitingVote, 2, 1, 1), (World.State.Phase, World.State.Run, World.State.Round, World.State.Stage));
+        StandInWorld.StartRun(); w.Run(1);
+        Assert.Equal((HuntPhase.AwaitingVote, 3), (World.State.Phase, World.State.Run));
+        Assert.True(HuntApi.SetEnabled(false)); w.Run(0.5f);
+        HuntApi.HostReturnToLobby();
+        Assert.Equal("host-only-or-disabled", HuntApi.LastMessage);
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    /// <summary>The trace marker as the local hunter sees it, or null while hidden.</summary>
+    static RectTransform Marker() => Object.FindObjectsOfType<RectTransform>().FirstOrDefault(r => r.name == "Marker" && r.parent.name == "HuntMod_TraceHud" && r.gameObject.activeInHierarchy);
+
+    [Fact]
+    public void Every_10_s_the_hunter_alone_gets_the_nearest_survivors_trace_and_its_marker()
+    {
+        using World w = Match();
+        StandInWorld.MoveCharacter(2, 0, 1, 20); StandInWorld.MoveCharacter(3, 60, 1, 60); Settle(w, 2, 10);
+        HuntTrace trace = Assert.Single(World.State.Traces);
+        Assert.Equal((1, 0d, 20d), (trace.ViewerActor, trace.Position.X, trace.Position.Z));
+        Assert.Empty(World.SentTo(2).Last(p => p.Kind == PacketKind.State).State.Traces);
+        Assert.Equal(new Vector2(24, 24), Marker().sizeDelta);
+        StandInWorld.MoveCharacter(2, 0, 1, -20); Settle(w, 2, 10);
+        Assert.Equal(-20d, World.State.Traces[0].Position.Z);
+        Assert.Equal(new Vector2(12, 34), Marker().sizeDelta);
+    }
+
+    [Fact]
+    public void In_Active_hunters_within_15_m_and_survivors_within_10_m_get_their_aura_layers_and_the_hud_ring()
+    {
+        using World w = Match(5);
+        Assert.Equal(HuntRole.Hunter, World.Player(2).Role);
+        StandInWorld.MoveCharacter(2, 0, 1, 14); StandInWorld.MoveCharacter(6, 100, 1, 0); Settle(w, 5, 6);
+        Assert.Equal((1, 1, 2, 2, 2, 0), (World.Player(1).HunterAllianceLayers, World.Player(2).HunterAllianceLayers, World.Player(3).SurvivorBondLayers, World.Player(4).SurvivorBondLayers, World.Player(5).SurvivorBondLayers, World.Player(6).SurvivorBondLayers));
+        Assert.Contains("联合\n狩猎", World.Screen);
+        Assert.Equal(0.5f, Object.FindObjectsOfType<UnityEngine.UI.Image>().Where(i => i.gameObject.activeInHierarchy && i.fillAmount < 1f && i.transform.parent.name == "HunterAlliance").Select(i => i.fillAmount).Single());
     }
 }
