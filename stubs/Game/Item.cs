@@ -406,10 +406,20 @@ public class Constructable : ItemComponent
         return true;
     }
 
+    /// <summary>The placed object's outline while held: a copy of its name and its first-level parts (no behaviours).</summary>
+    private ConstructablePreview Preview()
+    {
+        ConstructablePreview preview = new GameObject("ConstructablePreview").AddComponent<ConstructablePreview>();
+        GameObject shape = new GameObject(constructedPrefab.name); shape.transform.SetParent(preview.transform, false);
+        foreach (Transform part in constructedPrefab.transform) { GameObject copy = new GameObject(part.name); copy.transform.SetParent(shape.transform, false); copy.transform.localPosition = part.localPosition; }
+        return preview;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (MainCamera.instance == null || item == null || item.holderCharacter == null) return;
+        if (currentPreview == null && constructedPrefab != null) currentPreview = Preview();
         lastAimOrigin = MainCamera.instance.transform.position;
         if (currentPreview != null) TryUpdatePreview();
     }

@@ -1,6 +1,6 @@
 // Stand-in only (no counterpart in the host game): the world actions of items, props and boxes —
 // holding and using an item, throwing a ball at a player, placing and hanging on a piton, lighting a
-// placed cannon, opening luggage and statues and running a spawner — each through the game method
+// placed cannon (or a remote peer's client asking the host to), opening luggage and statues and running a spawner — each through the game method
 // the plugin patches.
 using System.Collections.Generic;
 using System.Reflection;
@@ -88,4 +88,35 @@ public static partial class StandInWorld
 
     /// <summary>The host's spawner of that name spawns its items at its spots.</summary>
     public static void RunSpawner(string name) { Spawner spawner = GameObject.Find(name).GetComponent<Spawner>(); spawner.SpawnItems(spawner.spawnSpots); }
+
+    /// <summary>The actor sets the held constructable (the cannon) down 2 m ahead: the placed version spawns over the network and the item is used up.</summary>
+    public static void PlaceCannon(int actor)
+    {
+        Character ch = Body(actor); Item it = ch.data.currentItem; Constructable c = it.GetComponentInChildren<Constructable>(true);
+        Photon.Pun.PhotonNetwork.Instantiate(c.constructedPrefab.name, ch.Center + ch.data.lookDirection * 2f, Quaternion.identity);
+        if (c.currentPreview != null) Object.Destroy(c.currentPreview.gameObject);
+        ch.data.currentItem = null; Object.Destroy(it.gameObject);
+    }
+
+    static ScoutCannon Cannon() { ScoutCannon[] all = Object.FindObjectsOfType<ScoutCannon>(); return all[all.Length - 1]; }
+
+    /// <summary>The local player lights the newest placed cannon.</summary>
+    public static void LightCannon() => Cannon().Light();
+
+    /// <summary>A remote peer lights the newest placed cannon: its client asks the host by RPC with a signal on the state it holds.</summary>
+    public static void PeerLightCannon(int actor)
+    {
+        HuntMod.Core.HuntSnapshot s = LastState(actor); HuntMod.Core.HuntPlayer me = s.Find(actor); Photon.Pun.PhotonView view = Cannon().GetComponent<Photon.Pun.PhotonView>();
+        double now = Photon.Pun.PhotonNetwork.Time;
+        HuntMod.Core.HuntSpecialSignal signal = new HuntMod.Core.HuntSpecialSignal { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage, StageKey = s.StageKey,
+            Kind = HuntMod.Core.SpecialSignalKind.CannonRequest, ViewId = view.ViewID, Actor = actor, BodyView = Body(actor).photonView.ViewID, ReviveVersion = me.ReviveVersion, Operation = System.Guid.NewGuid(), At = now, Due = now };
+        Photon.Pun.PhotonStandIn.DeliverRpc(actor, view.ViewID, "HuntCannonRequest", HuntMod.Core.WireCodec.Encode(new HuntMod.Core.HuntPacket { Kind = HuntMod.Core.PacketKind.Special, Special = signal }));
+    }
+
+    /// <summary>A rock of terrain at that point, a cube of that size: it stops shots and throws.</summary>
+    public static void AddRock(float x, float y, float z, float size)
+    {
+        GameObject rock = new GameObject("Rock") { layer = LayerMask.NameToLayer("Terrain") }; rock.transform.position = new Vector3(x, y, z);
+        rock.AddComponent<BoxCollider>().size = Vector3.one * size;
+    }
 }

@@ -116,7 +116,7 @@ public static partial class StandInWorld
         GameObject placed = new GameObject("ScoutCannon_Placed", typeof(PhotonView)); placed.transform.SetParent(prefabs.transform, false);
         GameObject barrel = new GameObject("Cannon"); barrel.transform.SetParent(placed.transform, false);
         new GameObject("Entry").transform.SetParent(barrel.transform, false);
-        placed.AddComponent<ScoutCannon>();
+        placed.AddComponent<ScoutCannon>(); placed.AddComponent<BoxCollider>();
         Template("ScoutCannonItem", 5, "Scout Cannon", typeof(Action_ConstructableScoutCannonScroll), typeof(Constructable)).GetComponentInChildren<Constructable>(true).constructedPrefab = placed;
         Template("ScoutEffigy", 6, "Scout Effigy", typeof(Action_Consume));
         Item dagger = Template("RitualDagger", DaggerId, "Ritual Dagger"); dagger.gameObject.AddComponent<RitualDaggerFeedBehavior>(); dagger.totalSecondaryUsingTime = 0.7f;

@@ -168,4 +168,29 @@ public class ItemJobTests
         w.Command(2, CommandKind.EvolutionPick, false, 0, 12345);
         Assert.Contains("evolution-offer-expired", World.SentTo(2).Select(p => p.Message));
     }
+
+    [Fact]
+    public void Cannon_held_aims_in_third_person_and_a_hunter_lights_it_for_a_boom_that_knocks_back_only_a_non_hunter_lighting_does_nothing()
+    {
+        using World w = Match(1, true);
+        StandInWorld.Face(1, 0, 0, 1); StandInWorld.AddRock(0, 1, 9, 2);
+        Spawn(w, "SpawnCannon"); StandInWorld.Hold(1, "ItalianCannon"); Live(w, 0.5f);
+        Assert.True(GameObject.Find("HuntMod_CannonMarker")?.activeInHierarchy);
+        Assert.Equal(new Vector3(0, 2.5f, -3), MainCamera.instance.transform.position);
+        StandInWorld.PlaceCannon(1); Live(w, 0.5f);
+        Assert.False(GameObject.Find("HuntMod_CannonMarker")?.activeInHierarchy ?? false);
+        ScoutCannon cannon = Object.FindObjectsOfType<ScoutCannon>().Last();
+        StandInWorld.PeerLightCannon(2); w.Run(0.2f);
+        Assert.False(cannon.IsLit); Assert.DoesNotContain(PhotonStandIn.SentRpcs, r => r.Method == "HuntCannonSchedule");
+        StandInWorld.LightCannon(); w.Run(0.2f);
+        Assert.True(cannon.IsLit); Assert.Contains(PhotonStandIn.SentRpcs, r => r.Method == "HuntCannonSchedule" && r.Target == RpcTarget.AllViaServer);
+        Character host = StandInWorld.Body(1);
+        Live(w, 3); Assert.Equal(Vector3.zero, host.accumulatedForce);
+        for (int i = 0; i < 20 && host.accumulatedForce == Vector3.zero; i++) w.Run(0.05f);
+        Assert.True(host.accumulatedForce.z < 0); Assert.Equal(1f, host.fallSeconds);
+        AudioSource boom = GameObject.Find("HuntMod_CannonBoomAudio").GetComponent<AudioSource>();
+        Assert.Single(boom.Played); Assert.InRange(boom.transform.position.z, 7, 8.5f);
+        Assert.Empty(cannon.launchedCharacters); Assert.Equal(0f, Status(1, CharacterAfflictions.STATUSTYPE.Injury));
+        Assert.Empty(StandInFrames.Errors);
+    }
 }
