@@ -1,6 +1,7 @@
 // Stand-in only (no counterpart in the host game): the world actions of items, props and boxes —
 // holding and using an item, throwing a ball at a player, placing and hanging on a piton, lighting a
-// placed cannon (or a remote peer's client asking the host to), opening luggage and statues and running a spawner — each through the game method
+// placed cannon (or a remote peer's client asking the host to), a remote peer using the regression
+// statue, opening luggage and statues and running a spawner — each through the game method
 // the plugin patches.
 using System.Collections.Generic;
 using System.Reflection;
@@ -118,5 +119,20 @@ public static partial class StandInWorld
     {
         GameObject rock = new GameObject("Rock") { layer = LayerMask.NameToLayer("Terrain") }; rock.transform.position = new Vector3(x, y, z);
         rock.AddComponent<BoxCollider>().size = Vector3.one * size;
+    }
+
+    /// <summary>
+    /// The remote peer holds the newest regression statue and uses it: its client's mod action asks
+    /// the host (a special request packet on the state it holds), then the game's consume of the
+    /// item reaches the host.
+    /// </summary>
+    public static void PeerUseRegression(int actor)
+    {
+        Hold(actor, "ScoutStatue"); Item it = FindItem("ScoutStatue"); Character ch = Body(actor);
+        HuntMod.Core.HuntSnapshot s = LastState(actor); double now = Photon.Pun.PhotonNetwork.Time;
+        PeerSend(actor, new HuntMod.Core.HuntPacket { Kind = HuntMod.Core.PacketKind.Special, Special = new HuntMod.Core.HuntSpecialSignal { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round,
+            Stage = s.Stage, StageKey = s.StageKey, Kind = HuntMod.Core.SpecialSignalKind.RegressionRequest, ViewId = it.photonView.ViewID, ItemIdentity = it.data.guid, Actor = actor, BodyView = ch.photonView.ViewID,
+            ReviveVersion = s.Find(actor).ReviveVersion, Operation = System.Guid.NewGuid(), At = now, Due = now } });
+        it.Consume(ch.photonView.ViewID);
     }
 }

@@ -193,4 +193,19 @@ public class ItemJobTests
         Assert.Empty(cannon.launchedCharacters); Assert.Equal(0f, Status(1, CharacterAfflictions.STATUSTYPE.Injury));
         Assert.Empty(StandInFrames.Errors);
     }
+
+    [Fact]
+    public void Regression_used_by_a_survivor_brings_a_false_hunter_to_them_as_a_survivor_and_with_none_is_used_up()
+    {
+        using World w = Match(2, false, 33, 3);
+        StandInWorld.MoveCharacter(2, 10, 1, 0);
+        Spawn(w, "SpawnRegression"); StandInWorld.PeerUseRegression(2); Live(w, 1);
+        Assert.Null(StandInWorld.FindItem("ScoutStatue")); Assert.Equal(HuntRole.Survivor, World.Player(2).Role);
+        StandInWorld.Die(1); Live(w, 4);
+        Assert.Equal(HuntRole.FalseHunter, World.Player(1).Role); Assert.Equal(new Vector3(0, 3, 0), StandInWorld.Body(1).Center);
+        Spawn(w, "SpawnRegression"); StandInWorld.PeerUseRegression(2); Live(w, 1);
+        Assert.Equal(new Vector3(10, 3, 0), StandInWorld.Body(1).Center);
+        Assert.Equal(HuntRole.Survivor, World.Player(1).Role);
+        Assert.Empty(StandInFrames.Errors);
+    }
 }
