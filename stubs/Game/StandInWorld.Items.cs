@@ -1,7 +1,7 @@
 // Stand-in only (no counterpart in the host game): the world actions of items, props and boxes —
 // holding and using an item, throwing a ball at a player, placing and hanging on a piton, lighting a
 // placed cannon (or a remote peer's client asking the host to), a remote peer using the regression
-// statue, opening luggage and statues and running a spawner — each through the game method
+// statue, the pause menu and the end screen opening and closing, opening luggage and statues and running a spawner — each through the game method
 // the plugin patches.
 using System.Collections.Generic;
 using System.Reflection;
@@ -135,4 +135,10 @@ public static partial class StandInWorld
             ReviveVersion = s.Find(actor).ReviveVersion, Operation = System.Guid.NewGuid(), At = now, Due = now } });
         it.Consume(ch.photonView.ViewID);
     }
+
+    /// <summary>The local player opens (true) or closes the game's pause menu.</summary>
+    public static void SetPaused(bool paused) { GUIManager.InPauseMenu = paused; }
+
+    /// <summary>The game's end screen opens (true) or closes.</summary>
+    public static void SetEndScreen(bool open) { GUIManager.instance.endScreen.isOpen = open; }
 }

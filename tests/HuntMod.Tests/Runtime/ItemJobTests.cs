@@ -208,4 +208,24 @@ public class ItemJobTests
         Assert.Equal(HuntRole.Survivor, World.Player(1).Role);
         Assert.Empty(StandInFrames.Errors);
     }
+
+    static void Hud(World w, bool shown)
+    {
+        w.Run(0.2f); string screen = World.Screen;
+        foreach (string text in new[] { "【求生】", "联合\n狩猎", "被减速", "攀爬消耗增加" }) Assert.True(shown == screen.Contains(text), text + " shown: " + !shown);
+    }
+
+    [Fact]
+    public void Hud_rings_warnings_and_role_tags_show_in_a_running_match_and_hide_in_pause_capture_result_and_cinematics()
+    {
+        using World w = Match(1, true);
+        StandInWorld.MoveCharacter(2, 0, 1, 5);
+        Spawn(w, "SpawnSoilBall"); StandInWorld.ThrowAt("SoilBall", 2, 1, 20); Live(w, 0.5f);
+        Hud(w, true); Assert.Contains("吹箭", World.Screen); Assert.Contains("猎刀", World.Screen);
+        StandInWorld.SetPaused(true); Hud(w, false); StandInWorld.SetPaused(false); Hud(w, true);
+        w.Press(KeyCode.F8); Hud(w, false); w.Press(KeyCode.F8); Hud(w, true);
+        StandInWorld.SetEndScreen(true); Hud(w, false); StandInWorld.SetEndScreen(false); Hud(w, true);
+        StandInWorld.EndCutscene(); Hud(w, false);
+        Assert.Empty(StandInFrames.Errors);
+    }
 }
