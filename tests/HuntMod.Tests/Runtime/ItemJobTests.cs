@@ -228,4 +228,27 @@ public class ItemJobTests
         StandInWorld.EndCutscene(); Hud(w, false);
         Assert.Empty(StandInFrames.Errors);
     }
+
+    static string[] Cues(World w) => w.Plugin.GetComponent<AudioSource>()?.Played.Select(c => c.name.Replace("Hunt_", "")).ToArray() ?? new string[0];
+
+    [Fact]
+    public void Private_cues_play_knife_dart_and_burst_for_the_victim_and_knife_for_the_hunter()
+    {
+        using (World w = Match(1, false, 33, 2))
+        {
+            StandInWorld.Equip(2, 0); StandInWorld.Face(2, -1, 0, 0); w.Run(0.1f);
+            StandInWorld.PeerCast(2, false); Live(w, 1); StandInWorld.PeerHit(2, false, 1); w.Run(0.2f);
+            Assert.Equal(new[] { "survivor_knife" }, Cues(w));
+            Live(w, 7); Assert.Equal(new[] { "survivor_knife", "survivor_burst" }, Cues(w));
+            StandInWorld.Equip(2, 1); w.Run(0.1f); StandInWorld.PeerCast(2, true); Live(w, 1.5f); StandInWorld.PeerHit(2, true, 1); w.Run(0.5f);
+            Assert.Equal(new[] { "survivor_knife", "survivor_burst", "survivor_dart" }, Cues(w));
+            Assert.Empty(StandInFrames.Errors);
+        }
+        using (World w = Match(1, true))
+        {
+            StandInWorld.Equip(1, 0); StandInWorld.Face(1, 1, 0, 0); w.Run(0.1f);
+            Assert.True(StandInWorld.UseHeld(1, false)); Live(w, 1);
+            Assert.Equal(new[] { "hunter_knife" }, Cues(w));
+        }
+    }
 }
