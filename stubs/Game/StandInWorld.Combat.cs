@@ -41,19 +41,6 @@ public static partial class StandInWorld
     sealed class PeerClient { internal long Sequence, Receipt, Signal, Command, Cast; internal int Written = -1, WrittenVersion = -1, ProvedReset = -1; internal Guid Session; }
     static readonly Dictionary<int, PeerClient> peers = new Dictionary<int, PeerClient>();
 
-    /// <summary>The last hunt state the host sent that reached the actor, or null.</summary>
-    static HuntSnapshot LastState(int actor)
-    {
-        for (int i = PhotonStandIn.SentEvents.Count - 1; i >= 0; i--)
-        {
-            PhotonStandIn.SentEvent e = PhotonStandIn.SentEvents[i];
-            if (e.Code == 198 && e.Reaches(actor) && WireCodec.TryDecode(e.Content as byte[], out HuntPacket p) && p.Kind == PacketKind.State) return p.State;
-        }
-        return null;
-    }
-
-    static void PeerSend(int actor, HuntPacket packet) { PhotonStandIn.DeliverEvent(actor, 198, WireCodec.Encode(packet)); }
-
     /// <summary>
     /// One step of the remote peer's hunt client on the last state it got: a hello; its native
     /// petrification set to the host's balance when that changes, or a game-side change reported
@@ -62,24 +49,24 @@ public static partial class StandInWorld
     /// </summary>
     public static void PeerStep(int actor)
     {
-        PeerSend(actor, new HuntPacket { Kind = PacketKind.Hello, Ready = true, FlowReady = true, Loaded = true });
-        HuntSnapshot s = LastState(actor); HuntPlayer me = s == null ? null : s.Find(actor); Character ch = Body(actor);
+        Deliver(actor, new HuntPacket { Kind = PacketKind.Hello, Ready = true, FlowReady = true, Loaded = true });
+        HuntSnapshot s = PeerView(actor); HuntPlayer me = s == null ? null : s.Find(actor); Character ch = Body(actor);
         if (me == null || !s.Enabled || s.FlowOnly || s.Run < 1 || ch == null) return;
         PeerClient c = Client(actor, s);
         int native = ch.data.petrifyAmount, balance = Math.Max(0, Math.Min(100, (int)Math.Round(me.Petrify, MidpointRounding.AwayFromZero)));
         HuntPetrifyReport report = new HuntPetrifyReport { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage, Epoch = me.PetrifyEpoch,
             BaseVersion = me.PetrifyVersion, ViewId = ch.photonView.ViewID, Before = native, After = native, Baseline = true };
-        if (!me.PetrifyInitialized) { if (!me.PendingRevive && !ch.data.dead) { report.Sequence = ++c.Sequence; PeerSend(actor, new HuntPacket { Kind = PacketKind.Petrify, Petrify = report }); } }
+        if (!me.PetrifyInitialized) { if (!me.PendingRevive && !ch.data.dead) { report.Sequence = ++c.Sequence; Deliver(actor, new HuntPacket { Kind = PacketKind.Petrify, Petrify = report }); } }
         else if (c.WrittenVersion != me.PetrifyVersion) { ch.data.SetPetrify(balance); c.Written = balance; c.WrittenVersion = me.PetrifyVersion; }
         else if (native != c.Written)
         {
             report.Baseline = false; report.Before = c.Written; report.LargestGain = Math.Max(0, native - c.Written); report.Sequence = ++c.Sequence;
-            PeerSend(actor, new HuntPacket { Kind = PacketKind.Petrify, Petrify = report });
+            Deliver(actor, new HuntPacket { Kind = PacketKind.Petrify, Petrify = report });
         }
         bool empty = true; foreach (ItemSlot slot in ch.player.itemSlots) if (!slot.IsEmpty()) empty = false;
         if (empty) c.ProvedReset = me.InventoryResetVersion;
         bool proved = c.ProvedReset == me.InventoryResetVersion, shown = me.PetrifyInitialized && ch.data.petrifyAmount == balance && c.WrittenVersion == me.PetrifyVersion;
-        PeerSend(actor, new HuntPacket { Kind = PacketKind.Effects, Effects = new HuntEffectReceipt { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
+        Deliver(actor, new HuntPacket { Kind = PacketKind.Effects, Effects = new HuntEffectReceipt { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
             Sequence = ++c.Receipt, InventoryVersion = proved ? me.InventoryResetVersion : -1, LoadoutVersion = proved ? me.LoadoutVersion : -1,
             PetrifyVersion = shown ? me.PetrifyVersion : -1, PetrifyEpoch = shown ? me.PetrifyEpoch : -1, PetrifyAmount = shown ? balance : -1 } });
     }
@@ -93,17 +80,17 @@ public static partial class StandInWorld
     /// <summary>The remote peer starts its held weapon's use (primary: blowgun, secondary: knife) and its client tells the host the cast began.</summary>
     public static void PeerCast(int actor, bool primary)
     {
-        HuntSnapshot s = LastState(actor); PeerClient c = Client(actor, s); Item item = Body(actor).data.currentItem;
+        HuntSnapshot s = PeerView(actor); PeerClient c = Client(actor, s); Item item = Body(actor).data.currentItem;
         UseHeld(actor, primary); c.Cast = ++c.Signal;
-        PeerSend(actor, new HuntPacket { Kind = PacketKind.Cast, Cast = new HuntCastSignal { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
+        Deliver(actor, new HuntPacket { Kind = PacketKind.Cast, Cast = new HuntCastSignal { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
             Sequence = c.Cast, CastId = c.Cast, Weapon = primary ? HuntWeapon.Dart : HuntWeapon.Knife, Identity = item.data.guid, ViewId = item.photonView.ViewID } });
     }
 
     /// <summary>The remote peer's finished cast: its client asks the host for the dart shot (primary) or knife hit on the target.</summary>
     public static void PeerHit(int actor, bool primary, int target)
     {
-        HuntSnapshot s = LastState(actor); PeerClient c = Client(actor, s); c.Command = Math.Max(c.Command, s.Find(actor).LastCommandSequence);
-        PeerSend(actor, new HuntPacket { Kind = PacketKind.Command, Command = new HuntCommand { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
+        HuntSnapshot s = PeerView(actor); PeerClient c = Client(actor, s); c.Command = Math.Max(c.Command, s.Find(actor).LastCommandSequence);
+        Deliver(actor, new HuntPacket { Kind = PacketKind.Command, Command = new HuntCommand { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
             VoteId = s.VoteId, Sequence = ++c.Command, CastId = c.Cast, Kind = primary ? CommandKind.DartShot : CommandKind.KnifeHit, TargetActor = target } });
     }
 }

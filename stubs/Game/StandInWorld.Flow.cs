@@ -39,21 +39,8 @@ public static partial class StandInWorld
     /// <summary>A remote client's periodic hello: its mode is ready and its body loaded.</summary>
     public static void PeerHello(int actor) => Deliver(actor, new HuntPacket { Kind = PacketKind.Hello, Ready = true, FlowReady = true, Loaded = true });
 
-    /// <summary>A remote client in a full run: hello, its body's petrification baseline and its effect receipt for the state it holds.</summary>
-    public static void PeerReady(int actor)
-    {
-        PeerHello(actor);
-        HuntSnapshot s = PeerView(actor); HuntPlayer me = s?.Find(actor);
-        if (me == null || !s.Enabled || s.FlowOnly || s.Run == 0) return;
-        if (!me.PetrifyInitialized)
-        {
-            Deliver(actor, new HuntPacket { Kind = PacketKind.Petrify, Petrify = new HuntPetrifyReport { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
-                Epoch = me.PetrifyEpoch, BaseVersion = me.PetrifyVersion, ViewId = Body(actor).photonView.ViewID, Before = Body(actor).data.petrifyAmount, After = Body(actor).data.petrifyAmount, Sequence = ++peerSequence, Baseline = true } });
-            s = PeerView(actor); me = s.Find(actor);
-        }
-        Deliver(actor, new HuntPacket { Kind = PacketKind.Effects, Effects = new HuntEffectReceipt { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage, Sequence = ++peerSequence,
-            InventoryVersion = me.InventoryResetVersion, LoadoutVersion = me.LoadoutVersion, PetrifyVersion = me.PetrifyVersion, PetrifyEpoch = me.PetrifyEpoch, PetrifyAmount = Body(actor).data.petrifyAmount } });
-    }
+    /// <summary>A remote client in a full run settles at once: its hello and petrification baseline, then its receipt for the state that answers them.</summary>
+    public static void PeerReady(int actor) { PeerStep(actor); PeerStep(actor); }
 
     /// <summary>A remote player clicks a vote button: a Vote command against the state it holds; returns the host's reply code.</summary>
     public static string PeerVote(int actor, bool agree)
@@ -114,9 +101,6 @@ public static partial class StandInWorld
             foreach (BepInEx.Configuration.ConfigEntryBase entry in plugin.Config.Entries)
                 if (entry.Definition.Section == section && entry.Definition.Key == key) entry.BoxedValue = Convert.ChangeType(value, entry.SettingType, System.Globalization.CultureInfo.InvariantCulture);
     }
-
-    /// <summary>The map moves on to that segment, as the game does once the party travels on.</summary>
-    public static void ReachSegment(int segment) => Singleton<MapHandler>.Instance.GoToSegment((Segment)segment);
 
     /// <summary>The map loses the data of the segment it is on: a broken native object under the adapter.</summary>
     public static void BreakMapSegment() { MapHandler map = Singleton<MapHandler>.Instance; map.segments[(int)map.GetCurrentSegment()] = null; }

@@ -107,7 +107,7 @@ public static partial class StandInWorld
     /// <summary>A remote peer lights the newest placed cannon: its client asks the host by RPC with a signal on the state it holds.</summary>
     public static void PeerLightCannon(int actor)
     {
-        HuntMod.Core.HuntSnapshot s = LastState(actor); HuntMod.Core.HuntPlayer me = s.Find(actor); Photon.Pun.PhotonView view = Cannon().GetComponent<Photon.Pun.PhotonView>();
+        HuntMod.Core.HuntSnapshot s = PeerView(actor); HuntMod.Core.HuntPlayer me = s.Find(actor); Photon.Pun.PhotonView view = Cannon().GetComponent<Photon.Pun.PhotonView>();
         double now = Photon.Pun.PhotonNetwork.Time;
         HuntMod.Core.HuntSpecialSignal signal = new HuntMod.Core.HuntSpecialSignal { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage, StageKey = s.StageKey,
             Kind = HuntMod.Core.SpecialSignalKind.CannonRequest, ViewId = view.ViewID, Actor = actor, BodyView = Body(actor).photonView.ViewID, ReviveVersion = me.ReviveVersion, Operation = System.Guid.NewGuid(), At = now, Due = now };
@@ -129,8 +129,8 @@ public static partial class StandInWorld
     public static void PeerUseRegression(int actor)
     {
         Hold(actor, "ScoutStatue"); Item it = FindItem("ScoutStatue"); Character ch = Body(actor);
-        HuntMod.Core.HuntSnapshot s = LastState(actor); double now = Photon.Pun.PhotonNetwork.Time;
-        PeerSend(actor, new HuntMod.Core.HuntPacket { Kind = HuntMod.Core.PacketKind.Special, Special = new HuntMod.Core.HuntSpecialSignal { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round,
+        HuntMod.Core.HuntSnapshot s = PeerView(actor); double now = Photon.Pun.PhotonNetwork.Time;
+        Deliver(actor, new HuntMod.Core.HuntPacket { Kind = HuntMod.Core.PacketKind.Special, Special = new HuntMod.Core.HuntSpecialSignal { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round,
             Stage = s.Stage, StageKey = s.StageKey, Kind = HuntMod.Core.SpecialSignalKind.RegressionRequest, ViewId = it.photonView.ViewID, ItemIdentity = it.data.guid, Actor = actor, BodyView = ch.photonView.ViewID,
             ReviveVersion = s.Find(actor).ReviveVersion, Operation = System.Guid.NewGuid(), At = now, Due = now } });
         it.Consume(ch.photonView.ViewID);

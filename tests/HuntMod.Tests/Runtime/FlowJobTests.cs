@@ -79,7 +79,7 @@ public class FlowJobTests
         world.Press(KeyCode.Y); world.Run(0.2f); world.Click("Yes");
         HuntApi.KnifeHit(1);
         Assert.Equal("flow-test-no-combat", HuntApi.LastMessage);
-        StandInWorld.ReachSegment(1); world.Run(1);
+        StandInWorld.GoToSegment(1); world.Run(1);
         Assert.Equal(2, World.State.Stage);
         Assert.EndsWith(":1", World.State.StageKey);
         Assert.All(Me.player.itemSlots, slot => Assert.True(slot.IsEmpty()));
