@@ -34,7 +34,8 @@ for (string line; (line = Console.ReadLine()) != null;)
             default: Console.WriteLine(Help); break;
         }
     }
-    catch (Exception error) when (error is FormatException or IndexOutOfRangeException or ArgumentException or InvalidOperationException) { Console.WriteLine(Help); }
+    catch (TargetInvocationException error) { Console.WriteLine("failed: " + error.InnerException?.Message); }
+    catch (Exception error) when (error is FormatException or IndexOutOfRangeException or ArgumentException or InvalidOperationException or InvalidCastException or OverflowException) { Console.WriteLine(Help); }
 }
 
 static void Click(string name)
