@@ -165,14 +165,15 @@ public class Character : MonoBehaviourPunCallbacks
         GetFedItemRPC(item.photonView.ViewID);
     }
 
-    /// <summary>The item with that view id is consumed by this character.</summary>
+    /// <summary>The item with that view id is consumed by this character: it takes the item, then uses it up.</summary>
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetFedItemRPC(int itemViewID)
     {
         PhotonView view = PhotonView.Find(itemViewID);
         Item item = view == null ? null : view.GetComponent<Item>();
-        if (item != null) item.Consume(photonView == null ? -1 : photonView.ViewID);
+        if (item == null) return;
+        item.holderCharacter = this; item.Consume(photonView == null ? -1 : photonView.ViewID);
     }
 
     /// <summary>Revives the character at the position.</summary>

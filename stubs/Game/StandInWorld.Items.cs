@@ -1,6 +1,6 @@
 // Stand-in only (no counterpart in the host game): the world actions of items, props and boxes —
-// holding and using an item, throwing a ball at a player, placing and hanging on a piton, lighting a
-// placed cannon (or a remote peer's client asking the host to), a remote peer using the regression
+// holding and using an item, feeding it to a teammate, throwing a ball at a player, placing and hanging on a piton, lighting a
+// placed cannon (or a remote peer's client asking the host to) and firing its muzzle blast, a remote peer using the regression
 // statue, the pause menu and the end screen opening and closing, opening luggage and statues and running a spawner — each through the game method
 // the plugin patches.
 using System.Collections.Generic;
@@ -32,6 +32,12 @@ public static partial class StandInWorld
     {
         Hold(actor, item); Item it = FindItem(item);
         if (secondary) it.StartUseSecondary(); else it.StartUsePrimary();
+    }
+
+    /// <summary>The feeder (a remote peer) holds the newest item of that name and feeds it to the eater: the feed RPC reaches the eater's character.</summary>
+    public static void PeerFeed(int feeder, string item, int eater)
+    {
+        Hold(feeder, item); Photon.Pun.PhotonStandIn.DeliverRpc(feeder, Body(eater).photonView.ViewID, "GetFedItemRPC", FindItem(item).photonView.ViewID);
     }
 
     /// <summary>The thrower throws the newest item of that name; it flies into the target's body at speed.</summary>
@@ -103,6 +109,9 @@ public static partial class StandInWorld
 
     /// <summary>The local player lights the newest placed cannon.</summary>
     public static void LightCannon() => Cannon().Light();
+
+    /// <summary>The game fires the muzzle blast of the newest placed cannon.</summary>
+    public static void FireCannonMuzzle() => Cannon().GetComponentInChildren<AOE>(true).Explode();
 
     /// <summary>A remote peer lights the newest placed cannon: its client asks the host by RPC with a signal on the state it holds.</summary>
     public static void PeerLightCannon(int actor)

@@ -117,6 +117,8 @@ public static partial class StandInWorld
         GameObject barrel = new GameObject("Cannon"); barrel.transform.SetParent(placed.transform, false);
         new GameObject("Entry").transform.SetParent(barrel.transform, false);
         placed.AddComponent<ScoutCannon>(); placed.AddComponent<BoxCollider>();
+        GameObject muzzle = new GameObject("MuzzleBlast"); muzzle.transform.SetParent(placed.transform, false); muzzle.SetActive(false);
+        AOE blast = muzzle.AddComponent<AOE>(); blast.statusType = CharacterAfflictions.STATUSTYPE.Injury; blast.statusAmount = 0.1f;
         Template("ScoutCannonItem", 5, "Scout Cannon", typeof(Action_ConstructableScoutCannonScroll), typeof(Constructable)).GetComponentInChildren<Constructable>(true).constructedPrefab = placed;
         Template("ScoutEffigy", 6, "Scout Effigy", typeof(Action_Consume));
         Item dagger = Template("RitualDagger", DaggerId, "Ritual Dagger"); dagger.gameObject.AddComponent<RitualDaggerFeedBehavior>(); dagger.totalSecondaryUsingTime = 0.7f;

@@ -70,7 +70,7 @@ public class ItemJobTests
     }
 
     [Fact]
-    public void Pills_eaten_lower_petrify_or_statuses_once()
+    public void Pills_eaten_or_fed_lower_petrify_or_statuses_once()
     {
         using World w = Match(1, true);
         Character host = StandInWorld.Body(1); CharacterAfflictions a = host.refs.afflictions;
@@ -80,6 +80,8 @@ public class ItemJobTests
         Assert.Equal(25, host.data.petrifyAmount);
         stone.Consume(host.photonView.ViewID); w.Run(0.2f);
         Assert.Equal(25, host.data.petrifyAmount);
+        Spawn(w, "SpawnStonePill"); StandInWorld.PeerFeed(2, "StonePill", 1); w.Run(0.2f);
+        Assert.Equal(5, host.data.petrifyAmount);
         float[] before = { 0.5f, 0.4f, 0.4f, 0.2f, 0.5f, 0.4f };
         var types = new[] { CharacterAfflictions.STATUSTYPE.Injury, CharacterAfflictions.STATUSTYPE.Hunger, CharacterAfflictions.STATUSTYPE.Poison, CharacterAfflictions.STATUSTYPE.Spores, CharacterAfflictions.STATUSTYPE.Cold, CharacterAfflictions.STATUSTYPE.Hot };
         for (int i = 0; i < 6; i++) a.SetStatus(types[i], before[i], false);
@@ -90,7 +92,7 @@ public class ItemJobTests
     }
 
     [Fact]
-    public void Brittle_piton_holds_six_seconds_of_hanging_cracks_then_drops_the_climber()
+    public void Brittle_piton_holds_six_seconds_of_hanging_cracks_then_drops_the_climber_and_never_breaks_with_the_mode_off()
     {
         using World w = Match(1, true);
         Spawn(w, "SpawnBrittlePiton"); StandInWorld.PlaceSpike(1, "BrittlePiton"); w.Run(0.2f);
@@ -104,6 +106,9 @@ public class ItemJobTests
         Assert.True(crack.activeSelf); Assert.Same(StandInWorld.Body(2), handle.hanger);
         w.Run(1.6f);
         Assert.True(handle.broken); Assert.Null(handle.hanger);
+        Spawn(w, "SpawnBrittlePiton"); StandInWorld.PlaceSpike(1, "BrittlePiton"); w.Run(0.2f);
+        Assert.True(HuntApi.SetEnabled(false)); StandInWorld.Hang(2); w.Run(10);
+        handle = Object.FindObjectsOfType<ClimbHandle>().Last(); Assert.False(handle.broken); Assert.Same(StandInWorld.Body(2), handle.hanger);
         Assert.Empty(StandInFrames.Errors);
     }
 
@@ -145,6 +150,21 @@ public class ItemJobTests
         Assert.Empty(SpawnedSince(from));
     }
 
+    [Fact]
+    public void Evolution_grants_every_5th_survivor_box_every_10th_team_box_to_hunters_first_survivor_at_camp_and_80_petrify_dealt()
+    {
+        using World w = Match(1, false, 33, 2);
+        for (int i = 1; i <= 10; i++) { StandInWorld.AddBox("Luggage" + i, false, false, 0, 1, 2, "Snowball"); StandInWorld.StartOpen(1, "Luggage" + i); Live(w, 1.5f); StandInWorld.FinishOpen(1, "Luggage" + i); Live(w, 0.5f); }
+        Assert.Equal(new[] { EvolutionSource.FiveBoxes, EvolutionSource.FiveBoxes }, World.Player(1).EvolutionOffers.Select(o => o.Source));
+        Assert.Equal(new[] { EvolutionSource.TenTeamBoxes }, World.Player(2).EvolutionOffers.Select(o => o.Source));
+        StandInWorld.Equip(2, 0); StandInWorld.Face(2, -1, 0, 0); w.Run(0.1f);
+        for (int i = 0; i < 2; i++) { StandInWorld.PeerCast(2, false); Live(w, 1); StandInWorld.PeerHit(2, false, 1); Live(w, 10); }
+        Assert.Equal(EvolutionSource.EightyStone, World.Player(2).EvolutionOffers.Last().Source);
+        StandInWorld.MoveCharacter(1, 0, 100, 42); StandInWorld.MoveCharacter(2, 0, 100, 43); Live(w, 1);
+        Assert.Equal(EvolutionSource.FirstCamp, World.Player(1).EvolutionOffers.Last().Source);
+        Assert.Equal(2, World.Player(2).EvolutionOffers.Count);
+    }
+
     static MonoBehaviour[] Cards() => Object.FindObjectsOfType<MonoBehaviour>().Where(c => c is UnityEngine.EventSystems.IPointerClickHandler && c.name.StartsWith("Card")).ToArray();
 
     [Fact]
@@ -170,7 +190,7 @@ public class ItemJobTests
     }
 
     [Fact]
-    public void Cannon_held_aims_in_third_person_and_a_hunter_lights_it_for_a_boom_that_knocks_back_only_a_non_hunter_lighting_does_nothing()
+    public void Cannon_held_aims_in_third_person_and_a_hunter_lights_it_for_a_boom_that_knocks_back_only_a_non_hunter_lighting_does_nothing_nor_the_native_muzzle_blast()
     {
         using World w = Match(1, true);
         StandInWorld.Face(1, 0, 0, 1); StandInWorld.AddRock(0, 1, 9, 2);
@@ -190,7 +210,10 @@ public class ItemJobTests
         Assert.True(host.accumulatedForce.z < 0); Assert.Equal(1f, host.fallSeconds);
         AudioSource boom = GameObject.Find("HuntMod_CannonBoomAudio").GetComponent<AudioSource>();
         Assert.Single(boom.Played); Assert.InRange(boom.transform.position.z, 7, 8.5f);
+        StandInWorld.FireCannonMuzzle();
         Assert.Empty(cannon.launchedCharacters); Assert.Equal(0f, Status(1, CharacterAfflictions.STATUSTYPE.Injury));
+        Assert.True(HuntApi.SetEnabled(false)); w.Run(0.5f); StandInWorld.FireCannonMuzzle();
+        Assert.Equal(0.1f, Status(1, CharacterAfflictions.STATUSTYPE.Injury), 3);
         Assert.Empty(StandInFrames.Errors);
     }
 
