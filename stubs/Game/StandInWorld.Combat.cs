@@ -35,6 +35,9 @@ public static partial class StandInWorld
 
     public static void Die(int actor) { Body(actor).Die(); }
 
+    /// <summary>The game makes the character natively invincible (or not).</summary>
+    public static void SetInvincible(int actor, bool on) { Body(actor).data.isInvincible = on; }
+
     /// <summary>The game changes the character's native petrification.</summary>
     public static void SetPetrify(int actor, int amount) { Body(actor).data.SetPetrify(amount); }
 

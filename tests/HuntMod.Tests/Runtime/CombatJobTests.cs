@@ -20,13 +20,13 @@ public class CombatJobTests
         for (float t = 0; t < seconds; t += .5f) { for (int a = 2; a <= peers + 1; a++) StandInWorld.PeerStep(a); w.Run(.5f); }
     }
 
-    /// <summary>Roles set by the vote: the local player is the hunter when localHunter, else peer 2 (the only volunteer).</summary>
-    static World Roles(int peers, bool localHunter)
+    /// <summary>Roles set by the vote: the local player is the hunter when localHunter, else peers 2.. (the volunteers).</summary>
+    static World Roles(int peers, bool localHunter, int volunteers = 1)
     {
         World w = new World(peers);
         w.BeginExpedition(); Play(w, 2, peers);
         w.Press(KeyCode.Y); Assert.Equal(HuntPhase.Voting, World.State.Phase);
-        HuntApi.Vote(localHunter); for (int a = 2; a <= peers + 1; a++) w.Command(a, CommandKind.Vote, !localHunter && a == 2);
+        HuntApi.Vote(localHunter); for (int a = 2; a <= peers + 1; a++) w.Command(a, CommandKind.Vote, !localHunter && a <= volunteers + 1);
         Play(w, 2, peers);
         Assert.Equal(HuntPhase.HunterDelay, World.State.Phase);
         return w;
@@ -76,6 +76,23 @@ public class CombatJobTests
         HuntApi.KnifeHit(2); w.Run(.1f);
         Assert.Equal("no-knife-or-cooldown", HuntApi.LastMessage);
         Assert.Equal(40f, World.Player(2).Petrify);
+        Play(w, 10, 1); StandInWorld.MoveCharacter(2, 0, 100, 42); StandInWorld.MoveCharacter(1, -2, 100, 42); w.Run(.5f);
+        Assert.True(World.Player(2).CampProtected);
+        Assert.True(StandInWorld.UseHeld(1, false)); Play(w, 1, 1);
+        Assert.Equal(40f, World.Player(2).Petrify);
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    [Fact]
+    public void Knife_of_a_false_hunter_beside_two_hunters_petrifies_50()
+    {
+        using World w = Roles(5, false, 2); Play(w, 31, 5);
+        StandInWorld.Die(1); Play(w, 3, 5);
+        Assert.Equal((HuntRole.FalseHunter, false), (World.Player(1).Role, World.Player(1).PendingRevive));
+        StandInWorld.MoveCharacter(1, 0, 1, 0); StandInWorld.MoveCharacter(4, -2, 1, 0); Play(w, 3.5f, 5);
+        StandInWorld.Equip(1, 0); StandInWorld.Face(1, -1, 0, 0);
+        Assert.True(StandInWorld.UseHeld(1, false)); Play(w, 1, 5);
+        Assert.Equal(50f, World.Player(4).Petrify);
         Assert.Empty(StandInFrames.Errors);
     }
 
@@ -125,6 +142,18 @@ public class CombatJobTests
     }
 
     [Fact]
+    public void Burst_follows_a_knife_hit_that_native_invincibility_blocks()
+    {
+        using World w = Hunted();
+        Character me = StandInWorld.Body(1); StandInWorld.SetInvincible(1, true);
+        StandInWorld.PeerCast(2, false); Play(w, 1, 1); StandInWorld.PeerHit(2, false, 1); w.Run(.2f);
+        Assert.Equal((0, false), (me.data.petrifyAmount, me.infiniteStam));
+        w.Run(1.2f);
+        Assert.True(me.infiniteStam);
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    [Fact]
     public void Petrify_sync_writes_the_host_balance_and_applies_native_changes_but_not_stale_reports()
     {
         using World w = Hunted();
@@ -159,6 +188,20 @@ public class CombatJobTests
         Assert.Equal(.1f, Curse, 3);
         Assert.True(HuntApi.SetEnabled(false)); w.Run(1);
         Assert.Equal(0f, Curse);
+        Assert.Empty(StandInFrames.Errors);
+    }
+
+    [Fact]
+    public void Dying_again_during_the_revive_restarts_it_with_10_curse()
+    {
+        using World w = Hunted();
+        Character me = StandInWorld.Body(1);
+        StandInWorld.Die(1); w.Run(.5f);
+        while (me.data.dead) StandInFrames.Step();
+        Assert.True(World.Player(1).PendingRevive);
+        StandInWorld.Die(1); w.Run(3);
+        Assert.Equal(2, PhotonStandIn.SentRpcs.Count(r => r.Method == "RPCA_ReviveAtPosition"));
+        Assert.Equal((false, false, 10f), (World.Player(1).PendingRevive, me.data.dead, World.Player(1).DeathCurseTotal));
         Assert.Empty(StandInFrames.Errors);
     }
 
