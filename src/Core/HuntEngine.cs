@@ -324,8 +324,8 @@ namespace HuntMod.Core
         {
             INativeCombatProtectionWorld native = world as INativeCombatProtectionWorld;
             if (native == null || !native.NativeInvincible(target.Actor)) return false;
-            // A blocked hit still queues the target's burst.
-            QueueBurst(target, now);
+            // A blocked hit still starts the target's burst right away.
+            StartBurst(target, now);
             return true;
         }
 

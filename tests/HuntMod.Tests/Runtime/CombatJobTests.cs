@@ -142,14 +142,12 @@ public class CombatJobTests
     }
 
     [Fact]
-    public void Burst_follows_a_knife_hit_that_native_invincibility_blocks()
+    public void Burst_starts_at_once_on_a_knife_hit_that_native_invincibility_blocks()
     {
         using World w = Hunted();
         Character me = StandInWorld.Body(1); StandInWorld.SetInvincible(1, true);
         StandInWorld.PeerCast(2, false); Play(w, 1, 1); StandInWorld.PeerHit(2, false, 1); w.Run(.2f);
-        Assert.Equal((0, false), (me.data.petrifyAmount, me.infiniteStam));
-        w.Run(1.2f);
-        Assert.True(me.infiniteStam);
+        Assert.Equal((0, true), (me.data.petrifyAmount, me.infiniteStam));
         Assert.Empty(StandInFrames.Errors);
     }
 
