@@ -1,5 +1,5 @@
 // Stand-in only (no counterpart in the host game): the world actions of camps and stages, the
-// summit, the flare finale and the end cutscene — each through the game method the plugin patches.
+// summit, the flare finale, a remote host's state broadcast and the end cutscene — each through the game method the plugin patches.
 using UnityEngine;
 using Zorro.Core;
 
@@ -32,6 +32,16 @@ public static partial class StandInWorld
 
     /// <summary>The lit flare in the actor's hand calls the helicopter.</summary>
     public static void SummonHelicopter(int actor) { HeldFlare(actor).TriggerHelicopter(); }
+
+    static HuntMod.Core.HuntSnapshot peerHost;
+    /// <summary>The remote host that took over (see PeerTakeOver) broadcasts its match in that phase, at its next revision.</summary>
+    public static void PeerHostBroadcast(int actor, HuntMod.Core.HuntPhase phase)
+    {
+        HuntMod.Core.HuntSnapshot held = PeerView(actor);
+        if (peerHost == null || peerHost.HostActor != actor || peerHost.Session != held.Session) peerHost = HuntMod.Core.HuntEngine.SuspendForNewHost(held, actor, new HuntMod.Core.HuntRules(), new NoCombat(), 0).Snapshot;
+        peerHost.Phase = phase; peerHost.Revision++;
+        Deliver(actor, new HuntMod.Core.HuntPacket { Kind = HuntMod.Core.PacketKind.State, State = peerHost });
+    }
 
     /// <summary>The game prepares its closing cinematic.</summary>
     public static void EndCutscene() { Singleton<PeakHandler>.Instance.PrepareEndCutscene(); }

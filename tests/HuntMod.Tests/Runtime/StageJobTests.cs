@@ -138,6 +138,21 @@ public class StageJobTests
     }
 
     [Fact]
+    public void A_clients_second_flare_press_within_10_s_is_swallowed()
+    {
+        using World w = Match();
+        StandInWorld.PeerTakeOver(2); w.Run(0.2f);
+        void Host(float seconds) { for (float t = 0; t < seconds; t += .5f) { StandInWorld.PeerHostBroadcast(2, HuntPhase.Active); w.Run(.5f); } }
+        int Requests() => World.SentTo(2).Count(p => p.Kind == PacketKind.Flare);
+        Host(0.5f); StandInWorld.HoldFlare(1); StandInWorld.LightFlare(1); Host(0.5f);
+        Assert.Equal((1, HuntPhase.Active), (Requests(), World.State.Phase));
+        StandInWorld.LightFlare(1); Host(9.5f);
+        Assert.Equal(1, Requests());
+        StandInWorld.LightFlare(1); w.Run(0.2f);
+        Assert.Equal(2, Requests());
+    }
+
+    [Fact]
     public void Back_at_the_airport_the_host_returns_to_lobby_and_a_new_run_restarts_the_expedition()
     {
         using World w = Match(0);
