@@ -1,51 +1,21 @@
-using System;
 using System.Linq;
 using HuntMod.Core;
 using HuntMod.Runtime;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace HuntMod.Tests.Runtime;
 
 public class CombatJobTests
 {
-    readonly ITestOutputHelper log;
-    public CombatJobTests(ITestOutputHelper log) { this.log = log; }
-
-    /// <summary>Runs the world while every remote peer's client answers each half second.</summary>
-    static void Play(World w, float seconds, int peers)
-    {
-        for (float t = 0; t < seconds; t += .5f) { for (int a = 2; a <= peers + 1; a++) StandInWorld.PeerStep(a); w.Run(.5f); }
-    }
-
-    /// <summary>Roles set by the vote: the local player is the hunter when localHunter, else peers 2.. (the volunteers).</summary>
-    static World Roles(int peers, bool localHunter, int volunteers = 1)
-    {
-        World w = new World(peers);
-        w.BeginExpedition(); Play(w, 2, peers);
-        w.Press(KeyCode.Y); Assert.Equal(HuntPhase.Voting, World.State.Phase);
-        HuntApi.Vote(localHunter); for (int a = 2; a <= peers + 1; a++) w.Command(a, CommandKind.Vote, !localHunter && a <= volunteers + 1);
-        Play(w, 2, peers);
-        Assert.Equal(HuntPhase.HunterDelay, World.State.Phase);
-        return w;
-    }
-
-    void Dump()
-    {
-        log.WriteLine(World.State.Phase + " " + HuntApi.LastMessage);
-        foreach (var p in World.State.Players) log.WriteLine($"{p.Actor} {p.Role} loaded={p.Loaded} inv={p.InventoryResetVersion} lo={p.LoadoutVersion} pet={p.Petrify} init={p.PetrifyInitialized}");
-        foreach (var e in StandInFrames.Errors) log.WriteLine("ERR " + e);
-    }
-
     static string Slots(int actor) => string.Join(",", StandInWorld.Body(actor).player.itemSlots.Select(s => s.IsEmpty() ? "-" : s.prefab.UIData.itemName));
 
     [Fact]
     public void Loadout_gives_the_hunter_bound_knife_and_blowgun_and_counts_its_receipt()
     {
-        using World w = Roles(2, false);
-        Play(w, 2, 2);
+        using World w = World.Roles(2, false, false, 2);
+        w.Play(2);
         Assert.Equal("猎刀,猎人吹箭筒,-", Slots(2));
         Assert.Equal("-,-,-", Slots(1)); Assert.Equal("-,-,-", Slots(3));
         Assert.True(World.Player(2).Loaded);
@@ -57,8 +27,7 @@ public class CombatJobTests
     /// <summary>Roles with the local player as hunter, past the 30 s hunter delay, knife in hand facing peer 2.</summary>
     static World Hunting(int peers)
     {
-        World w = Roles(peers, true); Play(w, 30, peers);
-        Assert.Equal(HuntPhase.Active, World.State.Phase);
+        World w = World.Roles(peers, true, true);
         StandInWorld.Equip(1, 0); StandInWorld.Face(1, 1, 0, 0);
         return w;
     }
@@ -68,7 +37,7 @@ public class CombatJobTests
     {
         using World w = Hunting(1);
         Assert.True(StandInWorld.UseHeld(1, false));
-        Play(w, 1, 1);
+        w.Play(1);
         Assert.Equal(40f, World.Player(2).Petrify);
         Assert.Contains("10s", World.Screen);
         Assert.Equal("Hunt_hunter_knife", Assert.Single(w.Plugin.GetComponent<AudioSource>().Played).name);
@@ -76,9 +45,9 @@ public class CombatJobTests
         HuntApi.KnifeHit(2); w.Run(.1f);
         Assert.Equal("no-knife-or-cooldown", HuntApi.LastMessage);
         Assert.Equal(40f, World.Player(2).Petrify);
-        Play(w, 10, 1); StandInWorld.MoveCharacter(2, 0, 100, 42); StandInWorld.MoveCharacter(1, -2, 100, 42); w.Run(.5f);
+        w.Play(10); StandInWorld.MoveCharacter(2, 0, 100, 42); StandInWorld.MoveCharacter(1, -2, 100, 42); w.Run(.5f);
         Assert.True(World.Player(2).CampProtected);
-        Assert.True(StandInWorld.UseHeld(1, false)); Play(w, 1, 1);
+        Assert.True(StandInWorld.UseHeld(1, false)); w.Play(1);
         Assert.Equal(40f, World.Player(2).Petrify);
         Assert.Empty(StandInFrames.Errors);
     }
@@ -86,12 +55,12 @@ public class CombatJobTests
     [Fact]
     public void Knife_of_a_false_hunter_beside_two_hunters_petrifies_50()
     {
-        using World w = Roles(5, false, 2); Play(w, 31, 5);
-        StandInWorld.Die(1); Play(w, 3, 5);
+        using World w = World.Roles(5, false, true, 2, 3);
+        StandInWorld.Die(1); w.Play(3);
         Assert.Equal((HuntRole.FalseHunter, false), (World.Player(1).Role, World.Player(1).PendingRevive));
-        StandInWorld.MoveCharacter(1, 0, 1, 0); StandInWorld.MoveCharacter(4, -2, 1, 0); Play(w, 3.5f, 5);
+        StandInWorld.MoveCharacter(1, 0, 1, 0); StandInWorld.MoveCharacter(4, -2, 1, 0); w.Play(3.5f);
         StandInWorld.Equip(1, 0); StandInWorld.Face(1, -1, 0, 0);
-        Assert.True(StandInWorld.UseHeld(1, false)); Play(w, 1, 5);
+        Assert.True(StandInWorld.UseHeld(1, false)); w.Play(1);
         Assert.Equal(50f, World.Player(4).Petrify);
         Assert.Empty(StandInFrames.Errors);
     }
@@ -99,9 +68,9 @@ public class CombatJobTests
     [Fact]
     public void Dart_from_a_remote_hunter_petrifies_and_slows_the_local_survivor_and_reaches_every_client()
     {
-        using World w = Roles(1, false); Play(w, 31, 1);
+        using World w = World.Roles(1, false, true, 2);
         StandInWorld.Equip(2, 1); StandInWorld.Face(2, -1, 0, 0); w.Run(.1f);
-        StandInWorld.PeerCast(2, true); Play(w, 1.5f, 1);
+        StandInWorld.PeerCast(2, true); w.Play(1.5f);
         StandInWorld.PeerHit(2, true, 1); w.Run(.5f);
         Assert.Equal(10f, World.Player(1).Petrify);
         Assert.Contains(PhotonStandIn.SentRpcs, r => r.Method == "RPC_DartImpact" && r.Target == RpcTarget.All && (int)r.Args[0] == 1000);
@@ -117,7 +86,7 @@ public class CombatJobTests
     /// <summary>Peer 2 is the hunter, past the delay, knife in hand facing the local survivor.</summary>
     static World Hunted()
     {
-        World w = Roles(1, false); Play(w, 31, 1);
+        World w = World.Roles(1, false, true, 2);
         StandInWorld.Equip(2, 0); StandInWorld.Face(2, -1, 0, 0); w.Run(.1f);
         return w;
     }
@@ -129,7 +98,7 @@ public class CombatJobTests
     {
         using World w = Hunted();
         Character me = StandInWorld.Body(1); float walk = me.GetComponent<CharacterMovement>().GetMovementForce();
-        StandInWorld.PeerCast(2, false); Play(w, 1, 1); StandInWorld.PeerHit(2, false, 1); w.Run(.2f);
+        StandInWorld.PeerCast(2, false); w.Play(1); StandInWorld.PeerHit(2, false, 1); w.Run(.2f);
         Assert.Equal(40, me.data.petrifyAmount);
         Assert.False(me.infiniteStam);
         w.Run(1.2f);
@@ -146,7 +115,7 @@ public class CombatJobTests
     {
         using World w = Hunted();
         Character me = StandInWorld.Body(1); StandInWorld.SetInvincible(1, true);
-        StandInWorld.PeerCast(2, false); Play(w, 1, 1); StandInWorld.PeerHit(2, false, 1); w.Run(.2f);
+        StandInWorld.PeerCast(2, false); w.Play(1); StandInWorld.PeerHit(2, false, 1); w.Run(.2f);
         Assert.Equal((0, true), (me.data.petrifyAmount, me.infiniteStam));
         Assert.Empty(StandInFrames.Errors);
     }
@@ -157,7 +126,7 @@ public class CombatJobTests
         using World w = Hunted();
         StandInWorld.SetPetrify(1, 25); w.Run(1);
         Assert.Equal(25f, World.Player(1).Petrify);
-        StandInWorld.SetPetrify(2, 30); Play(w, 1, 1);
+        StandInWorld.SetPetrify(2, 30); w.Play(1);
         Assert.Equal(30f, World.Player(2).Petrify);
         HuntSnapshot s = World.State; HuntPlayer p = World.Player(2);
         StandInWorld.SetPetrify(2, 90);
@@ -215,11 +184,11 @@ public class CombatJobTests
     [Fact]
     public void Protection_of_the_hunter_in_its_delay_blocks_native_status_damage_and_shows_the_shield()
     {
-        using World w = Roles(1, true);
+        using World w = World.Roles(1, true);
         Assert.False(StandInWorld.Body(1).refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, .2f));
         Assert.Equal(0f, StandInWorld.Body(1).refs.afflictions.currentStatuses[0]);
         Assert.True(GUIManager.instance.bar.shield.activeSelf);
-        Play(w, 31, 1);
+        w.Play(31);
         Assert.True(StandInWorld.Body(1).refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, .2f));
         Assert.False(GUIManager.instance.bar.shield.activeSelf);
         Assert.Empty(StandInFrames.Errors);

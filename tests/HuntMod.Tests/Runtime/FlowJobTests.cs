@@ -16,23 +16,6 @@ public class FlowJobTests
     static bool Ticked => AirportToggle.isOn && AirportToggle.transform.Find("Box/Check").gameObject.activeSelf;
     static Character Me => Character.localCharacter;
 
-    /// <summary>The run starts, every peer reports loaded and the host opens the vote.</summary>
-    static void OpenVote(World world, int peers)
-    {
-        world.BeginExpedition();
-        for (int actor = 2; actor <= peers + 1; actor++) StandInWorld.PeerReady(actor);
-        world.Run(0.6f); world.Press(KeyCode.Y);
-        Assert.Equal(HuntPhase.Voting, World.State.Phase);
-    }
-
-    /// <summary>The host volunteers, everyone else declines: the local player hunts.</summary>
-    static void HostHunts(World world, int peers)
-    {
-        OpenVote(world, peers); world.Run(0.2f); world.Click("Yes");
-        for (int actor = 2; actor <= peers + 1; actor++) StandInWorld.PeerVote(actor, false);
-        Assert.Equal(HuntPhase.HunterDelay, World.State.Phase);
-    }
-
     [Fact]
     public void Airport_toggle_enables_for_the_host_and_flips_back_for_a_client()
     {
@@ -114,7 +97,7 @@ public class FlowJobTests
     public void Votes_from_buttons_and_peers_split_the_roles_and_replays_and_late_votes_are_refused()
     {
         using World world = new World(2);
-        OpenVote(world, 2); world.Run(0.2f);
+        world.OpenVote(); world.Run(0.2f);
         world.Click("Yes"); world.Run(0.2f);
         Assert.Contains("已投票 1 / 3 · 剩余", World.Screen); Assert.Contains("已选择：愿意", World.Screen);
         StandInWorld.PeerVote(2, false);
@@ -130,8 +113,8 @@ public class FlowJobTests
     [Fact]
     public void Locks_zero_input_and_pin_the_body_until_release_and_drop_when_state_goes_stale()
     {
-        using World world = new World(1);
-        HostHunts(world, 1); world.Run(0.5f);
+        using World world = World.Roles(1, true);
+        world.Run(0.5f);
         Vector3 anchor = Me.Center;
         StandInWorld.HoldMove(0, 1); StandInWorld.Push(3, 0); world.Run(0.1f);
         Assert.Equal((Vector2.zero, false, anchor), (Me.input.movementInput, Me.CheckMovement(), Me.Center));
@@ -149,8 +132,7 @@ public class FlowJobTests
     [Fact]
     public void Hunter_gets_a_fannypack_in_front_after_release()
     {
-        using World world = new World(1);
-        HostHunts(world, 1);
+        using World world = World.Roles(1, true);
         world.Run(31);
         (string name, GameObject pack) = Assert.Single(PhotonStandIn.Spawned, s => s.prefabName.EndsWith("Fannypack"));
         Assert.InRange(Vector3.Distance(pack.transform.position, Me.Center), 0.7f, 1f);
@@ -159,8 +141,7 @@ public class FlowJobTests
     [Fact]
     public void Development_menu_spawns_every_test_item_in_front_of_the_host_and_is_locked_for_a_client()
     {
-        using World world = new World(1);
-        HostHunts(world, 1);
+        using World world = World.Roles(1, true);
         string[] buttons = Enumerable.Range(0, 6).Select(i => "Spawn" + (HuntPropKind)i).Append("SpawnCannon").Append("SpawnRegression").ToArray();
         foreach (string button in buttons)
         {
@@ -200,7 +181,7 @@ public class FlowJobTests
         {
             seconds.Value = set;
             StandInWorld.SetMaster(2); world.Run(0.1f); StandInWorld.SetMaster(1); world.Run(0.1f);
-            Assert.True(HuntApi.SetEnabled(false)); OpenVote(world, 1);
+            Assert.True(HuntApi.SetEnabled(false)); world.OpenVote();
             Assert.Equal(used, World.State.VoteClosesAt - World.State.ServerTime, 1);
         }
         world.Plugin.Config.Bind("Mode", "Enabled", false, "").Value = false;

@@ -9,43 +9,6 @@ namespace HuntMod.Tests.Runtime;
 
 public class ItemJobTests
 {
-    static long receipts;
-    static int peerCount;
-
-    /// <summary>A full match running with peers; the host volunteers when hostHunts, peers listed in hunters volunteer.</summary>
-    static World Match(int peers, bool hostHunts, float delay = 33, params int[] hunters)
-    {
-        World w = new World(peers); peerCount = peers;
-        w.BeginExpedition();
-        Live(w, 4); w.Press(KeyCode.Y); Live(w, 0.5f);
-        HuntApi.Vote(hostHunts);
-        for (int a = 2; a <= peers + 1; a++) w.Command(a, CommandKind.Vote, hunters.Contains(a));
-        Live(w, delay);
-        Assert.Equal(delay > 30 ? HuntPhase.Active : HuntPhase.HunterDelay, World.State.Phase);
-        return w;
-    }
-
-    /// <summary>Runs seconds while each peer says hello and reports the host's inventory, loadout and petrify as applied, as a live client does.</summary>
-    static void Live(World w, float seconds)
-    {
-        for (float t = 0; t < seconds; t += 0.5f)
-        {
-            for (int a = 2; a <= peerCount + 1; a++)
-            {
-                HuntSnapshot s = World.State; HuntPlayer p = s.Find(a);
-                if (p != null && s.Run > 0)
-                {
-                    w.Send(a, new HuntPacket { Kind = PacketKind.Effects, Effects = new HuntEffectReceipt { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage, Sequence = ++receipts,
-                        InventoryVersion = p.InventoryResetVersion, LoadoutVersion = p.LoadoutVersion, PetrifyVersion = p.PetrifyVersion, PetrifyEpoch = p.PetrifyEpoch, PetrifyAmount = PetrifyAuthority.NativeAmount(p.Petrify) } });
-                    if (!p.PetrifyInitialized) w.Send(a, new HuntPacket { Kind = PacketKind.Petrify, Petrify = new HuntPetrifyReport { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round, Stage = s.Stage,
-                        Epoch = p.PetrifyEpoch, BaseVersion = p.PetrifyVersion, ViewId = a * 1000, Sequence = ++receipts, Baseline = true } });
-                }
-                w.Hello(a);
-            }
-            w.Run(0.5f);
-        }
-    }
-
     static float Status(int actor, CharacterAfflictions.STATUSTYPE type) => StandInWorld.Body(actor).refs.afflictions.GetCurrentStatus(type);
     /// <summary>The host spawns a mod item from the F8 menu (button name), 1.4 m in front of them.</summary>
     static void Spawn(World w, string button) { w.Press(KeyCode.F8); w.Run(0.5f); w.Click(button); w.Run(0.2f); }
@@ -53,10 +16,10 @@ public class ItemJobTests
     [Fact]
     public void Balls_hit_the_host_once_each_poison_ice_soil_and_not_while_protected()
     {
-        using World w = Match(1, true, 2);
+        using World w = World.Roles(1, true);
         Spawn(w, "SpawnPoisonBall"); StandInWorld.ThrowAt("PoisonBall", 2, 1, 20); w.Run(0.5f);
         Assert.Equal(0f, Status(1, CharacterAfflictions.STATUSTYPE.Poison));
-        Live(w, 31);
+        w.Play(31);
         Spawn(w, "SpawnPoisonBall");
         StandInWorld.Hold(1, "PoisonBall"); w.Run(0.3f);
         Assert.True(GameObject.Find("HuntMod_BallTrajectory")?.activeInHierarchy);
@@ -72,11 +35,11 @@ public class ItemJobTests
     [Fact]
     public void Pills_eaten_or_fed_lower_petrify_or_statuses_once()
     {
-        using World w = Match(1, true);
+        using World w = World.Roles(1, true, true);
         Character host = StandInWorld.Body(1); CharacterAfflictions a = host.refs.afflictions;
-        host.data.SetPetrify(45); Live(w, 2);
+        host.data.SetPetrify(45); w.Play(2);
         Spawn(w, "SpawnStonePill"); Item stone = StandInWorld.FindItem("StonePill");
-        StandInWorld.Use(1, "StonePill", false); Live(w, 1.5f);
+        StandInWorld.Use(1, "StonePill", false); w.Play(1.5f);
         Assert.Equal(25, host.data.petrifyAmount);
         stone.Consume(host.photonView.ViewID); w.Run(0.2f);
         Assert.Equal(25, host.data.petrifyAmount);
@@ -94,7 +57,7 @@ public class ItemJobTests
     [Fact]
     public void Brittle_piton_holds_six_seconds_of_hanging_cracks_then_drops_the_climber_and_never_breaks_with_the_mode_off()
     {
-        using World w = Match(1, true);
+        using World w = World.Roles(1, true, true);
         Spawn(w, "SpawnBrittlePiton"); StandInWorld.PlaceSpike(1, "BrittlePiton"); w.Run(0.2f);
         ShittyPiton piton = Object.FindObjectsOfType<ShittyPiton>().Last(); ClimbHandle handle = piton.GetComponentInChildren<ClimbHandle>();
         GameObject crack = piton.transform.Find("Crack").gameObject;
@@ -119,7 +82,7 @@ public class ItemJobTests
     [Fact]
     public void Loot_spawners_drop_mod_items_and_luggage_gets_native_items_back()
     {
-        using World w = Match(1, true);
+        using World w = World.Roles(1, true, true);
         StandInWorld.AddBox("Spawner1", false, true, 0, 1, 2, "Snowball,Berry_Green,ClimbingSpike,ScoutCannonItem,ScoutEffigy");
         StandInWorld.AddBox("Luggage1", false, false, 0, 1, 2, "HuntMod_PoisonBall,HuntMod_HuntingKnife,HuntMod_HunterBlowgun,HuntMod_ItalianCannon,Snowball");
         int from = PhotonStandIn.Spawned.Count;
@@ -135,7 +98,7 @@ public class ItemJobTests
     [Fact]
     public void Evolution_boxes_open_through_the_host_and_ancient_chests_and_statues_grant_offers_without_items()
     {
-        using World w = Match(1, true);
+        using World w = World.Roles(1, true, true);
         StandInWorld.AddBox("LuggageAncient1", false, false, 0, 1, 2, "Snowball");
         StandInWorld.AddBox("Statue1", true, false, 1, 1, 2, "Snowball");
         StandInWorld.StartOpen(1, "LuggageAncient1"); w.Run(0.5f); StandInWorld.CancelOpen(1, "LuggageAncient1"); StandInWorld.FinishOpen(1, "LuggageAncient1"); w.Run(1);
@@ -153,14 +116,14 @@ public class ItemJobTests
     [Fact]
     public void Evolution_grants_every_5th_survivor_box_every_10th_team_box_to_hunters_first_survivor_at_camp_and_80_petrify_dealt()
     {
-        using World w = Match(1, false, 33, 2);
-        for (int i = 1; i <= 10; i++) { StandInWorld.AddBox("Luggage" + i, false, false, 0, 1, 2, "Snowball"); StandInWorld.StartOpen(1, "Luggage" + i); Live(w, 1.5f); StandInWorld.FinishOpen(1, "Luggage" + i); Live(w, 0.5f); }
+        using World w = World.Roles(1, false, true, 2);
+        for (int i = 1; i <= 10; i++) { StandInWorld.AddBox("Luggage" + i, false, false, 0, 1, 2, "Snowball"); StandInWorld.StartOpen(1, "Luggage" + i); w.Play(1.5f); StandInWorld.FinishOpen(1, "Luggage" + i); w.Play(0.5f); }
         Assert.Equal(new[] { EvolutionSource.FiveBoxes, EvolutionSource.FiveBoxes }, World.Player(1).EvolutionOffers.Select(o => o.Source));
         Assert.Equal(new[] { EvolutionSource.TenTeamBoxes }, World.Player(2).EvolutionOffers.Select(o => o.Source));
         StandInWorld.Equip(2, 0); StandInWorld.Face(2, -1, 0, 0); w.Run(0.1f);
-        for (int i = 0; i < 2; i++) { StandInWorld.PeerCast(2, false); Live(w, 1); StandInWorld.PeerHit(2, false, 1); Live(w, 10); }
+        for (int i = 0; i < 2; i++) { StandInWorld.PeerCast(2, false); w.Play(1); StandInWorld.PeerHit(2, false, 1); w.Play(10); }
         Assert.Equal(EvolutionSource.EightyStone, World.Player(2).EvolutionOffers.Last().Source);
-        StandInWorld.MoveCharacter(1, 0, 100, 42); StandInWorld.MoveCharacter(2, 0, 100, 43); Live(w, 1);
+        StandInWorld.MoveCharacter(1, 0, 100, 42); StandInWorld.MoveCharacter(2, 0, 100, 43); w.Play(1);
         Assert.Equal(EvolutionSource.FirstCamp, World.Player(1).EvolutionOffers.Last().Source);
         Assert.Equal(2, World.Player(2).EvolutionOffers.Count);
     }
@@ -170,7 +133,7 @@ public class ItemJobTests
     [Fact]
     public void Evolution_cards_remind_open_on_L_defer_on_Esc_and_a_click_picks_through_the_host()
     {
-        using World w = Match(1, true);
+        using World w = World.Roles(1, true, true);
         StandInWorld.AddBox("LuggageAncient1", false, false, 0, 1, 2, "Snowball"); StandInWorld.AddBox("Statue1", true, false, 1, 1, 2, "Snowball");
         Open(w, "LuggageAncient1"); Open(w, "Statue1");
         Assert.Contains("进化待选2·按L打开", World.Screen);
@@ -192,12 +155,12 @@ public class ItemJobTests
     [Fact]
     public void Cannon_held_aims_in_third_person_and_a_hunter_lights_it_for_a_boom_that_knocks_back_only_a_non_hunter_lighting_does_nothing_nor_the_native_muzzle_blast()
     {
-        using World w = Match(1, true);
+        using World w = World.Roles(1, true, true);
         StandInWorld.Face(1, 0, 0, 1); StandInWorld.AddRock(0, 1, 9, 2);
-        Spawn(w, "SpawnCannon"); StandInWorld.Hold(1, "ItalianCannon"); Live(w, 0.5f);
+        Spawn(w, "SpawnCannon"); StandInWorld.Hold(1, "ItalianCannon"); w.Play(0.5f);
         Assert.True(GameObject.Find("HuntMod_CannonMarker")?.activeInHierarchy);
         Assert.Equal(new Vector3(0, 2.5f, -3), MainCamera.instance.transform.position);
-        StandInWorld.PlaceCannon(1); Live(w, 0.5f);
+        StandInWorld.PlaceCannon(1); w.Play(0.5f);
         Assert.False(GameObject.Find("HuntMod_CannonMarker")?.activeInHierarchy ?? false);
         ScoutCannon cannon = Object.FindObjectsOfType<ScoutCannon>().Last();
         StandInWorld.PeerLightCannon(2); w.Run(0.2f);
@@ -205,7 +168,7 @@ public class ItemJobTests
         StandInWorld.LightCannon(); w.Run(0.2f);
         Assert.True(cannon.IsLit); Assert.Contains(PhotonStandIn.SentRpcs, r => r.Method == "HuntCannonSchedule" && r.Target == RpcTarget.AllViaServer);
         Character host = StandInWorld.Body(1);
-        Live(w, 3); Assert.Equal(Vector3.zero, host.accumulatedForce);
+        w.Play(3); Assert.Equal(Vector3.zero, host.accumulatedForce);
         for (int i = 0; i < 20 && host.accumulatedForce == Vector3.zero; i++) w.Run(0.05f);
         Assert.True(host.accumulatedForce.z < 0); Assert.Equal(1f, host.fallSeconds);
         AudioSource boom = GameObject.Find("HuntMod_CannonBoomAudio").GetComponent<AudioSource>();
@@ -220,13 +183,13 @@ public class ItemJobTests
     [Fact]
     public void Regression_used_by_a_survivor_brings_a_false_hunter_to_them_as_a_survivor_and_with_none_is_used_up()
     {
-        using World w = Match(2, false, 33, 3);
+        using World w = World.Roles(2, false, true, 3);
         StandInWorld.MoveCharacter(2, 10, 1, 0);
-        Spawn(w, "SpawnRegression"); StandInWorld.PeerUseRegression(2); Live(w, 1);
+        Spawn(w, "SpawnRegression"); StandInWorld.PeerUseRegression(2); w.Play(1);
         Assert.Null(StandInWorld.FindItem("ScoutStatue")); Assert.Equal(HuntRole.Survivor, World.Player(2).Role);
-        StandInWorld.Die(1); Live(w, 4);
+        StandInWorld.Die(1); w.Play(4);
         Assert.Equal(HuntRole.FalseHunter, World.Player(1).Role); Assert.Equal(new Vector3(0, 3, 0), StandInWorld.Body(1).Center);
-        Spawn(w, "SpawnRegression"); StandInWorld.PeerUseRegression(2); Live(w, 1);
+        Spawn(w, "SpawnRegression"); StandInWorld.PeerUseRegression(2); w.Play(1);
         Assert.Equal(new Vector3(10, 3, 0), StandInWorld.Body(1).Center);
         Assert.Equal(HuntRole.Survivor, World.Player(1).Role);
         Assert.Empty(StandInFrames.Errors);
@@ -241,9 +204,9 @@ public class ItemJobTests
     [Fact]
     public void Hud_rings_warnings_and_role_tags_show_in_a_running_match_and_hide_in_pause_capture_result_and_cinematics()
     {
-        using World w = Match(1, true);
+        using World w = World.Roles(1, true, true);
         StandInWorld.MoveCharacter(2, 0, 1, 5);
-        Spawn(w, "SpawnSoilBall"); StandInWorld.ThrowAt("SoilBall", 2, 1, 20); Live(w, 0.5f);
+        Spawn(w, "SpawnSoilBall"); StandInWorld.ThrowAt("SoilBall", 2, 1, 20); w.Play(0.5f);
         Hud(w, true); Assert.Contains("吹箭", World.Screen); Assert.Contains("猎刀", World.Screen);
         StandInWorld.SetPaused(true); Hud(w, false); StandInWorld.SetPaused(false); Hud(w, true);
         w.Press(KeyCode.F8); Hud(w, false); w.Press(KeyCode.F8); Hud(w, true);
@@ -257,20 +220,20 @@ public class ItemJobTests
     [Fact]
     public void Private_cues_play_knife_dart_and_burst_for_the_victim_and_knife_for_the_hunter()
     {
-        using (World w = Match(1, false, 33, 2))
+        using (World w = World.Roles(1, false, true, 2))
         {
             StandInWorld.Equip(2, 0); StandInWorld.Face(2, -1, 0, 0); w.Run(0.1f);
-            StandInWorld.PeerCast(2, false); Live(w, 1); StandInWorld.PeerHit(2, false, 1); w.Run(0.2f);
+            StandInWorld.PeerCast(2, false); w.Play(1); StandInWorld.PeerHit(2, false, 1); w.Run(0.2f);
             Assert.Equal(new[] { "survivor_knife" }, Cues(w));
-            Live(w, 7); Assert.Equal(new[] { "survivor_knife", "survivor_burst" }, Cues(w));
-            StandInWorld.Equip(2, 1); w.Run(0.1f); StandInWorld.PeerCast(2, true); Live(w, 1.5f); StandInWorld.PeerHit(2, true, 1); w.Run(0.5f);
+            w.Play(7); Assert.Equal(new[] { "survivor_knife", "survivor_burst" }, Cues(w));
+            StandInWorld.Equip(2, 1); w.Run(0.1f); StandInWorld.PeerCast(2, true); w.Play(1.5f); StandInWorld.PeerHit(2, true, 1); w.Run(0.5f);
             Assert.Equal(new[] { "survivor_knife", "survivor_burst", "survivor_dart" }, Cues(w));
             Assert.Empty(StandInFrames.Errors);
         }
-        using (World w = Match(1, true))
+        using (World w = World.Roles(1, true, true))
         {
             StandInWorld.Equip(1, 0); StandInWorld.Face(1, 1, 0, 0); w.Run(0.1f);
-            Assert.True(StandInWorld.UseHeld(1, false)); Live(w, 1);
+            Assert.True(StandInWorld.UseHeld(1, false)); w.Play(1);
             Assert.Equal(new[] { "hunter_knife" }, Cues(w));
         }
     }

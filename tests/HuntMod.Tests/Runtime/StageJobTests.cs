@@ -8,28 +8,10 @@ namespace HuntMod.Tests.Runtime;
 
 public class StageJobTests
 {
-    /// <summary>A full match in Active: the expedition, everyone ready, the vote passed and the 30 s hunter delay over.</summary>
-    static World Match(int peers = 2, bool localHunter = true)
-    {
-        World w = new World(peers); w.BeginExpedition();
-        Settle(w, peers);
-        w.Press(KeyCode.Y); w.Run(0.5f);
-        HuntApi.Vote(localHunter);
-        for (int a = 2; a <= peers + 1; a++) w.Command(a, CommandKind.Vote, a == 2 && (!localHunter || peers >= 5));
-        Settle(w, peers);
-        Assert.True(World.State.Phase == HuntPhase.HunterDelay, World.State.Phase + " " + HuntApi.LastMessage);
-        Settle(w, peers, 31);
-        Assert.Equal(HuntPhase.Active, World.State.Phase);
-        return w;
-    }
-
-    /// <summary>Runs the world while every remote peer's client answers each half second.</summary>
-    static void Settle(World w, int peers, float seconds = 2) { for (float t = 0; t < seconds; t += .5f) { for (int a = 2; a <= peers + 1; a++) StandInWorld.PeerStep(a); w.Run(.5f); } }
-
     /// <summary>Every exit campfire lit and the map moved on, up to the summit stage (segment 4).</summary>
-    static void Summit(World w, int peers = 2)
+    static void Summit(World w)
     {
-        for (int i = 0; i < 4; i++) { StandInWorld.LightCampfire(i, true); StandInWorld.GoToSegment(i + 1); Settle(w, peers, 1); }
+        for (int i = 0; i < 4; i++) { StandInWorld.LightCampfire(i, true); StandInWorld.GoToSegment(i + 1); w.Play(1); }
         Assert.Equal((5, HuntPhase.HunterDelay), (World.State.Stage, World.State.Phase));
     }
 
@@ -38,7 +20,7 @@ public class StageJobTests
     [Fact]
     public void Camp_protection_near_the_unlit_exit_ends_beyond_30_m_and_a_lit_camp_grants_none()
     {
-        using World w = Match();
+        using World w = World.Roles(2, true, true);
         StandInWorld.MoveCharacter(2, 0, 100, 42); w.Run(0.5f);
         Assert.True(World.Player(2).CampProtected);
         Assert.Equal(new Color(0.9f, 0.59f, 0.035f), Glow(2));
@@ -53,12 +35,12 @@ public class StageJobTests
     [Fact]
     public void Lighting_the_exit_advances_the_stage_and_an_unverified_segment_change_suspends()
     {
-        using World w = Match();
+        using World w = World.Roles(2, true, true);
         string run = World.State.StageKey.Split(':')[0];
         StandInWorld.LightCampfire(0, true); w.Run(0.5f);
         Assert.Equal((2, run + ":1", HuntPhase.HunterDelay, 1, 0), (World.State.Stage, World.State.StageKey, World.State.Phase, World.State.SurvivorScore, World.State.HunterScore));
         Assert.Contains("猎人 0 ：1 求生", World.Screen);
-        StandInWorld.GoToSegment(1); Settle(w, 2, 30);
+        StandInWorld.GoToSegment(1); w.Play(30);
         Assert.Equal(HuntPhase.Active, World.State.Phase);
         Assert.Empty(StandInFrames.Errors);
         StandInWorld.GoToSegment(2); w.Run(0.5f);
@@ -68,7 +50,7 @@ public class StageJobTests
     [Fact]
     public void Clearing_a_stage_with_no_survivor_starts_round_2_with_empty_inventories_and_reset_statuses()
     {
-        using World w = Match(0);
+        using World w = World.Roles(0, true, true);
         Character me = StandInWorld.Body(1);
         me.refs.afflictions.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Poison] = 0.4f;
         StandInWorld.LightCampfire(0, true); StandInWorld.GoToSegment(1); w.Run(1);
@@ -83,7 +65,7 @@ public class StageJobTests
     [Fact]
     public void The_summit_title_protects_a_survivor_at_the_peak_from_death_and_refuses_a_hunter()
     {
-        using World w = Match(2, localHunter: false);
+        using World w = World.Roles(2, false, true, 2);
         Summit(w);
         StandInWorld.MoveCharacter(1, 0, 460, 0); StandInWorld.ReachProgressPoint(4); w.Run(0.5f);
         Assert.True(World.Player(1).SummitProtected);
@@ -97,7 +79,7 @@ public class StageJobTests
     /// <summary>On the summit stage in Active, the local hunter lights a flare at the peak and calls the helicopter; returns the summon time.</summary>
     static double Finale(World w)
     {
-        Summit(w); Settle(w, 2, 30);
+        Summit(w); w.Play(30);
         StandInWorld.MoveCharacter(1, 0, 460, 0); StandInWorld.HoldFlare(1); StandInWorld.LightFlare(1); w.Run(0.5f);
         double summon = Photon.Pun.PhotonNetwork.Time; StandInWorld.SummonHelicopter(1); w.Run(0.5f);
         return summon;
@@ -106,7 +88,7 @@ public class StageJobTests
     [Fact]
     public void The_summit_flare_and_helicopter_finish_the_match_for_the_higher_total_and_T_closes_the_result()
     {
-        using World w = Match();
+        using World w = World.Roles(2, true, true);
         double summon = Finale(w);
         Assert.Equal((HuntPhase.Finished, 1, 4, HuntTeam.Survivors), (World.State.Phase, World.State.HunterScore, World.State.SurvivorScore, World.State.Winner));
         Assert.Equal(summon + 30, World.State.ResultClosesAt, 1);
@@ -119,7 +101,7 @@ public class StageJobTests
     [Fact]
     public void The_result_banner_shows_winner_scores_and_countdown_until_the_end_cutscene()
     {
-        using World w = Match();
+        using World w = World.Roles(2, true, true);
         Finale(w); w.Run(5);
         string screen = World.Screen;
         Assert.Contains("猎人模式 · 最终结果", screen); Assert.Contains("求生获胜", screen); Assert.Contains("1   ：   4", screen); Assert.Contains("按T继续（25s后自动关闭）", screen);
@@ -130,7 +112,7 @@ public class StageJobTests
     [Fact]
     public void A_helicopter_called_by_a_flare_the_host_never_permitted_suspends_the_match()
     {
-        using World w = Match();
+        using World w = World.Roles(2, true, true);
         Summit(w);
         StandInWorld.MoveCharacter(2, 0, 460, 0); StandInWorld.HoldFlare(2); StandInWorld.PeerFlareLit(2);
         StandInWorld.SummonHelicopter(2); w.Run(11);
@@ -140,7 +122,7 @@ public class StageJobTests
     [Fact]
     public void A_clients_second_flare_press_within_10_s_is_swallowed()
     {
-        using World w = Match();
+        using World w = World.Roles(2, true, true);
         StandInWorld.PeerTakeOver(2); w.Run(0.2f);
         void Host(float seconds) { for (float t = 0; t < seconds; t += .5f) { StandInWorld.PeerHostBroadcast(2, HuntPhase.Active); w.Run(.5f); } }
         int Requests() => World.SentTo(2).Count(p => p.Kind == PacketKind.Flare);
@@ -155,7 +137,7 @@ public class StageJobTests
     [Fact]
     public void Back_at_the_airport_the_host_returns_to_lobby_and_a_new_run_restarts_the_expedition()
     {
-        using World w = Match(0);
+        using World w = World.Roles(0, true, true);
         StandInWorld.ReturnToAirport(); w.Run(1);
         Assert.Equal((HuntPhase.Lobby, 1), (World.State.Phase, World.State.Run));
         StandInWorld.StartRun(); w.Run(1);
@@ -174,13 +156,13 @@ public class StageJobTests
     [Fact]
     public void Every_10_s_the_hunter_alone_gets_the_nearest_survivors_trace_and_its_marker()
     {
-        using World w = Match();
-        StandInWorld.MoveCharacter(2, 0, 1, 20); StandInWorld.MoveCharacter(3, 60, 1, 60); Settle(w, 2, 10);
+        using World w = World.Roles(2, true, true);
+        StandInWorld.MoveCharacter(2, 0, 1, 20); StandInWorld.MoveCharacter(3, 60, 1, 60); w.Play(10);
         HuntTrace trace = Assert.Single(World.State.Traces);
         Assert.Equal((1, 0d, 20d), (trace.ViewerActor, trace.Position.X, trace.Position.Z));
         Assert.Empty(World.SentTo(2).Last(p => p.Kind == PacketKind.State).State.Traces);
         Assert.Equal(new Vector2(24, 24), Marker().sizeDelta);
-        StandInWorld.MoveCharacter(2, 0, 1, -20); Settle(w, 2, 10);
+        StandInWorld.MoveCharacter(2, 0, 1, -20); w.Play(10);
         Assert.Equal(-20d, World.State.Traces[0].Position.Z);
         Assert.Equal(new Vector2(12, 34), Marker().sizeDelta);
     }
@@ -188,9 +170,9 @@ public class StageJobTests
     [Fact]
     public void In_Active_hunters_within_15_m_and_survivors_within_10_m_get_their_aura_layers_and_the_hud_ring()
     {
-        using World w = Match(5);
+        using World w = World.Roles(5, true, true, 2);
         Assert.Equal(HuntRole.Hunter, World.Player(2).Role);
-        StandInWorld.MoveCharacter(2, 0, 1, 14); StandInWorld.MoveCharacter(6, 100, 1, 0); Settle(w, 5, 6);
+        StandInWorld.MoveCharacter(2, 0, 1, 14); StandInWorld.MoveCharacter(6, 100, 1, 0); w.Play(6);
         Assert.Equal((1, 1, 2, 2, 2, 0), (World.Player(1).HunterAllianceLayers, World.Player(2).HunterAllianceLayers, World.Player(3).SurvivorBondLayers, World.Player(4).SurvivorBondLayers, World.Player(5).SurvivorBondLayers, World.Player(6).SurvivorBondLayers));
         Assert.Contains("联合\n狩猎", World.Screen);
         Assert.Equal(0.5f, Object.FindObjectsOfType<UnityEngine.UI.Image>().Where(i => i.gameObject.activeInHierarchy && i.fillAmount < 1f && i.transform.parent.name == "HunterAlliance").Select(i => i.fillAmount).Single());

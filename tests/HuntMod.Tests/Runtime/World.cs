@@ -20,10 +20,12 @@ sealed class World : IDisposable
 {
     public const byte EventCode = 198;
     public readonly HuntPlugin Plugin;
+    public readonly int Peers;
     long sequence;
 
     public World(int peers = 0)
     {
+        Peers = peers;
         // The plugin's registrations run once per game session; a fresh world is a fresh session.
         foreach (Type type in typeof(HuntPlugin).Assembly.GetTypes())
             foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.NonPublic))
@@ -39,6 +41,8 @@ sealed class World : IDisposable
     public static HuntSnapshot State => HuntApi.State;
     public static HuntPlayer Player(int actor) => State?.Find(actor);
     public void Run(float seconds) => StandInFrames.Run(seconds);
+    /// <summary>Runs the world while every remote peer's client answers each half second.</summary>
+    public void Play(float seconds) { for (float t = 0; t < seconds; t += .5f) { for (int a = 2; a <= Peers + 1; a++) StandInWorld.PeerStep(a); Run(.5f); } }
     public void Press(KeyCode key) { StandInFrames.Press(key); StandInFrames.Step(); }
 
     /// <summary>Clicks the active Button or Toggle of that name, as a player does.</summary>
@@ -74,5 +78,22 @@ sealed class World : IDisposable
         Assert.True(HuntApi.SetEnabled(true), HuntApi.LastMessage);
         StandInWorld.StartRun(); Run(1);
         Assert.Equal(HuntPhase.AwaitingVote, State.Phase);
+    }
+
+    /// <summary>The expedition begins, every peer settles and the host opens the vote with Y.</summary>
+    public void OpenVote()
+    {
+        BeginExpedition(); Play(2);
+        Press(KeyCode.Y); Assert.Equal(HuntPhase.Voting, State.Phase);
+    }
+
+    /// <summary>Roles set by the vote: the host volunteers when hostHunts, the peers listed in volunteers do too; run on to Active past the 30 s hunter delay when active.</summary>
+    public static World Roles(int peers, bool hostHunts, bool active = false, params int[] volunteers)
+    {
+        World w = new World(peers); w.OpenVote();
+        HuntApi.Vote(hostHunts); for (int a = 2; a <= peers + 1; a++) w.Command(a, CommandKind.Vote, volunteers.Contains(a));
+        w.Play(2); Assert.Equal(HuntPhase.HunterDelay, State.Phase);
+        if (active) { w.Play(31); Assert.Equal(HuntPhase.Active, State.Phase); }
+        return w;
     }
 }
