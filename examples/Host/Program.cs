@@ -5,8 +5,10 @@ using System.Linq;
 using System.Reflection;
 using HuntMod.Core;
 using HuntMod.Runtime;
+using Photon.Pun;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 const string Help = "commands: wait <seconds> | key <KeyCode> | click <object name> | ui | state | api <member> [args] | world <action> [args] | quit";
@@ -43,7 +45,8 @@ static void Click(string name)
     Selectable control = UnityEngine.Object.FindObjectsOfType<Selectable>().FirstOrDefault(s => s.gameObject.activeInHierarchy && s.name == name);
     if (control is Button button) button.onClick.Invoke();
     else if (control is Toggle toggle) toggle.isOn = !toggle.isOn;
-    else throw new ArgumentException("no active button or toggle named " + name);
+    else if (UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().FirstOrDefault(c => c.gameObject.activeInHierarchy && c.name == name && c is IPointerClickHandler) is IPointerClickHandler handler) handler.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+    else throw new ArgumentException("no active button, toggle or click handler named " + name);
 }
 
 static void PrintUi()
@@ -61,8 +64,10 @@ static void PrintState()
     Console.WriteLine("ready=" + HuntApi.Ready + " message=" + HuntApi.LastMessage);
     if (s == null) { Console.WriteLine("no state"); return; }
     Console.WriteLine($"phase={s.Phase} flowOnly={s.FlowOnly} run={s.Run} round={s.Round} stage={s.Stage} key={s.StageKey} score hunters={s.HunterScore} survivors={s.SurvivorScore} winner={s.Winner}");
+    HuntTrace trace = HuntTraceRules.Read(s, PhotonNetwork.LocalPlayer.ActorNumber, PhotonNetwork.Time);
     foreach (HuntPlayer p in s.Players)
-        Console.WriteLine($"  actor {p.Actor} {p.Name}: role={p.Role} connected={p.Connected} loaded={p.Loaded} petrify={p.Petrify:0.#} pendingRevive={p.PendingRevive} protected={s.Protected(p.Actor, s.ServerTime)} locked={s.Locked(p.Actor, s.ServerTime)}");
+        Console.WriteLine($"  actor {p.Actor} {p.Name}: role={p.Role} connected={p.Connected} loaded={p.Loaded} petrify={p.Petrify:0.#} pendingRevive={p.PendingRevive} protected={s.Protected(p.Actor, s.ServerTime)} locked={s.Locked(p.Actor, s.ServerTime)} alliance={p.ActiveHunterAllianceLayers(s.ServerTime)} bond={p.ActiveSurvivorBondLayers(s.ServerTime)} curse={p.DeathCurseTotal:0.#} offers={p.EvolutionOffers.Count}"
+            + (p.Actor == PhotonNetwork.LocalPlayer.ActorNumber ? " trace=" + (trace == null ? "none" : $"({trace.Position.X:0.#}, {trace.Position.Y:0.#}, {trace.Position.Z:0.#})") : ""));
 }
 
 static string Call(Type type, string[] words)

@@ -4,6 +4,7 @@
 // holding movement keys or being pushed, and a native object breaking under the adapter.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using HuntMod.Core;
 using Photon.Pun;
 using UnityEngine;
@@ -83,8 +84,13 @@ public static partial class StandInWorld
     /// <summary>Something shoves the local body by that offset.</summary>
     public static void Push(float x, float z) { Character.localCharacter.GetComponent<Rigidbody>().position += new Vector3(x, 0f, z); }
 
-    /// <summary>What the local body does now: its sampled input, whether it may move, and where it stands.</summary>
-    public static string LocalBody() { Character ch = Character.localCharacter; return "input=" + ch.input.movementInput + " canMove=" + ch.CheckMovement() + " at=" + ch.Center; }
+    /// <summary>What the local body does now: its sampled input, whether it may move, where it stands, its statuses that are not zero and whether it hangs on a climb handle.</summary>
+    public static string LocalBody()
+    {
+        Character ch = Character.localCharacter; CharacterAfflictions afflictions = ch.refs.afflictions;
+        string statuses = string.Join(" ", Enum.GetValues<CharacterAfflictions.STATUSTYPE>().Where(t => afflictions.GetCurrentStatus(t) != 0f).Select(t => t + "=" + afflictions.GetCurrentStatus(t).ToString("0.##")));
+        return "input=" + ch.input.movementInput + " canMove=" + ch.CheckMovement() + " at=" + ch.Center + " hanging=" + UnityEngine.Object.FindObjectsOfType<ClimbHandle>().Any(h => h.hanger == ch) + (statuses.Length > 0 ? " " + statuses : "");
+    }
 
     /// <summary>What lies within that many metres of the local body: each item's name and distance.</summary>
     public static string ItemsNear(float meters)
