@@ -21,10 +21,9 @@ namespace HuntMod.Runtime
     internal static class HuntSummitDeathGuard
     {
         /// <summary>
-        /// Die has no instance parameter, so the local character's protection decides; false skips
-        /// the death.
+        /// Returning false skips the death only for a protected local survivor.
         /// </summary>
-        static bool Prefix() { return !NativeFinaleTracker.SummitLocal(Character.localCharacter); }
+        static bool Prefix(Character __instance) { return !NativeFinaleTracker.SummitLocal(__instance); }
     }
 
     [HarmonyPatch(typeof(Character), "DieInstantly")]
