@@ -249,8 +249,9 @@ namespace HuntMod.Runtime
                     HuntApi.Plugin.Note("[hunt-result] native summon verified; winner=" + State.Winner + " scores=" + State.HunterScore + ":" + State.SurvivorScore + " closes=" + State.ResultClosesAt);
                 }
             }
-            // If no verified ignition settles the summon within 10 seconds, this throws.
-            if (summoned != null && now - summonedAt > 10) throw new InvalidOperationException("Native helicopter summoned without valid confirmed original flare igniter");
+            // If no verified ignition settles the summon within 10 seconds, it is cleared and this
+            // throws.
+            if (summoned != null && now - summonedAt > 10) { summoned = null; throw new InvalidOperationException("Native helicopter summoned without valid confirmed original flare igniter"); }
         }
     }
 }
