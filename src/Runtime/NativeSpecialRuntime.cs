@@ -84,7 +84,7 @@ namespace HuntMod.Runtime
             Character self = SpecialNative.Alive(PhotonNetwork.LocalPlayer.ActorNumber);
             if (self == null || !self.IsLocal) return;
             HuntSpecialSignal signal = SpecialNative.Signal(SpecialSignalKind.CannonRequest, view.ViewID, Guid.Empty, self);
-            if (!SpecialChecks.Request(HuntPropRuntime.State, signal, signal.Actor, SpecialSignalKind.CannonRequest, true, PhotonNetwork.Time)) return;
+            if (signal == null || !SpecialChecks.Request(HuntPropRuntime.State, signal, signal.Actor, SpecialSignalKind.CannonRequest, true, PhotonNetwork.Time)) return;
             // Allows at most one request per second of network time from this client.
             localRequestAt = PhotonNetwork.Time + 1;
             view.RPC("HuntCannonRequest", RpcTarget.MasterClient, SpecialNative.Encode(signal));
