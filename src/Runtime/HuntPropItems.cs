@@ -137,8 +137,9 @@ internal static class HuntPropDefinitions {
         }
         GameObject copy=Object.Instantiate(source.gameObject,shelf.transform);
         copy.name="HuntMod_"+kind;
-        // On failure the copy is destroyed and the exception rethrown, leaving the slot empty for
-        // the next pass.
+        GameObject placed=null;
+        // On failure the copy and any placed copy are destroyed and the exception rethrown,
+        // leaving the slot empty for the next pass.
         try {
             Item item=copy.GetComponent<Item>();
             Color color=colors[(int)kind];
@@ -153,7 +154,7 @@ internal static class HuntPropDefinitions {
                 if(nativePitonCheck==null) nativePlaced=brittlePitonTemplate;
                 if(nativePlaced==null) throw new System.InvalidOperationException("Native brittle piton placement model missing");
                 // The placed model is copied, so the shared native prefab is never edited.
-                GameObject placed=Object.Instantiate(nativePlaced,shelf.transform);
+                placed=Object.Instantiate(nativePlaced,shelf.transform);
                 placed.name="HuntMod_SixSecondPitonPlaced";
                 ShittyPiton nativePiton=placed.GetComponentInChildren<ShittyPiton>(true);
                 if(nativePiton==null) throw new System.InvalidOperationException("Native piton animation missing");
@@ -230,7 +231,7 @@ internal static class HuntPropDefinitions {
             // clone.
             new ItemContent(item).Register(ModDefinition.GetOrCreate(metadata));
             return item;
-        } catch { Object.Destroy(copy); throw; }
+        } catch { Object.Destroy(copy); if(placed!=null) Object.Destroy(placed); throw; }
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ namespace HuntMod.Runtime {
   static Item Create(Item source,HuntSpecialKind kind,BepInPlugin metadata) {
    // The shelf is inactive and survives scene loads, so templates parented to it stay out of play.
    if(shelf==null) { shelf=new GameObject("HuntMod_SpecialTemplates");shelf.SetActive(false);UnityEngine.Object.DontDestroyOnLoad(shelf); }
-   GameObject root=UnityEngine.Object.Instantiate(source.gameObject,shelf.transform);root.name=kind==HuntSpecialKind.Cannon?"HuntMod_ItalianCannon":"HuntMod_ScoutStatue";
+   GameObject root=UnityEngine.Object.Instantiate(source.gameObject,shelf.transform);root.name=kind==HuntSpecialKind.Cannon?"HuntMod_ItalianCannon":"HuntMod_ScoutStatue";GameObject placed=null;
    try {
     Item item=root.GetComponent<Item>();HuntSpecialMarker marker=root.AddComponent<HuntSpecialMarker>();
     marker.Kind=kind;
@@ -43,10 +43,10 @@ namespace HuntMod.Runtime {
     if(kind==HuntSpecialKind.Regression && source.UIData!=null && source.UIData.icon!=null)item.UIData.icon=HuntItemVisuals.PaintTexture(source.UIData.icon,Color.white,true);
     if(kind==HuntSpecialKind.Cannon) {
      Constructable construct=root.GetComponentInChildren<Constructable>(true);
-     // Throwing reaches the catch below, which destroys the half-built clone; Register retries a
+     // Throwing reaches the catch below, which destroys the half-built clones; Register retries a
      // second later.
      if(construct==null || construct.constructedPrefab==null)throw new InvalidOperationException("Native cannon Constructable or placed prefab missing");
-     GameObject placed=UnityEngine.Object.Instantiate(construct.constructedPrefab,shelf.transform);placed.name="HuntMod_ItalianCannonPlaced";
+     placed=UnityEngine.Object.Instantiate(construct.constructedPrefab,shelf.transform);placed.name="HuntMod_ItalianCannonPlaced";
      if(placed.GetComponent<ScoutCannon>()==null || placed.GetComponent<PhotonView>()==null)throw new InvalidOperationException("Native cannon root components missing");
      placed.AddComponent<HuntCannonNetwork>();
      // Registered as a network prefab so Photon can instantiate the painted placed cannon, with
@@ -64,7 +64,7 @@ namespace HuntMod.Runtime {
     }
     new ItemContent(item).Register(ModDefinition.GetOrCreate(metadata));
     return item;
-   } catch { UnityEngine.Object.Destroy(root);throw; }
+   } catch { UnityEngine.Object.Destroy(root);if(placed!=null)UnityEngine.Object.Destroy(placed);throw; }
   }
   internal static bool SpawnForHost(HuntSpecialKind kind) {
    Item item=Prefab(kind);Character self=Character.localCharacter;
