@@ -8,7 +8,7 @@ public static class CampfireRules {
         var dx = position.X - player.CampProtectionPosition.X; var dy = position.Y - player.CampProtectionPosition.Y; var dz = position.Z - player.CampProtectionPosition.Z;
         // Squared distances avoid a square root. The limit is 30 units from where protection was
         // granted, inclusive: an offset of (18, 0, 24) is exactly 30 and still inside.
-        return dx * dx + dy * dy + dz * dz > 30d * 30d;
+        return dx * dx + dy * dy + dz * dz > HuntRules.SafeCampExitDistance * HuntRules.SafeCampExitDistance;
     }
     public static bool Playing(HuntSnapshot state) { return state != null && !state.FlowOnly && (state.Phase == HuntPhase.Active || state.Phase == HuntPhase.HunterDelay); }
     public static bool CurrentExit(HuntSnapshot state, string nativeRun, int segment, CampfireObservation camp) {
@@ -24,7 +24,7 @@ public static class CampfireRules {
         if (player == null || !player.Connected || player.PendingRevive || player.Team == HuntTeam.None || player.CampProtected && player.CampProtectionStage >= state.Stage) return false;
         var dx = position.X - camp.Position.X; var dy = position.Y - camp.Position.Y; var dz = position.Z - camp.Position.Z;
         distance = Math.Sqrt(dx * dx + dy * dy + dz * dz);
-        return distance <= 10d;
+        return distance <= HuntRules.SafeCampDistance;
     }
 }
 public sealed class CampfireEvidence {

@@ -343,7 +343,7 @@ namespace HuntMod.Core
             if (!accepted) return No("native-validation:" + (reason ?? "denied"));
             // The cooldown is spent once the world accepts the swing. A target filtered out below
             // still costs the 10 seconds, and the swing is answered as accepted with no effect.
-            sender.KnifeReadyAt = now + 10d;
+            sender.KnifeReadyAt = now + HuntRules.KnifeCooldownSeconds;
             HuntPlayer target = state.Find(validated);
             if (target == null || !target.Connected || !target.Loaded || target.Role != HuntRole.Survivor || target.PendingRevive || target.Actor == sender.Actor)
                 return Yes();
@@ -354,7 +354,7 @@ namespace HuntMod.Core
             // The hit adds 40 points, or 50 when the hunter holds two alliance layers. From 0 that
             // takes three hits to reach 100 at 40, or two at 50. Either amount meets the 35-point
             // burst threshold.
-            ApplyPetrify(target, sender.ActiveHunterAllianceLayers(now) >= 2 ? 50f : 40f, position, now, true);
+            ApplyPetrify(target, sender.ActiveHunterAllianceLayers(now) >= 2 ? 50f : HuntRules.KnifePetrify, position, now, true);
             // Credit is the real gain after clamping. A survivor at 80 hit for 40 yields 20.
             EvolutionRules.Damage(state, sender, target.Petrify - before);
             if (target.Petrify > before)
@@ -373,7 +373,7 @@ namespace HuntMod.Core
             string reason;
             if (!world.ValidateDartShot(sender.Actor, reportedTarget, out slot, out reason))
                 return No("native-shot-validation:" + (reason ?? "denied"));
-            sender.DartReadyAt = now + 60d;
+            sender.DartReadyAt = now + HuntRules.DartCooldownSeconds;
             // Unlike the knife, the dart hits the slot the world returned, not the reported
             // target.
             HuntPlayer target = state.Find(slot);
@@ -383,7 +383,7 @@ namespace HuntMod.Core
             HuntPosition position;
             if (!world.TryGetPosition(target.Actor, out position) || !position.IsFinite) return Yes();
             float before = target.Petrify;
-            ApplyPetrify(target, 10f, position, now, true);
+            ApplyPetrify(target, HuntRules.DartPetrify, position, now, true);
             EvolutionRules.Damage(state, sender, target.Petrify - before);
             // The 5-second debuff is set whenever the filters pass, even if petrify did not rise.
             target.DebuffUntil = now + 5d;
@@ -449,7 +449,7 @@ namespace HuntMod.Core
 
             state.BackpackVoteId = state.VoteId;
             state.Phase = HuntPhase.HunterDelay;
-            state.HuntersReleaseAt = now + 30d;
+            state.HuntersReleaseAt = now + HuntRules.HunterDelaySeconds;
         }
 
         private void Shuffle(List<int> list)
@@ -517,7 +517,7 @@ namespace HuntMod.Core
             // at once.
             if (now < nextAuraSampleAt) return No("aura-sample-too-soon");
             // Auras are sampled at most once every three seconds.
-            nextAuraSampleAt = now + 3d;
+            nextAuraSampleAt = now + HuntRules.ProximityAuraIntervalSeconds;
 
             Dictionary<int, HuntPosition> positions = new Dictionary<int, HuntPosition>();
             if (observations != null)
@@ -549,21 +549,20 @@ namespace HuntMod.Core
                     HuntPlayer o = state.Find(other.Key);
                     if (o == null) continue;
                     double dx = pos.X - other.Value.X, dy = pos.Y - other.Value.Y, dz = pos.Z - other.Value.Z;
-                    // Distances are compared squared: 225 is 15 units for hunters and 100 is 10
-                    // units for survivors.
+                    // Distances are compared squared against the alliance and bond radii.
                     double d = dx*dx+dy*dy+dz*dz;
-                    if (p.Team == HuntTeam.Hunters && o.Team == HuntTeam.Hunters && d <= 225d) sameHunters++;
-                    else if (p.Role == HuntRole.Survivor && o.Role == HuntRole.Survivor && d <= 100d) sameSurvivors++;
+                    if (p.Team == HuntTeam.Hunters && o.Team == HuntTeam.Hunters && d <= HuntRules.HunterAllianceRadius * HuntRules.HunterAllianceRadius) sameHunters++;
+                    else if (p.Role == HuntRole.Survivor && o.Role == HuntRole.Survivor && d <= HuntRules.SurvivorBondRadius * HuntRules.SurvivorBondRadius) sameSurvivors++;
                 }
                 if (p.Team == HuntTeam.Hunters)
                 {
                     // Layers last 4 seconds, longer than the 3-second sample gap, so they stay up
                     // while allies stay close.
-                    if (sameHunters > 0) { p.HunterAllianceLayers = Math.Min(2, sameHunters); p.HunterAllianceUntil = now + 4d; }
+                    if (sameHunters > 0) { p.HunterAllianceLayers = Math.Min(2, sameHunters); p.HunterAllianceUntil = now + HuntRules.ProximityAuraDurationSeconds; }
                 }
                 else if (p.Role == HuntRole.Survivor)
                 {
-                    if (sameSurvivors > 0) { p.SurvivorBondLayers = Math.Min(3, sameSurvivors); p.SurvivorBondUntil = now + 4d; }
+                    if (sameSurvivors > 0) { p.SurvivorBondLayers = Math.Min(3, sameSurvivors); p.SurvivorBondUntil = now + HuntRules.ProximityAuraDurationSeconds; }
                     // One grant is added per sample with three or more nearby survivors, and the
                     // count stops at int.MaxValue.
                     if (sameSurvivors >= 3 && p.SurvivorBondStaminaGrants < int.MaxValue) p.SurvivorBondStaminaGrants++;
@@ -587,13 +586,13 @@ namespace HuntMod.Core
             if (!props.Take(state, identity)) return No("ball-already-spent-or-invalid");
             // Only the soil ball has an effect here. It is skipped when the thrower is awaiting
             // revive or the target is protected.
-            if (target0 != null && !thrower0.PendingRevive && !state.Protected(target0.Actor, now) && kind == HuntPropKind.SoilBall) target0.SoilUntil = now + 10d;
+            if (target0 != null && !thrower0.PendingRevive && !state.Protected(target0.Actor, now) && kind == HuntPropKind.SoilBall) target0.SoilUntil = now + PropRules.SoilSeconds;
             return Yes();
         }
 
         private void SetPetrifyBalance(HuntPlayer p, float amount)
         {
-            p.Petrify = Math.Max(0f, Math.Min(100f, amount));
+            p.Petrify = Math.Max(0f, Math.Min(HuntRules.PetrifyMaximum, amount));
             p.PetrifyVersion++;
             petrification.Remember(p);
         }
@@ -613,15 +612,15 @@ namespace HuntMod.Core
             SetPetrifyBalance(target, target.Petrify + amount);
             // The threshold applies to the clamped gain. A survivor at 70 hit for 40 gains only 30
             // and gets no burst.
-            if (singleGain && target.Role == HuntRole.Survivor && target.Petrify - previous >= 35f)
+            if (singleGain && target.Role == HuntRole.Survivor && target.Petrify - previous >= HuntRules.BurstPetrifyThreshold)
                 QueueBurst(target, now);
             // Reaching 100 turns the target into a false hunter awaiting revive. Petrify stays at
             // 100 until a revive resets it.
-            if (target.Petrify >= 100f)
+            if (target.Petrify >= HuntRules.PetrifyMaximum)
             {
                 // The role is read before it is overwritten, so only someone already a false
                 // hunter gains curse.
-                if (target.Role == HuntRole.FalseHunter) target.DeathCurseTotal += 10f;
+                if (target.Role == HuntRole.FalseHunter) target.DeathCurseTotal += HuntRules.FalseHunterDeathCurse;
                 target.CampProtected = target.SummitProtected = false;
                 target.CampProtectionStage = 0;
                 EvolutionRules.ClearCards(target);
@@ -629,7 +628,7 @@ namespace HuntMod.Core
                 target.PendingRevive = true;
                 target.ReviveVersion++;
                 target.PendingBurstAt = target.BurstUntil = 0d;
-                target.RevivePosition = position.Above(2f);
+                target.RevivePosition = position.Above(HuntRules.ReviveHeight);
                 target.LoadoutVersion++;
             }
         }
@@ -639,13 +638,13 @@ namespace HuntMod.Core
             // At most one burst is pending, and none is queued while a burst is running or a
             // revive is pending. It fires one second later.
             if (!target.PendingRevive && target.Role == HuntRole.Survivor && now >= target.BurstUntil && target.PendingBurstAt == 0)
-                target.PendingBurstAt = now + 1d;
+                target.PendingBurstAt = now + HuntRules.BurstDelaySeconds;
         }
 
         private void StartBurst(HuntPlayer target, double now)
         {
             target.PendingBurstAt = 0;
-            target.BurstUntil = now + 5d;
+            target.BurstUntil = now + HuntRules.ProtectionSeconds;
             CombatSoundRules.Emit(state, target, HuntSoundKind.SurvivorBurst, now);
         }
 
@@ -686,8 +685,8 @@ namespace HuntMod.Core
             HuntPlayer p = state.Find(actor);
             if (p == null || !p.Connected || ((p.Role != HuntRole.Survivor && p.Role != HuntRole.Hunter && p.Role != HuntRole.FalseHunter) || p.PendingRevive)) return No("not-participant-or-already-converting");
             HuntPosition position;
-            if (!world.TryGetPosition(actor, out position) || !position.IsFinite || !position.Above(2f).IsFinite) return No("position-unavailable");
-            if (p.Role == HuntRole.FalseHunter) p.DeathCurseTotal += 10f;
+            if (!world.TryGetPosition(actor, out position) || !position.IsFinite || !position.Above(HuntRules.ReviveHeight).IsFinite) return No("position-unavailable");
+            if (p.Role == HuntRole.FalseHunter) p.DeathCurseTotal += HuntRules.FalseHunterDeathCurse;
             p.CampProtected = p.SummitProtected = false;
             p.CampProtectionStage = 0;
             EvolutionRules.ClearCards(p);
@@ -695,7 +694,7 @@ namespace HuntMod.Core
             p.PendingRevive = true;
             p.PendingBurstAt = p.BurstUntil = 0;
             p.ReviveVersion++;
-            p.RevivePosition = position.Above(2f);
+            p.RevivePosition = position.Above(HuntRules.ReviveHeight);
             p.LoadoutVersion++;
             return Yes();
         }
@@ -711,13 +710,13 @@ namespace HuntMod.Core
             // tokens stale.
             if (run != state.Run || p == null || !p.Connected || !p.PendingRevive || p.ReviveVersion != token) return No("stale-revive");
             HuntPosition position;
-            if (!world.TryGetPosition(actor, out position) || !position.IsFinite || !position.Above(2f).IsFinite) return No("position-unavailable");
+            if (!world.TryGetPosition(actor, out position) || !position.IsFinite || !position.Above(HuntRules.ReviveHeight).IsFinite) return No("position-unavailable");
             // Dying while awaiting revive always adds curse. Raising the version invalidates the
             // earlier revive token, and the revive point moves to the new position.
-            p.DeathCurseTotal += 10f;
+            p.DeathCurseTotal += HuntRules.FalseHunterDeathCurse;
             ResetPetrify(p, 0f, true);
             p.ReviveVersion++;
-            p.RevivePosition = position.Above(2f);
+            p.RevivePosition = position.Above(HuntRules.ReviveHeight);
             p.LoadoutVersion++;
             return Yes();
         }
@@ -809,7 +808,7 @@ namespace HuntMod.Core
             // Protection needs an unlit camp within 0 to 10 units, and it is granted once per
             // stage.
             if (p == null || !p.Connected || p.PendingRevive || p.Team == HuntTeam.None || (p.CampProtected && p.CampProtectionStage >= state.Stage) ||
-                isLit || !campPosition.IsFinite || double.IsNaN(distance) || distance < 0.0 || distance > 10.0) return No("not-safe-camp");
+                isLit || !campPosition.IsFinite || double.IsNaN(distance) || distance < 0.0 || distance > HuntRules.SafeCampDistance) return No("not-safe-camp");
             p.CampProtected = true;
             p.CampProtectionStage = state.Stage;
             p.CampProtectionPosition = campPosition;
@@ -897,7 +896,7 @@ namespace HuntMod.Core
             else
             {
                 state.Phase = HuntPhase.HunterDelay;
-                state.HuntersReleaseAt = now + 30.0;
+                state.HuntersReleaseAt = now + HuntRules.HunterDelaySeconds;
             }
             return Yes();
         }
@@ -925,7 +924,7 @@ namespace HuntMod.Core
             ScoreCurrentStage(stagePoint);
             // Equal scores give no winner. For example, 2 to 2 gives None.
             state.Winner = state.HunterScore == state.SurvivorScore ? HuntTeam.None : (state.HunterScore > state.SurvivorScore ? HuntTeam.Hunters : HuntTeam.Survivors);
-            state.ResultClosesAt = summonedAt + 30.0;
+            state.ResultClosesAt = summonedAt + HuntRules.ResultDisplaySeconds;
             state.Phase = HuntPhase.Finished;
             return Yes();
         }

@@ -47,8 +47,8 @@ public static class HuntHudPresentation
         {
             // Clamped to 0..10 s; e.g. ready 4.2 s from now gives fraction 0.42, progress 0.58 and
             // text "5s".
-            view.KnifeCooldownRemaining = Math.Max(0d, Math.Min(10d, player.KnifeReadyAt - now));
-            view.KnifeCooldownFraction = (float)(view.KnifeCooldownRemaining / 10d);
+            view.KnifeCooldownRemaining = Math.Max(0d, Math.Min(HuntRules.KnifeCooldownSeconds, player.KnifeReadyAt - now));
+            view.KnifeCooldownFraction = (float)(view.KnifeCooldownRemaining / HuntRules.KnifeCooldownSeconds);
         }
         view.HunterAura = player.Team == HuntTeam.Hunters;
         view.SurvivorAura = player.Role == HuntRole.Survivor;
@@ -61,9 +61,9 @@ public static class HuntHudPresentation
             // A non-finite remaining time leaves the cooldown at zero, so the dart shows as ready.
             if (!double.IsNaN(remaining) && !double.IsInfinity(remaining))
             {
-                view.CooldownRemaining = Math.Max(0d, Math.Min(60d, remaining));
+                view.CooldownRemaining = Math.Max(0d, Math.Min(HuntRules.DartCooldownSeconds, remaining));
             }
-            view.CooldownFraction = (float)(view.CooldownRemaining / 60d);
+            view.CooldownFraction = (float)(view.CooldownRemaining / HuntRules.DartCooldownSeconds);
         }
         view.Slowed = LocalCombatEffects.Walking(s, actor, now) < 1f;
         view.ClimbCost = LocalCombatEffects.ClimbingCost(s, actor, now) > 1f;

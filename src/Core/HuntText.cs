@@ -38,7 +38,7 @@ namespace HuntMod.Core {
             if (cinematic) dismissed = true;
             // Shown only while the close time is ahead and at most 30 seconds away. The extra
             // 0.001 tolerates rounding on an exact 30.
-            return s != null && !s.FlowOnly && s.Phase == HuntPhase.Finished && !dismissed && !double.IsNaN(now) && !double.IsInfinity(now) && now >= 0 && s.ResultClosesAt > now && s.ResultClosesAt - now <= 30.001d;
+            return s != null && !s.FlowOnly && s.Phase == HuntPhase.Finished && !dismissed && !double.IsNaN(now) && !double.IsInfinity(now) && now >= 0 && s.ResultClosesAt > now && s.ResultClosesAt - now <= HuntRules.ResultDisplaySeconds + .001;
         }
         public void Skip(HuntSnapshot s) { Scope(s); dismissed = true; }
         /// <summary>

@@ -66,7 +66,7 @@ namespace HuntMod.Core {
             HuntPlayer p = Player(s, actor, now);
             // Only a live survivor who is not awaiting revival pays 5 times the cost while hanging
             // idle; everyone else pays 1.
-            return p == null || s.Phase == HuntPhase.Finished || p.PendingRevive || p.Role != HuntRole.Survivor ? 1f : 5f;
+            return p == null || s.Phase == HuntPhase.Finished || p.PendingRevive || p.Role != HuntRole.Survivor ? 1f : HuntRules.SurvivorIdleClimbCostMultiplier;
         }
     }
 }

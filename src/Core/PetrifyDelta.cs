@@ -57,7 +57,7 @@ namespace HuntMod.Core {
             int delta = limited - record.AcceptedNet; record.AcceptedNet = limited;
             // At most one burst is allowed per base version, and it needs a single gain of at
             // least 35.
-            bool burst = !p.PendingRevive && delta > 0 && !protectedNow && !record.BurstAccepted && report.LargestGain >= 35f;
+            bool burst = !p.PendingRevive && delta > 0 && !protectedNow && !record.BurstAccepted && report.LargestGain >= HuntRules.BurstPetrifyThreshold;
             if (burst) record.BurstAccepted = true;
             // During pending revival the accumulation still advances, but nothing is applied.
             return new PetrifyDecision { Delta = p.PendingRevive ? 0 : delta, Burst = burst };

@@ -87,7 +87,7 @@ namespace HuntMod.Core {
             int delta=survivor.SurvivorBondStaminaGrants-grants; grants=survivor.SurvivorBondStaminaGrants;
             // Grants are consumed even when nothing is paid out. Each new grant is worth 0.005, so
             // 3 grants give 0.015.
-            return survivor.Role==HuntRole.Survivor && !survivor.PendingRevive ? delta*0.005f : 0;
+            return survivor.Role==HuntRole.Survivor && !survivor.PendingRevive ? delta*HuntRules.SurvivorBondExtraStaminaPerPulse : 0;
         }
     }
     public struct RevivalObservation {

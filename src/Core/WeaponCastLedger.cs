@@ -8,7 +8,7 @@ public static bool CanStart(HuntSnapshot state,int actor,HuntWeapon weapon,doubl
 /// <summary>
 /// The native cast length must be 0.7 s for a knife and 1 s otherwise, within 1 ms.
 /// </summary>
-static bool Binding(HuntCastSignal signal,NativeWeaponBinding native){double duration=signal.Weapon==HuntWeapon.Knife?.7:1;return native.Valid&&signal.Identity!=Guid.Empty&&signal.ViewId>0&&native.Identity==signal.Identity&&native.ViewId==signal.ViewId&&native.Weapon==signal.Weapon&&!double.IsNaN(native.CastSeconds)&&!double.IsInfinity(native.CastSeconds)&&Math.Abs(native.CastSeconds-duration)<.001;}
+static bool Binding(HuntCastSignal signal,NativeWeaponBinding native){double duration=signal.Weapon==HuntWeapon.Knife?HuntRules.KnifeCastSeconds:HuntRules.DartCastSeconds;return native.Valid&&signal.Identity!=Guid.Empty&&signal.ViewId>0&&native.Identity==signal.Identity&&native.ViewId==signal.ViewId&&native.Weapon==signal.Weapon&&!double.IsNaN(native.CastSeconds)&&!double.IsInfinity(native.CastSeconds)&&Math.Abs(native.CastSeconds-duration)<.001;}
 /// <summary>
 /// Sequence must strictly rise per actor, and it is recorded before the cancel and start checks, so
 /// a rejected signal still uses up its number. A start needs CastId equal to Sequence. A cancel

@@ -86,7 +86,7 @@ namespace HuntMod.Core
                 w.Write(Magic);
                 // Format version. TryDecode rejects any other value, so peers must share the same
                 // number.
-                w.Write((byte)22);
+                w.Write((byte)HuntRules.Protocol);
                 w.Write((byte)packet.Kind);
                 if (packet.Kind == PacketKind.Hello)
                 {
@@ -149,9 +149,9 @@ namespace HuntMod.Core
                 using (var stream = new MemoryStream(bytes, false))
                 using (var r = new BinaryReader(stream, Utf8))
                 {
-                    // The version byte is read only when the magic matches. It must equal the
-                    // value written in Encode, so change both together.
-                    if (r.ReadUInt32() != Magic || r.ReadByte() != 22) return false;
+                    // The version byte is read only when the magic matches. It must equal
+                    // HuntRules.Protocol, the value written in Encode.
+                    if (r.ReadUInt32() != Magic || r.ReadByte() != HuntRules.Protocol) return false;
                     // The cast accepts any byte. Unknown kinds reach the final else and fail.
                     var result = new HuntPacket { Kind = (PacketKind)r.ReadByte() };
                     if (result.Kind == PacketKind.Hello)
@@ -430,7 +430,7 @@ namespace HuntMod.Core
             w.Write(s.EvolutionNextId); w.Write(s.SurvivorTeamBoxes); w.Write(s.EvolutionCampStage);
             // The opened-object list uses its own ushort count because its cap of 1024 exceeds
             // Count's cap of 256. The reader applies the same 1024 limit.
-            if (s.EvolutionOpened.Count > 1024) throw new InvalidDataException("evolution-object-limit");
+            if (s.EvolutionOpened.Count > EvolutionRules.MaxObjects) throw new InvalidDataException("evolution-object-limit");
             w.Write((ushort)s.EvolutionOpened.Count);
             foreach (var key in s.EvolutionOpened) Text(w, key, 384);
         }
@@ -471,7 +471,7 @@ namespace HuntMod.Core
                     SurvivorBondUntil = Time(r), SurvivorBondStaminaGrants = r.ReadInt32(), LoadoutVersion = r.ReadInt32(), ReviveVersion = r.ReadInt32(), InventoryResetVersion = r.ReadInt32(), LastCommandSequence = r.ReadInt64(),
                     RevivePosition = Position(r) };
                 if (player.Actor <= 0 || !actors.Add(player.Actor) || !Enum.IsDefined(typeof(HuntRole), player.Role) ||
-                    float.IsNaN(player.Petrify) || float.IsInfinity(player.Petrify) || player.Petrify < 0 || player.Petrify > 100 ||
+                    float.IsNaN(player.Petrify) || float.IsInfinity(player.Petrify) || player.Petrify < 0 || player.Petrify > HuntRules.PetrifyMaximum ||
                     player.LastCommandSequence < 0 || player.LoadoutVersion < 0 || player.ReviveVersion < 0 || player.InventoryResetVersion < 0)
                     throw new InvalidDataException("invalid-player");
                 if (float.IsNaN(player.DeathCurseTotal) || float.IsInfinity(player.DeathCurseTotal) || player.DeathCurseTotal < 0)
@@ -489,7 +489,7 @@ namespace HuntMod.Core
                     float.IsInfinity(player.EvolutionStone) || player.EvolutionStone < 0 || player.EvolutionStone >= 80f)
                     throw new InvalidDataException("invalid-evolution-progress");
                 var offerCount = Count(r);
-                if (offerCount > 128) throw new InvalidDataException("evolution-offer-limit");
+                if (offerCount > EvolutionRules.MaxPending) throw new InvalidDataException("evolution-offer-limit");
                 var lastOffer = 0L;
                 for (var offer = 0; offer < offerCount; offer++)
                 {
@@ -510,7 +510,7 @@ namespace HuntMod.Core
                 var soundCount = Count(r);
                 var soundId = 0L;
                 // The ledger holds at most 16 cues and a non-negative sequence counter.
-                if (player.SoundSequence < 0 || soundCount > 16) throw new InvalidDataException("invalid-sound-ledger");
+                if (player.SoundSequence < 0 || soundCount > CombatSoundRules.MaxCues) throw new InvalidDataException("invalid-sound-ledger");
                 for (var soundIndex = 0; soundIndex < soundCount; soundIndex++)
                 {
                     var cue = new HuntSoundCue { Sequence = r.ReadInt64(), Stage = r.ReadInt32(), ReviveVersion = r.ReadInt32(), At = Time(r), Kind = (HuntSoundKind)r.ReadByte() };
@@ -562,7 +562,7 @@ namespace HuntMod.Core
             if (s.EvolutionNextId < 0 || s.SurvivorTeamBoxes < 0 || s.EvolutionCampStage < 0 || s.EvolutionCampStage > s.Stage) throw new InvalidDataException("invalid-evolution-ledger");
             var objectCount = r.ReadUInt16();
             // Must match the 1024 cap in WriteState.
-            if (objectCount > 1024) throw new InvalidDataException("evolution-object-limit");
+            if (objectCount > EvolutionRules.MaxObjects) throw new InvalidDataException("evolution-object-limit");
             var keys = new HashSet<string>();
             for (var i = 0; i < objectCount; i++)
             {
