@@ -369,14 +369,14 @@ namespace HuntMod.Core
         {
             if (!sender.WantsDart || now < sender.DartReadyAt)
                 return No("no-dart-or-cooldown");
-            int slot;
+            int actualTarget;
             string reason;
-            if (!world.ValidateDartShot(sender.Actor, reportedTarget, out slot, out reason))
+            if (!world.ValidateDartShot(sender.Actor, reportedTarget, out actualTarget, out reason))
                 return No("native-shot-validation:" + (reason ?? "denied"));
             sender.DartReadyAt = now + HuntRules.DartCooldownSeconds;
-            // Unlike the knife, the dart hits the slot the world returned, not the reported
+            // Unlike the knife, the dart hits the actor the world returned, not the reported
             // target.
-            HuntPlayer target = state.Find(slot);
+            HuntPlayer target = state.Find(actualTarget);
             if (target == null || target.Actor == sender.Actor || !target.Connected || !target.Loaded || target.Role != HuntRole.Survivor || target.PendingRevive)
                 return Yes();
             if (NativeBlocks(target, now) || state.Protected(target.Actor, now)) return Yes();
@@ -428,11 +428,11 @@ namespace HuntMod.Core
             Shuffle(agreed); Shuffle(disagreed);
             // Six or more ready voters give two hunters; fewer give one. For example, 5 ready give
             // 1 hunter and 4 survivors.
-            int hunterPairs = ready.Count >= 6 ? 2 : 1;
+            int hunterCount = ready.Count >= 6 ? 2 : 1;
             List<int> hunters = new List<int>();
-            foreach (int actor in agreed) if (hunters.Count < hunterPairs) hunters.Add(actor);
+            foreach (int actor in agreed) if (hunters.Count < hunterCount) hunters.Add(actor);
             // Disagreeing voters fill hunter places only when too few agreed.
-            foreach (int actor in disagreed) if (hunters.Count < hunterPairs) hunters.Add(actor);
+            foreach (int actor in disagreed) if (hunters.Count < hunterCount) hunters.Add(actor);
 
             foreach (HuntPlayer p in state.Players)
             {
@@ -577,16 +577,16 @@ namespace HuntMod.Core
             if (!Host(issuer)) return No("host-only");
             // A late impact from an earlier stage fails the stage check and is dropped.
             if (!CampfireRules.Playing(state) || expectedStage != state.StageKey || !PropRules.Ball(kind)) return No("stale-ball-impact");
-            HuntPlayer thrower0 = state.Find(thrower), target0 = state.Find(target);
+            HuntPlayer throwerPlayer = state.Find(thrower), targetPlayer = state.Find(target);
             // The thrower only needs to be connected and on a team; it may have been converted since the throw.
-            if (thrower0 == null || !thrower0.Connected || thrower0.Team == HuntTeam.None) return No("ball-source-unavailable");
+            if (throwerPlayer == null || !throwerPlayer.Connected || throwerPlayer.Team == HuntTeam.None) return No("ball-source-unavailable");
             // A target of zero means the ball hit no player.
-            if (target != 0 && (target0 == null || !target0.Connected || target0.PendingRevive || target0.Team == HuntTeam.None)) return No("ball-target-unavailable");
+            if (target != 0 && (targetPlayer == null || !targetPlayer.Connected || targetPlayer.PendingRevive || targetPlayer.Team == HuntTeam.None)) return No("ball-target-unavailable");
             // Each ball identity is spent once; duplicates are rejected.
             if (!props.Take(state, identity)) return No("ball-already-spent-or-invalid");
             // Only the soil ball has an effect here. It is skipped when the thrower is awaiting
             // revive or the target is protected.
-            if (target0 != null && !thrower0.PendingRevive && !state.Protected(target0.Actor, now) && kind == HuntPropKind.SoilBall) target0.SoilUntil = now + PropRules.SoilSeconds;
+            if (targetPlayer != null && !throwerPlayer.PendingRevive && !state.Protected(targetPlayer.Actor, now) && kind == HuntPropKind.SoilBall) targetPlayer.SoilUntil = now + PropRules.SoilSeconds;
             return Yes();
         }
 

@@ -44,7 +44,7 @@ public sealed class HuntPlayer {
  /// burst outranks hunter alliance. For example, a slowed survivor in a burst moves at 0.5 × 1.8 =
  /// 0.9.
  /// </summary>
- public float MoveMultiplier(double now){float item=now<DebuffUntil?HuntRules.SlowedMovementMultiplier:(now<SoilUntil?HuntRules.SlowedMovementMultiplier:1),alliance=Role==HuntRole.Survivor&&!PendingRevive&&now<BurstUntil?HuntRules.BurstMovementMultiplier:(Team==HuntTeam.Hunters&&ActiveHunterAllianceLayers(now)>0?HuntRules.HunterAllianceMovementMultiplier:1);return item*alliance;}
+ public float MoveMultiplier(double now){float slowed=now<DebuffUntil?HuntRules.SlowedMovementMultiplier:(now<SoilUntil?HuntRules.SlowedMovementMultiplier:1),boost=Role==HuntRole.Survivor&&!PendingRevive&&now<BurstUntil?HuntRules.BurstMovementMultiplier:(Team==HuntTeam.Hunters&&ActiveHunterAllianceLayers(now)>0?HuntRules.HunterAllianceMovementMultiplier:1);return slowed*boost;}
  public float ClimbMultiplier(double now){return now<DebuffUntil||now<SoilUntil?HuntRules.ClimbCostMultiplier:1;}
  /// <summary>
  /// The climb-speed bonus needs two active bond layers. The regen bonus in the next method needs

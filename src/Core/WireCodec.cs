@@ -508,7 +508,7 @@ namespace HuntMod.Core
                 }
                 player.SoundSequence = r.ReadInt64();
                 var soundCount = Count(r);
-                var soundId = 0L;
+                var lastSound = 0L;
                 // The ledger holds at most 16 cues and a non-negative sequence counter.
                 if (player.SoundSequence < 0 || soundCount > CombatSoundRules.MaxCues) throw new InvalidDataException("invalid-sound-ledger");
                 for (var soundIndex = 0; soundIndex < soundCount; soundIndex++)
@@ -517,10 +517,10 @@ namespace HuntMod.Core
                     // Cues strictly increase in sequence and never pass SoundSequence. Stage runs
                     // from 1 to the snapshot stage. ReviveVersion may not exceed the player's own,
                     // and no cue may be later than ServerTime.
-                    if (cue.Sequence <= soundId || cue.Sequence > player.SoundSequence || cue.Stage < 1 || cue.Stage > s.Stage ||
+                    if (cue.Sequence <= lastSound || cue.Sequence > player.SoundSequence || cue.Stage < 1 || cue.Stage > s.Stage ||
                         cue.ReviveVersion < 0 || cue.ReviveVersion > player.ReviveVersion || cue.At > s.ServerTime || !Enum.IsDefined(typeof(HuntSoundKind), cue.Kind))
                         throw new InvalidDataException("invalid-combat-sound");
-                    soundId = cue.Sequence;
+                    lastSound = cue.Sequence;
                     player.SoundCues.Add(cue);
                 }
                 s.Players.Add(player);
@@ -533,11 +533,10 @@ namespace HuntMod.Core
                 if (!actors.Contains(actor) || s.Votes.ContainsKey(actor)) throw new InvalidDataException("invalid-vote");
                 s.Votes.Add(actor, agree);
             }
-            // Reuses playerCount for the elector count. Each elector must be a listed player and
-            // appear once.
-            playerCount = Count(r);
+            // Each elector must be a listed player and appear once.
+            var electorCount = Count(r);
             var eligible = new HashSet<int>();
-            for (var i = 0; i < playerCount; i++)
+            for (var i = 0; i < electorCount; i++)
             {
                 var actor = r.ReadInt32();
                 if (!actors.Contains(actor) || !eligible.Add(actor)) throw new InvalidDataException("invalid-elector");
