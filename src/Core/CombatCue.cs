@@ -37,11 +37,11 @@ public sealed class OwnerCombatSoundTracker {
             pending.Add(cue.Clone());
         }
         for (var i = 0; i < pending.Count;) {
-            var cue = pending[i]; var due = cue.At;
+            var cue = pending[i];
             // The audience is checked again on every poll. Petrify explosions also expire once the
             // player's burst window has ended.
             if (!Audience(player, cue.Kind, alive) || now - cue.At > CombatSoundRules.MaximumAge || cue.Kind == HuntSoundKind.PetrifyExplosion && now >= player.BurstUntil) { pending.RemoveAt(i); continue; }
-            if (now < due) { i++; continue; }
+            if (now < cue.At) { i++; continue; }
             output.Add(cue.Kind); pending.RemoveAt(i);
         }
         return output;

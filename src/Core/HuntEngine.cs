@@ -337,8 +337,8 @@ namespace HuntMod.Core
             string reason;
             // A knife world picks the target itself, and the reported target is ignored. Otherwise
             // the reported target is checked as given.
-            bool accepted = world is IKnifeCombatWorld
-                ? ((IKnifeCombatWorld)world).ValidateKnifeSwing(sender.Actor, out validated, out reason)
+            bool accepted = world is IKnifeCombatWorld knifeWorld
+                ? knifeWorld.ValidateKnifeSwing(sender.Actor, out validated, out reason)
                 : world.ValidateAttack(sender.Actor, reportedTarget, HuntWeapon.Knife, out reason);
             if (!accepted) return No("native-validation:" + (reason ?? "denied"));
             // The cooldown is spent once the world accepts the swing. A target filtered out below

@@ -26,7 +26,7 @@ namespace HuntMod.Core {
     public static class PropSignalChecks {
         public static bool Accept(HuntSnapshot state, HuntPropSignal signal, int actualSender, PropSignalKind expectedKind, int expectedView, double now) {
             // Only the host may send these, and At may lie at most 0.25 seconds ahead of now.
-            if (state==null || !state.Enabled || state.FlowOnly || signal==null || !signal.Valid || actualSender<=0 || actualSender!=state.HostActor || signal.Kind!=expectedKind || signal.ViewId!=expectedView || double.IsNaN(now) || double.IsInfinity(now) || now<0 || signal.At>(double)now+0.25d) return false;
+            if (state==null || !state.Enabled || state.FlowOnly || signal==null || !signal.Valid || actualSender<=0 || actualSender!=state.HostActor || signal.Kind!=expectedKind || signal.ViewId!=expectedView || double.IsNaN(now) || double.IsInfinity(now) || now<0 || signal.At>now+0.25d) return false;
             // Piton breaks are matched only on session, term and run. Round, stage, play state and
             // age are not checked.
             if (expectedKind==PropSignalKind.PitonBreak) return signal.Session==state.Session && signal.AuthorityTerm==state.AuthorityTerm && signal.Run==state.Run;
