@@ -11,7 +11,7 @@ internal static class CannonAudio
     internal const string FileName = "cannon_boom.wav";
 
     private static AudioClip _clip;
-    private static string _clipPath;
+    private static string _clipResource;
     private static string _lastError;
     /// <summary>
     /// Earliest unscaled time for the next load attempt, so a missing or broken sound is retried at
@@ -87,7 +87,7 @@ internal static class CannonAudio
             AudioClip clip = Load();
             if (clip != null)
             {
-                HuntItemLog.Info("[hunt-item][audio] 已预载爆炸音 " + _clipPath
+                HuntItemLog.Info("[hunt-item][audio] 已预载爆炸音 " + _clipResource
                     + "（" + clip.length.ToString("0.00") + " 秒）");
             }
         }
@@ -109,18 +109,18 @@ internal static class CannonAudio
         string[] candidates = { "HuntMod.CannonBoom.wav" };
         for (int i = 0; i < candidates.Length; i++)
         {
-            string path = candidates[i];
-            if (string.IsNullOrEmpty(path)) continue;
-            AudioClip loaded = ParseWav(path, out string error);
+            string resourceName = candidates[i];
+            if (string.IsNullOrEmpty(resourceName)) continue;
+            AudioClip loaded = ParseWav(resourceName, out string error);
             if (loaded == null)
             {
                 _lastError = error;
-                HuntItemLog.Warn("[hunt-item][audio] " + path + " 无法解码: " + error);
+                HuntItemLog.Warn("[hunt-item][audio] " + resourceName + " 无法解码: " + error);
                 continue;
             }
 
             _clip = loaded;
-            _clipPath = path;
+            _clipResource = resourceName;
             _lastError = null;
             return loaded;
         }
@@ -138,14 +138,14 @@ internal static class CannonAudio
 
     private static string DescribeCandidates(string[] candidates)
     {
-        var sb = "";
+        var joined = "";
         for (int i = 0; i < candidates.Length; i++)
         {
             if (string.IsNullOrEmpty(candidates[i])) continue;
-            if (sb.Length > 0) sb += " | ";
-            sb += candidates[i];
+            if (joined.Length > 0) joined += " | ";
+            joined += candidates[i];
         }
-        return sb.Length == 0 ? "(未知插件目录)" : sb;
+        return joined.Length == 0 ? "(未知插件目录)" : joined;
     }
 
     // 定点播放，不挂在飞弹上。spatialBlend=1 让玩家朝着爆炸点转头就能听出方向。
@@ -187,13 +187,13 @@ internal static class CannonAudio
     }
 
     // 解析内嵌的 PCM/float wav，峰值归一化到 0.95 后写入新建的 AudioClip。
-    private static AudioClip ParseWav(string path, out string error)
+    private static AudioClip ParseWav(string resourceName, out string error)
     {
         error = null;
         byte[] data;
         try
         {
-            using var stream = typeof(CannonAudio).Assembly.GetManifestResourceStream(path);
+            using var stream = typeof(CannonAudio).Assembly.GetManifestResourceStream(resourceName);
             if (stream == null)
             {
                 throw new FileNotFoundException("Embedded approved cannon sound missing");
@@ -358,12 +358,12 @@ internal static class CannonAudio
             float gain = 0.95f / peak;
             for (int s = 0; s < samples.Length; s++)
             {
-                samples[s] = UnityEngine.Mathf.Clamp(samples[s] * gain, -1f, 1f);
+                samples[s] = Mathf.Clamp(samples[s] * gain, -1f, 1f);
             }
         }
 
         // Non-streamed clip: all samples live in memory and are filled by SetSamples.
-        AudioClip clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), frames, channelCount, sampleRate, false);
+        AudioClip clip = AudioClip.Create(Path.GetFileNameWithoutExtension(resourceName), frames, channelCount, sampleRate, false);
         if (clip == null)
         {
             error = "AudioClip.Create 返回空";
@@ -376,7 +376,7 @@ internal static class CannonAudio
         }
 
         error = null;
-        HuntItemLog.Info("[hunt-item][audio] 解码 " + path
+        HuntItemLog.Info("[hunt-item][audio] 解码 " + resourceName
             + "：format=" + format + " channels=" + channelCount + " rate=" + sampleRate
             + " bits=" + bits + " frames=" + frames + " peak=" + peak.ToString("0.0000") + " normalized=true");
         return clip;

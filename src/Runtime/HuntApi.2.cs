@@ -246,31 +246,31 @@ namespace HuntMod.Runtime
         /// </summary>
         internal bool Apply(
             HuntSnapshot state, HuntPropSignal signal, HuntPropKind kind,
-            Character eater, bool nativeProtected, double now)
+            Character target, bool nativeProtected, double now)
         {
             if (nativeProtected || !PropRules.Ball(kind) ||
                 !CampfireRules.Playing(state) || signal == null ||
                 !signal.Valid || signal.Kind != PropSignalKind.BallImpact ||
                 !signal.InScope(state) || !PropSignalChecks.Accept(
                 state, signal, state.HostActor, PropSignalKind.BallImpact,
-                signal.ViewId, now) || eater == null ||
-                eater != Character.localCharacter || !eater.IsLocal ||
-                eater.photonView == null || eater.data == null ||
-                eater.refs == null || eater.refs.afflictions == null ||
+                signal.ViewId, now) || target == null ||
+                target != Character.localCharacter || !target.IsLocal ||
+                target.photonView == null || target.data == null ||
+                target.refs == null || target.refs.afflictions == null ||
                 !PropSignalChecks.AffectOwner(state, signal,
-                eater.photonView.OwnerActorNr, eater.photonView.ViewID,
-                !eater.data.dead && !eater.warping, now) ||
+                target.photonView.OwnerActorNr, target.photonView.ViewID,
+                !target.data.dead && !target.warping, now) ||
                 !used.Take(state, signal.ItemIdentity)) return false;
     
             // The poison ball adds 0.25 poison and the ice ball 0.5 cold. Any other kind only gets the
             // status push below.
             if (kind == HuntPropKind.PoisonBall)
-                eater.refs.afflictions.AddStatus(
+                target.refs.afflictions.AddStatus(
                     CharacterAfflictions.STATUSTYPE.Poison, 0.25f, false);
             if (kind == HuntPropKind.IceBall)
-                eater.refs.afflictions.AddStatus(
+                target.refs.afflictions.AddStatus(
                     CharacterAfflictions.STATUSTYPE.Cold, 0.5f, false);
-            eater.refs.afflictions.ForcePushStatus(1f);
+            target.refs.afflictions.ForcePushStatus(1f);
             return true;
         }
     }
@@ -340,10 +340,9 @@ namespace HuntMod.Runtime
             heldGui = null;
             if (gui == null || gui.bar == null || gui != GUIManager.instance)
                 return;
-            Affliction native;
             bool sugar = owner != null && owner.refs != null &&
                 owner.refs.afflictions != null && owner.refs.afflictions
-                .HasAfflictionType(Affliction.AfflictionType.InfiniteStamina, out native);
+                .HasAfflictionType(Affliction.AfflictionType.InfiniteStamina, out _);
             // The visual stays on while the character really has infinite stamina, or while other
             // code has started a sugar rush on this same GUI.
             if (sugar || (gui == externalGui && externalSugar)) return;
@@ -399,9 +398,9 @@ namespace HuntMod.Runtime
             MapHandler handler = Singleton<MapHandler>.Instance;
             if (handler == null || handler.segments == null ||
                 segment < 0 || segment >= handler.segments.Length) return false;
-            GameObject real = handler.segments[segment].segmentParent;
+            GameObject segmentParent = handler.segments[segment].segmentParent;
             // A segment counts as revealed only when its parent object is active in the hierarchy.
-            return real != null && real.activeInHierarchy;
+            return segmentParent != null && segmentParent.activeInHierarchy;
         }
 
         private static Campfire CurrentExit(int segment)
@@ -470,9 +469,9 @@ namespace HuntMod.Runtime
                     character.data.dead || character.warping ||
                     NativeFlowAdapter.Active == null ||
                     !NativeFlowAdapter.Active.IsLoaded(player.Actor)) continue;
-                Vector3 vector = character.Center;
+                Vector3 center = character.Center;
                 HuntPosition p = new HuntPosition(
-                    vector.x, vector.y, vector.z);
+                    center.x, center.y, center.z);
                 // Protection is removed only for loaded, living, non-warping players whom the
                 // rules place outside the protected area.
                 if (!CampfireRules.OutsideProtection(player, p)) continue;
@@ -548,11 +547,11 @@ namespace HuntMod.Runtime
                     character.data.dead || character.warping ||
                     NativeFlowAdapter.Active == null ||
                     !NativeFlowAdapter.Active.IsLoaded(player.Actor)) continue;
-                Vector3 vector = character.Center;
+                Vector3 center = character.Center;
                 double distance;
                 if (!CampfireRules.TryProtection(state, nativeRun, segment,
                     current, player.Actor,
-                    new HuntPosition(vector.x, vector.y, vector.z),
+                    new HuntPosition(center.x, center.y, center.z),
                     out distance)) continue;
                 // false is passed as lit because this point is reached only while the exit is
                 // unlit.
@@ -594,9 +593,9 @@ namespace HuntMod.Runtime
             // run, segment and state.
             if (!proof.Complete(state, nativeRun, segment,
                 Observe(camp, false))) return;
-            CommandResult stage = HuntApi.HostAdvanceStage(
+            CommandResult advanced = HuntApi.HostAdvanceStage(
                 proof.StageKey, proof.NextStageKey);
-            if (!stage.Accepted) return;
+            if (!advanced.Accepted) return;
             // The stage advance has already been accepted here. If the transition tracker cannot
             // match the new core view, the mismatch is fatal rather than ignored.
             if (!transition.Expect(proof, HuntApi.Plugin.CurrentView))

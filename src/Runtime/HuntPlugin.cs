@@ -386,16 +386,16 @@ namespace HuntMod.Runtime
             if (inbox.Accept(Me, local)) Received(local, message);
             foreach (int actor in PhotonNetwork.CurrentRoom.Players.Keys) if (actor != Me) SendState(actor, snapshot, "");
         }
-        HuntMod.Core.CommandResult ExecuteCommand(int actor, HuntCommand command)
+        CommandResult ExecuteCommand(int actor, HuntCommand command)
         {
             NativeFlowAdapter native = adapter as NativeFlowAdapter;
-            HuntSnapshot revision = engine.Snapshot;
+            HuntSnapshot snapshot = engine.Snapshot;
             // A combat command that arrives before its native cast finish time, allowing a 1 ms
             // margin, is parked. Only one command per actor is kept, so later ones are dropped
             // while still reporting waiting.
-            if (native != null && native.Combat.FinishTime(actor, command, revision, out double finish) && PhotonNetwork.Time + 0.001 < finish) {
+            if (native != null && native.Combat.FinishTime(actor, command, snapshot, out double finish) && PhotonNetwork.Time + 0.001 < finish) {
                 if (!pendingCombat.ContainsKey(actor)) { pendingCombat.Add(actor, new PendingCombat{Command = command, Due = finish}); }
-                return new HuntMod.Core.CommandResult(false, "waiting-for-native-cast-time", revision.Revision, false);
+                return new CommandResult(false, "waiting-for-native-cast-time", snapshot.Revision, false);
             }
             return ExecuteCommandNow(actor, command);
         }
@@ -411,20 +411,20 @@ namespace HuntMod.Runtime
                 Broadcast(result.Code);
             }
         }
-        HuntMod.Core.CommandResult ExecuteCommandNow(int actor, HuntCommand command)
+        CommandResult ExecuteCommandNow(int actor, HuntCommand command)
         {
             try {
                 // Summits are refreshed before every command so the finale sees the current
                 // snapshot.
                 if (adapter is NativeFlowAdapter native) native.Finale.RefreshSummits(engine.Snapshot);
-                HuntMod.Core.CommandResult result = adapter is NativeFlowAdapter adapted
+                CommandResult result = adapter is NativeFlowAdapter adapted
                     ? adapted.Combat.Execute(actor, command, engine.Snapshot, () => engine.Execute(actor, command, PhotonNetwork.Time))
                     : engine.Execute(actor, command, PhotonNetwork.Time);
                 // Evolution hears only about accepted commands.
                 if (result.Accepted && NativeEvolution.Active != null) NativeEvolution.Active.Command(actor, command, engine.Snapshot);
                 return result;
             }
-            catch (Exception error) { Fault(error); return new HuntMod.Core.CommandResult(false, "native-adapter-failed", engine.Snapshot.Revision, false); }
+            catch (Exception error) { Fault(error); return new CommandResult(false, "native-adapter-failed", engine.Snapshot.Revision, false); }
         }
         void AcceptCast(int actor, HuntCastSignal cast)
         {
@@ -469,18 +469,18 @@ namespace HuntMod.Runtime
             HuntPlayer me = snapshot.Find(Me); if (me != null) sequence = Math.Max(sequence, me.LastCommandSequence);
             HuntCommand command = new HuntCommand { Session = snapshot.Session, AuthorityTerm = snapshot.AuthorityTerm, Run = snapshot.Run,
                 Round = snapshot.Round, Stage = snapshot.Stage, VoteId = snapshot.VoteId, Sequence = ++sequence, CastId = castId, Kind = kind, TargetActor = target, Agree = agree };
-            HuntMod.Core.CommandResult result;
+            CommandResult result;
             if (IsHost) { result = ExecuteCommand(Me, command); Broadcast(result.Code); }
             else Send(new HuntPacket { Kind = PacketKind.Command, Command = command }, master);
             // 0 means nothing was sent; otherwise the sequence is returned even if the command is
             // later rejected.
             return command.Sequence;
         }
-        internal HuntMod.Core.CommandResult Native(Func<HuntEngine,double,HuntMod.Core.CommandResult> action)
+        internal CommandResult Native(Func<HuntEngine,double,CommandResult> action)
         {
             // Native code can drive the engine only on a ready host, and each action is broadcast.
-            if (!IsHost || engine == null || !AdapterReady) return new HuntMod.Core.CommandResult(false, "host-only-or-not-ready", 0, false);
-            HuntMod.Core.CommandResult result = action(engine, PhotonNetwork.Time); Broadcast(result.Code); return result;
+            if (!IsHost || engine == null || !AdapterReady) return new CommandResult(false, "host-only-or-not-ready", 0, false);
+            CommandResult result = action(engine, PhotonNetwork.Time); Broadcast(result.Code); return result;
         }
     }
 }

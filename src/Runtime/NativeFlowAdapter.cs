@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace HuntMod.Runtime;
 
-internal sealed class NativeFlowAdapter : IHuntGameAdapter, ICombatWorld, IHuntTraceWorld, IKnifeCombatWorld, INativeCombatProtectionWorld
+internal sealed class NativeFlowAdapter : IHuntGameAdapter, IHuntTraceWorld, IKnifeCombatWorld, INativeCombatProtectionWorld
 {
     private static readonly BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
     private static readonly FieldInfo RefsInitialized = typeof(Character).GetField("_refsInitialized", Flags);
@@ -146,9 +146,9 @@ internal sealed class NativeFlowAdapter : IHuntGameAdapter, ICombatWorld, IHuntT
         nextEquipment = now + 0.2;
         Revival.HostStep(state, receipts, journal, IsLoaded);
         Equipment.HostStep(state, receipts, journal, now, IsLoaded);
-        HuntEffectReceipt local = Equipment.LocalStep(state, actor, IsLoaded(actor));
-        if (local != null) { Revival.LocalStep(state, actor, local); Status.FillReceipt(state, actor, local); }
-        return local;
+        HuntEffectReceipt receipt = Equipment.LocalStep(state, actor, IsLoaded(actor));
+        if (receipt != null) { Revival.LocalStep(state, actor, receipt); Status.FillReceipt(state, actor, receipt); }
+        return receipt;
     }
 
     internal bool Blocks(Character ch) { return locked && stageReady && ch != null && ch == local && ch.IsLocal && !(bool)Warping.GetValue(ch) && HuntApi.Plugin != null && HuntApi.Plugin.Fresh && HuntApi.Plugin.isActiveAndEnabled; }
@@ -222,7 +222,7 @@ internal sealed class NativeFlowAdapter : IHuntGameAdapter, ICombatWorld, IHuntT
         if (now >= nextProximitySample)
         {
             // Auras are sampled every 3 s. An empty list is still sent outside the Active phase.
-            nextProximitySample = now + 3;
+            nextProximitySample = now + HuntRules.ProximityAuraIntervalSeconds;
             List<HuntAuraObservation> observations = new();
             state = HuntApi.Plugin.CurrentView;
             if (state != null && state.Phase == HuntPhase.Active && stageReady)
@@ -367,12 +367,12 @@ internal sealed class NativeMedicineEffects
         if (kind == HuntPropKind.StonePill) eater.data.SetPetrify(Math.Max(0, eater.data.petrifyAmount - 20));
         else
         {
-            CharacterAfflictions a = eater.refs.afflictions;
+            CharacterAfflictions afflictions = eater.refs.afflictions;
             CharacterAfflictions.STATUSTYPE[] original = { CharacterAfflictions.STATUSTYPE.Injury, CharacterAfflictions.STATUSTYPE.Hunger };
             // For example, injury at 0.5 becomes 0.2. Poison at 0.2 becomes 0 in the next loop.
-            foreach (CharacterAfflictions.STATUSTYPE status in original) a.SetStatus(status, Math.Max(0f, a.GetCurrentStatus(status) - 0.30f), false);
+            foreach (CharacterAfflictions.STATUSTYPE status in original) afflictions.SetStatus(status, Math.Max(0f, afflictions.GetCurrentStatus(status) - 0.30f), false);
             CharacterAfflictions.STATUSTYPE[] extra = { CharacterAfflictions.STATUSTYPE.Poison, CharacterAfflictions.STATUSTYPE.Spores, CharacterAfflictions.STATUSTYPE.Cold, CharacterAfflictions.STATUSTYPE.Hot };
-            foreach (CharacterAfflictions.STATUSTYPE status in extra) a.SetStatus(status, Math.Max(0f, a.GetCurrentStatus(status) - 0.35f), false);
+            foreach (CharacterAfflictions.STATUSTYPE status in extra) afflictions.SetStatus(status, Math.Max(0f, afflictions.GetCurrentStatus(status) - 0.35f), false);
             eater.AddExtraStamina(0.30f);
         }
         eater.refs.afflictions.ForcePushStatus(1f);
