@@ -147,7 +147,7 @@ namespace HuntMod.Runtime {
             root.transform.SetParent(transform, false);
             canvas = root.GetComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            // Keep the custom graph above every native boarding/result page.
+            // Keep the custom canvas above every native boarding/result page.
             canvas.sortingOrder = 10020;
             CanvasScaler scaler = root.GetComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
@@ -274,9 +274,9 @@ namespace HuntMod.Runtime {
             }
             if (passCard == null) return;
             passCard.GetWorldCorners(cardCorners);
-            RectTransform host = (RectTransform)root.transform;
-            Vector3 bottomLeft = host.InverseTransformPoint(cardCorners[0]);
-            Vector3 bottomRight = host.InverseTransformPoint(cardCorners[3]);
+            RectTransform rootRect = (RectTransform)root.transform;
+            Vector3 bottomLeft = rootRect.InverseTransformPoint(cardCorners[0]);
+            Vector3 bottomRight = rootRect.InverseTransformPoint(cardCorners[3]);
             // Width is floored at 400 so a collapsed or unmeasured card still gives a usable
             // panel.
             float nativeWidth = Mathf.Max(400, bottomRight.x - bottomLeft.x);
@@ -297,11 +297,11 @@ namespace HuntMod.Runtime {
             float preferredY = bottomLeft.y - 16f;
             if (otherModeRow != null && otherModeRow.gameObject.activeInHierarchy) {
                 otherModeRow.GetWorldCorners(otherCorners);
-                preferredY = Mathf.Min(preferredY, host.InverseTransformPoint(otherCorners[0]).y - 16f);
+                preferredY = Mathf.Min(preferredY, rootRect.InverseTransformPoint(otherCorners[0]).y - 16f);
             }
             // The pivot is at the top, so y is the panel's top edge. The floor keeps its bottom 24
             // units above the screen bottom, whatever the native rows ask for.
-            float y = Mathf.Max(-host.rect.height * .5f + standardHeight + 24f, preferredY);
+            float y = Mathf.Max(-rootRect.rect.height * .5f + standardHeight + 24f, preferredY);
             rect.anchoredPosition = new Vector2(x, y);
         }
 
@@ -310,7 +310,7 @@ namespace HuntMod.Runtime {
             RectTransform r = g.GetComponent<RectTransform>(); r.anchorMin = r.anchorMax = anchor; r.pivot = pivot; r.sizeDelta = size;
             // The score notch takes no raycasts, so it never blocks clicks on native UI beneath
             // it.
-            Image i = g.GetComponent<Image>(); i.color = new Color(.025f, .035f, .06f, .82f); i.raycastTarget = name != "Score"; return g;
+            Image image = g.GetComponent<Image>(); image.color = new Color(.025f, .035f, .06f, .82f); image.raycastTarget = name != "Score"; return g;
         }
         private TextMeshProUGUI Label(Transform parent, string name, Vector2 pos, Vector2 size, int fontSize, string text = "") {
             GameObject g = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI)); g.transform.SetParent(parent, false);
@@ -322,7 +322,7 @@ namespace HuntMod.Runtime {
         private Button Button(Transform parent, string name, Vector2 pos, Vector2 size, string text, UnityEngine.Events.UnityAction click) {
             GameObject g = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button)); g.transform.SetParent(parent, false);
             RectTransform r = g.GetComponent<RectTransform>(); r.anchorMin = r.anchorMax = r.pivot = new Vector2(.5f, .5f); r.sizeDelta = size; r.anchoredPosition = pos;
-            Image i = g.GetComponent<Image>(); i.color = new Color(.12f, .32f, .67f, .95f); Button b = g.GetComponent<Button>(); b.targetGraphic = i;
+            Image image = g.GetComponent<Image>(); image.color = new Color(.12f, .32f, .67f, .95f); Button b = g.GetComponent<Button>(); b.targetGraphic = image;
             b.onClick.AddListener(click);
             Label(g.transform, "Text", Vector2.zero, size, 26, text); return b;
         }

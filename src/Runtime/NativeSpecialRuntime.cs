@@ -42,15 +42,15 @@ namespace HuntMod.Runtime
         /// Returns null when the actor has no snapshot record. At and Due both start at now, with a
         /// fresh operation.
         /// </summary>
-        internal static HuntSpecialSignal Signal(SpecialSignalKind kind, int view, Guid identity, Character actor)
+        internal static HuntSpecialSignal Signal(SpecialSignalKind kind, int view, Guid identity, Character body)
         {
             HuntSnapshot s = HuntPropRuntime.State;
-            HuntPlayer record = s == null || actor == null || actor.photonView == null ? null : s.Find(actor.photonView.OwnerActorNr);
+            HuntPlayer record = s == null || body == null || body.photonView == null ? null : s.Find(body.photonView.OwnerActorNr);
             if (record == null) return null;
             double now = PhotonNetwork.Time;
             return new HuntSpecialSignal { Session = s.Session, AuthorityTerm = s.AuthorityTerm, Run = s.Run, Round = s.Round,
                 Stage = s.Stage, StageKey = s.StageKey, Kind = kind, ViewId = view, ItemIdentity = identity,
-                Actor = record.Actor, BodyView = actor.photonView.ViewID, ReviveVersion = record.ReviveVersion,
+                Actor = record.Actor, BodyView = body.photonView.ViewID, ReviveVersion = record.ReviveVersion,
                 Operation = Guid.NewGuid(), At = now, Due = now };
         }
         internal static byte[] Encode(HuntSpecialSignal signal)
@@ -71,46 +71,46 @@ namespace HuntMod.Runtime
         private ScoutCannon cannon;
         private readonly CannonShotWindow window = new CannonShotWindow();
         private readonly HashSet<Guid> requests = new HashSet<Guid>();
-        private double busyUntil, localRequestAt;
+        private double busyUntil, nextLocalRequestAt;
         private HuntSpecialSignal queued;
         private int queuedSender;
-        private bool animation;
+        private bool animating;
         private HuntSpecialSignal hostShot;
         internal bool AllowNativeLight;
         private void Awake() { view = GetComponent<PhotonView>(); cannon = GetComponent<ScoutCannon>(); }
         internal void RequestLight()
         {
-            if (!SpecialNative.Ready || !HuntPropRuntime.Running || PhotonNetwork.LocalPlayer == null || view == null || view.ViewID <= 0 || PhotonNetwork.Time < localRequestAt) return;
+            if (!SpecialNative.Ready || !HuntPropRuntime.Running || PhotonNetwork.LocalPlayer == null || view == null || view.ViewID <= 0 || PhotonNetwork.Time < nextLocalRequestAt) return;
             Character self = SpecialNative.Alive(PhotonNetwork.LocalPlayer.ActorNumber);
             if (self == null || !self.IsLocal) return;
             HuntSpecialSignal signal = SpecialNative.Signal(SpecialSignalKind.CannonRequest, view.ViewID, Guid.Empty, self);
             if (signal == null || !SpecialChecks.Request(HuntPropRuntime.State, signal, signal.Actor, SpecialSignalKind.CannonRequest, true, PhotonNetwork.Time)) return;
             // Allows at most one request per second of network time from this client.
-            localRequestAt = PhotonNetwork.Time + 1;
+            nextLocalRequestAt = PhotonNetwork.Time + 1;
             view.RPC("HuntCannonRequest", RpcTarget.MasterClient, SpecialNative.Encode(signal));
         }
         [PunRPC]
         private void HuntCannonRequest(byte[] bytes, PhotonMessageInfo info)
         {
             if (!PhotonNetwork.IsMasterClient || !SpecialNative.Ready || !HuntPropRuntime.Running || info.Sender == null || view == null || cannon == null) return;
-            HuntSpecialSignal ack = SpecialNative.Decode(bytes);
-            if (ack == null || ack.ViewId != view.ViewID) return;
+            HuntSpecialSignal request = SpecialNative.Decode(bytes);
+            if (request == null || request.ViewId != view.ViewID) return;
             Character body = SpecialNative.Alive(info.Sender.ActorNumber);
             double now = PhotonNetwork.Time;
             // Reach is judged from the host's own copy of the sender's body, and that body must be
             // the one named in the signal.
-            bool inReach = body != null && body.photonView.ViewID == ack.BodyView && InReach(body);
+            bool inReach = body != null && body.photonView.ViewID == request.BodyView && InReach(body);
             // Add rejects a repeated operation. This set is never cleared here, so after 4096
             // distinct operations every later request is refused.
-            if (now < busyUntil || !SpecialChecks.Request(HuntPropRuntime.State, ack, info.Sender.ActorNumber,
-                SpecialSignalKind.CannonRequest, inReach, now) || requests.Count >= 4096 || !requests.Add(ack.Operation)) return;
+            if (now < busyUntil || !SpecialChecks.Request(HuntPropRuntime.State, request, info.Sender.ActorNumber,
+                SpecialSignalKind.CannonRequest, inReach, now) || requests.Count >= 4096 || !requests.Add(request.Operation)) return;
             Transform native = cannon.transform.Find("Cannon");
             Transform entry = native == null ? null : native.Find("Entry");
             if (native == null) return;
-            Vector3 point, dir;
-            ScoutCannonTrajectory.Simulate(entry == null ? native.position : entry.position, native.forward, out point, out dir);
+            Vector3 point, normal;
+            ScoutCannonTrajectory.Simulate(entry == null ? native.position : entry.position, native.forward, out point, out normal);
             // The shot takes its own operation id, distinct from the request's.
-            HuntSpecialSignal shot = ack.Clone(); shot.Kind = SpecialSignalKind.CannonShot;
+            HuntSpecialSignal shot = request.Clone(); shot.Kind = SpecialSignalKind.CannonShot;
             shot.Operation = Guid.NewGuid(); shot.Point = SpecialNative.Position(point); shot.At = now;
             float fire = (float)SpecialNative.FireTime.GetValue(cannon);
             float fall = (float)SpecialNative.FallFor.GetValue(cannon);
@@ -169,7 +169,7 @@ namespace HuntMod.Runtime
                 SpecialNative.FireTime.SetValue(cannon, (float)Math.Max(0, shot.Due - 0.5 - PhotonNetwork.Time));
                 // The flag opens the RPCA_Light prefix only for this synchronous call, so the
                 // native light runs here and nowhere else while the mode runs.
-                AllowNativeLight = true; SpecialNative.Light.Invoke(cannon, null); animation = true;
+                AllowNativeLight = true; SpecialNative.Light.Invoke(cannon, null); animating = true;
             }
             finally { AllowNativeLight = false; SpecialNative.FireTime.SetValue(cannon, original); }
         }
@@ -208,10 +208,10 @@ namespace HuntMod.Runtime
         }
         private void StopAnimation()
         {
-            if (!animation || cannon == null) return;
+            if (!animating || cannon == null) return;
             // Stopping coroutines halts the native fuse; lit and particles are reset by hand after
             // it.
-            animation = false; cannon.StopAllCoroutines();
+            animating = false; cannon.StopAllCoroutines();
             if (SpecialNative.Lit != null) SpecialNative.Lit.SetValue(cannon, false);
             foreach (ParticleSystem child in cannon.GetComponentsInChildren<ParticleSystem>(true)) child.Stop();
         }
@@ -396,7 +396,7 @@ namespace HuntMod.Runtime
                     }
                     Pcm16Wave wave = Pcm16Wave.Decode(bytes);
                     clip = AudioClip.Create("Hunt_" + Resource(kind), wave.Frames, wave.Channels, wave.SampleRate, false);
-                    // PEAK's Mono runtime omits AudioClip.SetData(float[],int) even though the Unity module
+                    // The game's Mono runtime omits AudioClip.SetData(float[],int) even though the Unity module
                     // exposes it. Resolve the exact overload; failing closed preserves VFX and state signals.
                     System.Reflection.MethodInfo setData = typeof(AudioClip).GetMethod("SetData", BindingFlags.Public | BindingFlags.Instance, null,
                         new[] { typeof(float[]), typeof(int) }, null);
