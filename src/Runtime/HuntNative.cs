@@ -265,7 +265,7 @@ namespace HuntMod.Runtime {
         }
         internal static Character DartTarget(Character ch, Action_RaycastDart dart, UnityEngine.Vector3 direction, out UnityEngine.Vector3 end) {
             UnityEngine.Vector3 origin = dart.spawnTransform.position;
-            float distance = 50f;
+            float distance = HuntMod.Core.HuntRules.DartDistance;
             UnityEngine.RaycastHit terrain;
             // The dart range is 50 units, shortened to the first terrain hit. end defaults to that
             // point when no character is hit.

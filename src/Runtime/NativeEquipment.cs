@@ -96,7 +96,7 @@ internal sealed class NativeEquipment
     private static bool Expected(List<BoundWeaponSlot> plan, ItemSlot slot)
     {
         if (slot == null || slot.IsEmpty() || slot.prefab == null || slot.data == null) return false;
-        foreach (BoundWeaponSlot item in plan) if (item.Identity == slot.data.guid && NativeWeaponInventory.ItemId(item.Weapon) == slot.prefab.itemID) return true;
+        foreach (BoundWeaponSlot planned in plan) if (planned.Identity == slot.data.guid && NativeWeaponInventory.ItemId(planned.Weapon) == slot.prefab.itemID) return true;
         return false;
     }
 
@@ -261,30 +261,30 @@ internal sealed class NativeEquipment
         List<BoundWeaponSlot> plan = state.Enabled && !state.FlowOnly ? WeaponLoadout.Plan(state, actor) : new List<BoundWeaponSlot>();
         CleanupVisuals(ch, actor, plan);
         if (!state.Enabled || state.FlowOnly || state.Run < 1 || !baseLoaded) return null;
-        HuntPlayer hp = state.Find(actor);
-        if (hp == null || !hp.Connected) return null;
+        HuntPlayer player = state.Find(actor);
+        if (player == null || !player.Connected) return null;
         // A new round forgets earlier reset versions so they cannot prove this round's reset.
         if (localSession != state.Session || localRun != state.Run || localRound != state.Round)
         { localSession = state.Session; localRun = state.Run; localRound = state.Round; seenReset = provedReset = -1; }
-        if (seenReset != hp.InventoryResetVersion)
+        if (seenReset != player.InventoryResetVersion)
         {
             Cleaning++;
             try
             {
                 // The held item is dropped once per reset version, not every frame.
                 if (ch.data.currentItem != null) { ch.refs.items.DestroyHeldItemRpc(); ch.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.None); }
-                seenReset = hp.InventoryResetVersion;
+                seenReset = player.InventoryResetVersion;
             }
             finally { Cleaning--; }
         }
-        if (provedReset != hp.InventoryResetVersion && Empty(ch.player)) provedReset = hp.InventoryResetVersion;
+        if (provedReset != player.InventoryResetVersion && Empty(ch.player)) provedReset = player.InventoryResetVersion;
         Item held = ch.data.currentItem;
         if (Known(held, out Bond bond)) Configure(held, bond);
         // The inventory version is reported only after emptiness was proved for the current reset.
         // The loadout version also requires the slots to match; -1 means not reached.
         return new HuntEffectReceipt { Session = state.Session, AuthorityTerm = state.AuthorityTerm, Run = state.Run, Round = state.Round, Stage = state.Stage,
-            InventoryVersion = provedReset == hp.InventoryResetVersion ? provedReset : -1,
-            LoadoutVersion = provedReset == hp.InventoryResetVersion && Matches(state, actor) ? hp.LoadoutVersion : -1,
+            InventoryVersion = provedReset == player.InventoryResetVersion ? provedReset : -1,
+            LoadoutVersion = provedReset == player.InventoryResetVersion && Matches(state, actor) ? player.LoadoutVersion : -1,
             ReviveVersion = -1 };
     }
 
@@ -305,9 +305,9 @@ internal sealed class NativeEquipment
         item.UIData.canPocket = true;
         // -1 on uses and fuel marks the weapon as unlimited.
         item.totalUses = -1;
-        var data = item.GetData<OptionableIntItemData>(DataEntryKey.Fuel);
-        data.HasData = true;
-        data.Value = -1;
+        var fuel = item.GetData<OptionableIntItemData>(DataEntryKey.Fuel);
+        fuel.HasData = true;
+        fuel.Value = -1;
         item.usingTimePrimary = 1f;
         if (bond.Weapon == HuntWeapon.Knife)
         {
@@ -318,7 +318,7 @@ internal sealed class NativeEquipment
         }
         Action_RaycastDart dart = item.GetComponentInChildren<Action_RaycastDart>(true);
         // Dart range becomes 50 and hits apply no afflictions.
-        if (dart != null) { dart.maxDistance = 50f; dart.afflictionsOnHit = NoAfflictions; }
+        if (dart != null) { dart.maxDistance = HuntRules.DartDistance; dart.afflictionsOnHit = NoAfflictions; }
     }
 
     /// <summary>

@@ -35,7 +35,7 @@ namespace HuntMod.Runtime
                 PlayExplosionVisual(position);
                 CannonAudio.PlayAt(position);
                 bool affected = ApplyLocalKnockback(position);
-                HuntItemLog.Info("[hunt-item][boom] 爆炸 @ " + position.ToString("0.00") + " 半径 " + 10f.ToString("0.#") + " 击退 " + 650f.ToString("0.#") + " 伤害 0 本机在圈内=" + affected);
+                HuntItemLog.Info("[hunt-item][boom] 爆炸 @ " + position.ToString("0.00") + " 半径 " + CannonTuning.BlastRadius.ToString("0.#") + " 击退 " + CannonTuning.BlastKnockback.ToString("0.#") + " 伤害 0 本机在圈内=" + affected);
             }
             catch (Exception e)
             {
@@ -149,7 +149,7 @@ namespace HuntMod.Runtime
 
             Vector3 delta = character.Center - position;
             float distance = delta.magnitude;
-            float radius = 10f;
+            float radius = CannonTuning.BlastRadius;
             if (distance > radius) return false;
             // The push falls off linearly. At 4 of 10 m the factor is 0.6 and the push strength is
             // 390.
@@ -162,7 +162,7 @@ namespace HuntMod.Runtime
             // Adding the upward bias before normalising lifts the push. A flat outward (1,0,0)
             // becomes about (0.86,0.51,0), roughly 31° up.
             Vector3 direction = outward + Vector3.up * 0.6f;
-            Vector3 force = direction.normalized * (650f * factor);
+            Vector3 force = direction.normalized * (CannonTuning.BlastKnockback * factor);
             bool nativeAccepted = TryNativeAddForce(character, force);
             if (!nativeAccepted)
             {
@@ -176,8 +176,8 @@ namespace HuntMod.Runtime
                 }
             }
             // The fall is applied whichever push path ran, and its result is not checked.
-            TryNativeFall(character, 1f);
-            HuntItemLog.Info("[hunt-item][boom] 本机击退：距离 " + distance.ToString("0.00") + " 米，系数 " + factor.ToString("0.00") + "，力度 " + (650f * factor).ToString("0.0") + (nativeAccepted ? "（原生 Character.AddForce）" : "（刚体兜底）") + " + 摔倒 " + 1f.ToString("0.##") + " 秒");
+            TryNativeFall(character, CannonTuning.FallSeconds);
+            HuntItemLog.Info("[hunt-item][boom] 本机击退：距离 " + distance.ToString("0.00") + " 米，系数 " + factor.ToString("0.00") + "，力度 " + (CannonTuning.BlastKnockback * factor).ToString("0.0") + (nativeAccepted ? "（原生 Character.AddForce）" : "（刚体兜底）") + " + 摔倒 " + CannonTuning.FallSeconds.ToString("0.##") + " 秒");
             return true;
         }
 

@@ -189,13 +189,13 @@ namespace HuntMod.Runtime
             Points.Add(start);
             land = start + direction * 20f;
             normal = Vector3.up;
-            const float dt = 0.03f;
-            const int steps = 600;
-            const float maxDistance = 400f;
+            const float dt = CannonTuning.SimStep;
+            const int steps = CannonTuning.SimMaxSteps;
+            const float maxDistance = CannonTuning.SimMaxRange;
             float g = Mathf.Abs(Physics.gravity.y);
             // Gravity under 1 is treated as unset, and 9.81 is used instead.
             if (g < 1f) g = 9.81f;
-            Vector3 velocity = direction * 50f;
+            Vector3 velocity = direction * CannonTuning.MuzzleSpeed;
             Vector3 pos = start;
             for (int i = 0; i < steps; i++)
             {
@@ -240,8 +240,8 @@ namespace HuntMod.Runtime
         private static void DrawDashed()
         {
             int used = 0;
-            const float dash = 0.12f;
-            const float gap = 0.1f;
+            const float dash = CannonTuning.DashLength;
+            const float gap = CannonTuning.DashGap;
             bool drawing = true;
             float phase = 0f;
             for (int i = 1; i < Points.Count; i++)
@@ -298,7 +298,7 @@ namespace HuntMod.Runtime
             dash.transform.rotation = Quaternion.FromToRotation(Vector3.up, diff / length);
             // Unity's cylinder primitive is 2 units tall and 1 wide. A Y scale of length × 0.5
             // makes it span the segment, and 0.02 makes it 0.02 thick.
-            dash.transform.localScale = new Vector3(0.02f, length * 0.5f, 0.02f);
+            dash.transform.localScale = new Vector3(CannonTuning.DashThickness, length * 0.5f, CannonTuning.DashThickness);
         }
 
         private static GameObject DashAt(int index)
@@ -319,7 +319,7 @@ namespace HuntMod.Runtime
             // the dashes.
             try { UnityEngine.Object.Destroy(dash.GetComponent<Collider>()); } catch { }
             dash.transform.SetParent(_root.transform, true);
-            if (_dashMaterial == null) _dashMaterial = MakeMaterial(0.95f);
+            if (_dashMaterial == null) _dashMaterial = MakeMaterial(CannonTuning.DashAlpha);
             if (_dashMaterial != null)
             {
                 Renderer r = dash.GetComponent<Renderer>();
@@ -338,7 +338,7 @@ namespace HuntMod.Runtime
                 _marker.name = "HuntMod_CannonMarker";
                 try { UnityEngine.Object.Destroy(_marker.GetComponent<Collider>()); } catch { }
                 _marker.transform.SetParent(_root.transform, true);
-                if (_markerMaterial == null) _markerMaterial = MakeMaterial(0.35f);
+                if (_markerMaterial == null) _markerMaterial = MakeMaterial(CannonTuning.MarkerAlpha);
                 if (_markerMaterial != null)
                 {
                     Renderer r = _marker.GetComponent<Renderer>();
@@ -404,6 +404,6 @@ namespace HuntMod.Runtime
         /// <summary>
         /// Capacity matches the step count of Simulate.
         /// </summary>
-        private static readonly List<Vector3> Points = new List<Vector3>(600);
+        private static readonly List<Vector3> Points = new List<Vector3>(CannonTuning.SimMaxSteps);
     }
 }
