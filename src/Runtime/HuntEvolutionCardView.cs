@@ -26,7 +26,7 @@ namespace HuntMod.Runtime
             Rect = GetComponent<RectTransform>(); group = GetComponent<CanvasGroup>(); if (group == null) group = gameObject.AddComponent<CanvasGroup>();
             edge = GetComponent<Outline>(); if (edge == null) edge = gameObject.AddComponent<Outline>();
             edge.effectDistance = new Vector2(3f, -3f); edge.useGraphicAlpha = true;
-            // Staggers entrances by 0.07 s per index; card 3 starts 0.21 s after card 0.
+            // Staggers entrances by 0.07 s per index; card 2 starts 0.14 s after card 0.
             Home = home; appearAt = Time.unscaledTime + index * .07f; hovered = Selected = OtherSelected = false; scale = 1f; lift = dim = 0f;
             // Keeps the card invisible until Update fades it in.
             group.alpha = 0f;

@@ -26,7 +26,7 @@ namespace HuntMod.Runtime {
   internal static void BeforeCinematic() { if(active==null)return;active.window.Skip(HuntApi.Plugin==null?null:HuntApi.Plugin.CurrentView);active.Hide(); }
   void LateUpdate() {
    HuntPlugin plugin=HuntApi.Plugin;HuntSnapshot s=plugin==null?null:plugin.CurrentView;PeakHandler handler=Singleton<PeakHandler>.Instance;
-   bool applied=NativeOpen || (handler!=null && handler.isPlayingCinematic), visible=window.Visible(s,PhotonNetwork.Time,applied);
+   bool cinematic=NativeOpen || (handler!=null && handler.isPlayingCinematic), visible=window.Visible(s,PhotonNetwork.Time,cinematic);
    // Any failed condition hides the banner and resets the layout timer, so the next opening lays
    // out immediately.
    if(!visible || plugin==null||!plugin.isActiveAndEnabled||!plugin.Fresh||!PhotonNetwork.InRoom||handler==null || !handler.summonedHelicopter || !NativeFinaleTracker.CurrentMap(s)){Hide();return;}
@@ -60,7 +60,7 @@ namespace HuntMod.Runtime {
    rect=panel.GetComponent<RectTransform>();rect.anchorMin=rect.anchorMax=rect.pivot=Vector2.zero;
    GameObject background=new GameObject("WideSoftBackdrop",typeof(RectTransform),typeof(Image));background.transform.SetParent(panel.transform,false);
    RectTransform backgroundRect=background.GetComponent<RectTransform>();backgroundRect.anchorMin=Vector2.zero;backgroundRect.anchorMax=Vector2.one;backgroundRect.offsetMin=backgroundRect.offsetMax=Vector2.zero;
-   Image mask=background.GetComponent<Image>();mask.sprite=Backdrop();mask.raycastTarget=false;
+   Image backdrop=background.GetComponent<Image>();backdrop.sprite=Backdrop();backdrop.raycastTarget=false;
    title=Label(panel.transform,"Winner",font);score=Label(panel.transform,"TotalScore",font);score.richText=true;
    heading=Label(panel.transform,"ModeHeading",font);heading.text="猎人模式 · 最终结果";heading.fontSize=24f;heading.rectTransform.sizeDelta=new Vector2(800,38);heading.rectTransform.anchoredPosition=new Vector2(0,120f);
    rule=Label(panel.transform,"ScoringRule",font);rule.text="末关计 1 分 · 累计总分决定胜负";rule.fontSize=24f;rule.color=new Color(.78f,.82f,.80f);rule.rectTransform.sizeDelta=new Vector2(1000,40);rule.rectTransform.anchoredPosition=new Vector2(0,-42f);

@@ -79,7 +79,7 @@ namespace HuntMod.Runtime {
   }
   internal static IEnumerator Register(BepInPlugin metadata) {
    // The flag is never reset, so this coroutine runs at most once per session.
-   if(registering)yield break;registering=true;float warn=0;
+   if(registering)yield break;registering=true;float nextWarnAt=0;
    while(!Ready) {
     try {
      foreach(Item candidate in UnityEngine.Resources.FindObjectsOfTypeAll<Item>()) {
@@ -90,7 +90,7 @@ namespace HuntMod.Runtime {
       if(sources[1]==null&&candidate.name.Replace(" ","").IndexOf("ScoutEffigy",StringComparison.OrdinalIgnoreCase)>=0)sources[1]=candidate;
      }
      for(int i=0;i<2;i++)if(prefabs[i]==null&&sources[i]!=null)prefabs[i]=Create(sources[i],(HuntSpecialKind)i,metadata);
-    } catch(Exception error) { if(Time.unscaledTime>=warn) { warn=Time.unscaledTime+10f;HuntItemLog.Warn("[hunt-special] registration waiting: "+error.Message); } }
+    } catch(Exception error) { if(Time.unscaledTime>=nextWarnAt) { nextWarnAt=Time.unscaledTime+10f;HuntItemLog.Warn("[hunt-special] registration waiting: "+error.Message); } }
     if(Ready)break;yield return new WaitForSecondsRealtime(1f);
    }
    HuntItemLog.Info("[hunt-special] registered Italian cannon and regression statue; placed cannon marker is part of network prefab");

@@ -58,8 +58,8 @@ namespace HuntMod.Runtime
     {
         internal enum Intent { Flow, EvolutionModal }
         private static readonly HashSet<Intent> claims = new HashSet<Intent>();
-        private static bool visible;
-        private static CursorLockMode lockState;
+        private static bool savedVisible;
+        private static CursorLockMode savedLockState;
 
         /// <summary>
         /// The owners call this every frame, so a standing claim frees the cursor again even if the
@@ -71,10 +71,10 @@ namespace HuntMod.Runtime
             if (value) claims.Add(requester); else claims.Remove(requester);
             if (claims.Count > 0)
             {
-                if (!claimed) { visible = Cursor.visible; lockState = Cursor.lockState; }
+                if (!claimed) { savedVisible = Cursor.visible; savedLockState = Cursor.lockState; }
                 Cursor.visible = true; Cursor.lockState = CursorLockMode.None;
             }
-            else if (claimed) { Cursor.visible = visible; Cursor.lockState = lockState; }
+            else if (claimed) { Cursor.visible = savedVisible; Cursor.lockState = savedLockState; }
         }
     }
 

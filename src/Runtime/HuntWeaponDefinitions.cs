@@ -47,11 +47,11 @@ namespace HuntMod.Runtime {
   }
   internal static IEnumerator Register(BepInPlugin metadata) {
    // The flag is never reset, so this coroutine runs at most once per session.
-   if(registering)yield break;registering=true;float warn=0;
+   if(registering)yield break;registering=true;float nextWarnAt=0;
    while(!Ready) {
     try {
      for(int i=0;i<2;i++) { Item source; if(prefabs[i]==null&&ItemDatabase.TryGetItem(ids[i],out source)&&Fits(source,(HuntWeapon)i))prefabs[i]=Create(source,(HuntWeapon)i,metadata); }
-    } catch(Exception error) { if(Time.unscaledTime>=warn) { warn=Time.unscaledTime+10f;HuntItemLog.Warn("[hunt-weapon] registration waiting: "+error.Message); } }
+    } catch(Exception error) { if(Time.unscaledTime>=nextWarnAt) { nextWarnAt=Time.unscaledTime+10f;HuntItemLog.Warn("[hunt-weapon] registration waiting: "+error.Message); } }
     if(Ready)break;yield return new WaitForSecondsRealtime(1f);
    }
    HuntItemLog.Info("[hunt-weapon] registered hunting knife and hunter blowgun");

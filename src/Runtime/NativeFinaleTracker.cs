@@ -157,7 +157,7 @@ namespace HuntMod.Runtime
             // The finally block clears executing even if LightFlare throws.
             executing = req.Flare; try { req.Flare.LightFlare(); } finally { executing = null; }
             // Completed is sent only when the item is actually lit afterwards.
-            if (!Lit(item)) return; // real native rejection, never a sent-light credit
+            if (!Lit(item)) return;
             // Completed keeps the request's RequestId but takes a fresh Sequence.
             var done = req.Signal.Clone(); done.Kind = FlareSignalKind.Completed; done.Sequence = ++sequence; HuntApi.Plugin.SendFlare(done, Master);
         }
@@ -179,13 +179,13 @@ namespace HuntMod.Runtime
 
         internal void SummitTitle(MountainProgressHandler handler, MountainProgressHandler.ProgressPoint point, bool display)
         {
-            var s = State; var local = Character.localCharacter;
+            var s = State; var ch = Character.localCharacter;
             // Only a displayed final point counts, and not within the first 2 seconds of game
             // time.
-            if (!Running || !display || Time.time <= 2f || !CurrentMap(s) || handler == null || handler.progressPoints == null || handler.progressPoints.Length == 0 || !ReferenceEquals(point, handler.progressPoints[handler.progressPoints.Length - 1]) || local == null || local.data == null || local.data.dead || local.warping || local.photonView == null) return;
+            if (!Running || !display || Time.time <= 2f || !CurrentMap(s) || handler == null || handler.progressPoints == null || handler.progressPoints.Length == 0 || !ReferenceEquals(point, handler.progressPoints[handler.progressPoints.Length - 1]) || ch == null || ch.data == null || ch.data.dead || ch.warping || ch.photonView == null) return;
             if (!SummitRules.CanEnter(s, Me, true)) return;
             // The host matches this view id against the sender's character.
-            HuntApi.Plugin.SendFlare(Signal(s, FlareSignalKind.Summit, Guid.Empty, local.photonView.ViewID), Master);
+            HuntApi.Plugin.SendFlare(Signal(s, FlareSignalKind.Summit, Guid.Empty, ch.photonView.ViewID), Master);
         }
 
         static void Protect(int actor, HuntSnapshot s)

@@ -39,7 +39,7 @@ internal sealed class HuntBallFlight:MonoBehaviour{
   // Dead, warping or viewless characters count as no target, so actor is 0. The hit only has an
   // effect if the host accepted it, the thrower is not awaiting revive, and the target is not
   // protected at this time.
-  if(target!=null&&(target.data==null||target.data.dead||target.warping||target.photonView==null))target=null;var state=HuntPropRuntime.State;var actor=target==null?0:target.photonView.OwnerActorNr;var result=thrown?HuntApi.HostBallImpact(thrower.photonView.OwnerActorNr,actor,Kind,Item.data.guid,state.StageKey):null;var signal=HuntPropRuntime.Signal(PropSignalKind.BallImpact,Item.photonView.ViewID,Item.data.guid);var protectedTarget=actor==0?null:HuntPropRuntime.State.Find(actor);var throwerState=thrown?HuntPropRuntime.State.Find(thrower.photonView.OwnerActorNr):null;if(target!=null&&protectedTarget!=null){signal.TargetActor=actor;signal.TargetView=target.photonView.ViewID;signal.TargetReviveVersion=protectedTarget.ReviveVersion;signal.Affect=result!=null&&result.Accepted&&throwerState!=null&&!throwerState.PendingRevive&&!HuntPropRuntime.State.Protected(actor,PhotonNetwork.Time);}
+  if(target!=null&&(target.data==null||target.data.dead||target.warping||target.photonView==null))target=null;var state=HuntPropRuntime.State;var actor=target==null?0:target.photonView.OwnerActorNr;var result=thrown?HuntApi.HostBallImpact(thrower.photonView.OwnerActorNr,actor,Kind,Item.data.guid,state.StageKey):null;var signal=HuntPropRuntime.Signal(PropSignalKind.BallImpact,Item.photonView.ViewID,Item.data.guid);var targetState=actor==0?null:HuntPropRuntime.State.Find(actor);var throwerState=thrown?HuntPropRuntime.State.Find(thrower.photonView.OwnerActorNr):null;if(target!=null&&targetState!=null){signal.TargetActor=actor;signal.TargetView=target.photonView.ViewID;signal.TargetReviveVersion=targetState.ReviveVersion;signal.Affect=result!=null&&result.Accepted&&throwerState!=null&&!throwerState.PendingRevive&&!HuntPropRuntime.State.Protected(actor,PhotonNetwork.Time);}
   // Spent is set before the RPC so further contacts from the same ball send nothing more.
   spent=true;Item.photonView.RPC("HuntBallImpact",RpcTarget.All,HuntPropRuntime.Encode(signal));if(HuntApi.Plugin!=null)HuntApi.Plugin.Note("[hunt-ball] host impact source=native-collision kind="+Kind+" item="+Item.data.guid+" target="+actor+" speed="+speed.ToString("0.0")+" threshold="+breakable.minBreakVelocity.ToString("0.0"));
  }
@@ -47,7 +47,7 @@ internal sealed class HuntBallFlight:MonoBehaviour{
  /// Received stops a repeated RPC from applying effects twice. The signal must name this ball's
  /// guid.
  /// </summary>
- [PunRPC] void HuntBallImpact(byte[]bytes,PhotonMessageInfo info){if(received||Item==null||Item.photonView==null||Item.data==null)return;var signal=HuntPropRuntime.Decode(bytes,info,PropSignalKind.BallImpact,Item.photonView.ViewID);if(signal==null||signal.ItemIdentity!=Item.data.guid)return;received=spent=true;var local=Character.localCharacter;var protection=NativeFlowAdapter.Active==null?null:NativeFlowAdapter.Active.Status;effects.Apply(HuntPropRuntime.State,signal,Kind,local,protection!=null&&protection.DamageProtected(local),PhotonNetwork.Time);
+ [PunRPC] void HuntBallImpact(byte[]bytes,PhotonMessageInfo info){if(received||Item==null||Item.photonView==null||Item.data==null)return;var signal=HuntPropRuntime.Decode(bytes,info,PropSignalKind.BallImpact,Item.photonView.ViewID);if(signal==null||signal.ItemIdentity!=Item.data.guid)return;received=spent=true;var local=Character.localCharacter;var status=NativeFlowAdapter.Active==null?null:NativeFlowAdapter.Active.Status;effects.Apply(HuntPropRuntime.State,signal,Kind,local,status!=null&&status.DamageProtected(local),PhotonNetwork.Time);
   var breakable=Item.GetComponentInChildren<Breakable>(true);
   // Debris is scaled by BreakScale and has its colliders off, so it cannot hit anything. It is
   // destroyed after 5 seconds.
@@ -64,7 +64,7 @@ internal sealed class HuntBallFlight:MonoBehaviour{
 [HarmonyPatch(typeof(Breakable),"OnCollisionEnter")]internal static class HuntBallNativeBreakGate{private static bool Prefix(Breakable __instance,Collision collision){var flight=__instance.GetComponentInParent<HuntBallFlight>();if(flight==null||!HuntPropRuntime.Running)return true;flight.Collision(collision);return false;}}
 public sealed class Action_HuntMedicine:ItemAction{static readonly NativeMedicineEffects effects=new NativeMedicineEffects();public override void RunAction(){var character=base.character;var state=HuntPropRuntime.State;if(!HuntPropRuntime.Running||character==null||!character.IsLocal||character.data==null||character.data.dead||character.warping||character.refs==null||character.refs.afflictions==null||!HuntPropRuntime.Is(item,out var kind)||item.data==null||!effects.Apply(state,item.data.guid,kind,character))return;if(HuntApi.Plugin!=null)HuntApi.Plugin.Note("[hunt-medicine] native consumed kind="+kind+" item="+item.data.guid);}}
 internal sealed class HuntPitonLife:MonoBehaviour{
- public ClimbHandle Handle;public ShittyPiton NativePiton;PhotonView view;readonly PitonHangBudget budget=new PitonHangBudget();bool sent,broken,crackSent,crackRequested;byte[]pendingBreak,pendingCrack;PhotonMessageInfo pendingInfo,pendingCrackInfo;
+ public ClimbHandle Handle;public ShittyPiton NativePiton;PhotonView view;readonly PitonHangBudget budget=new PitonHangBudget();bool sent,broken,cracking,crackRequested;byte[]pendingBreak,pendingCrack;PhotonMessageInfo pendingBreakInfo,pendingCrackInfo;
  void Start(){view=GetComponent<PhotonView>();if(Handle==null)Handle=GetComponentInChildren<ClimbHandle>(true);if(NativePiton==null)NativePiton=GetComponentInChildren<ShittyPiton>(true);if(Handle!=null){Handle.onHangStart+=OnHang;Handle.onHangStop+=OnStop;}}
  /// <summary>
  /// Only the host tracks hanging. A null character counts as not hanging.
@@ -74,10 +74,10 @@ internal sealed class HuntPitonLife:MonoBehaviour{
  void Update(){
   // Buffered crack and break packets can arrive before the local state accepts them. They are kept
   // and retried each frame until Decode passes.
-  if(pendingCrack!=null&&!crackSent&&HuntPropRuntime.Decode(pendingCrack,pendingCrackInfo,PropSignalKind.PitonBreak,view==null?0:view.ViewID)!=null){pendingCrack=null;ApplyCrack();}
-  if(pendingBreak!=null&&!broken&&HuntPropRuntime.Decode(pendingBreak,pendingInfo,PropSignalKind.PitonBreak,view==null?0:view.ViewID)!=null){pendingBreak=null;ApplyBreak();}
-  if(NativePropBindings.PitonCracking(NativePiton))crackSent=true;
-  if(crackSent&&!broken)NativePropBindings.GrowPitonCrack(NativePiton);
+  if(pendingCrack!=null&&!cracking&&HuntPropRuntime.Decode(pendingCrack,pendingCrackInfo,PropSignalKind.PitonBreak,view==null?0:view.ViewID)!=null){pendingCrack=null;ApplyCrack();}
+  if(pendingBreak!=null&&!broken&&HuntPropRuntime.Decode(pendingBreak,pendingBreakInfo,PropSignalKind.PitonBreak,view==null?0:view.ViewID)!=null){pendingBreak=null;ApplyBreak();}
+  if(NativePropBindings.PitonCracking(NativePiton))cracking=true;
+  if(cracking&&!broken)NativePropBindings.GrowPitonCrack(NativePiton);
   if(broken||sent||view==null||Handle==null)return;
   // Off the host, or while the mode is not running, the budget is paused instead of spent.
   if(!PhotonNetwork.IsMasterClient||!HuntPropRuntime.Running){budget.Pause(PhotonNetwork.Time);return;}
@@ -88,7 +88,7 @@ internal sealed class HuntPitonLife:MonoBehaviour{
   if(budget.Broken){sent=true;view.RPC("HuntPitonBreak",RpcTarget.AllBuffered,HuntPropRuntime.Encode(HuntPropRuntime.Signal(PropSignalKind.PitonBreak,view.ViewID,Guid.Empty)));}
  }
  [PunRPC] void HuntPitonCrack(byte[]bytes,PhotonMessageInfo info){
-  if(crackSent)return;
+  if(cracking)return;
   if(view==null)view=GetComponent<PhotonView>();
   // Only packets from the master client for this view get past here, so nothing else can fill the
   // pending slot.
@@ -96,13 +96,13 @@ internal sealed class HuntPitonLife:MonoBehaviour{
   if(HuntPropRuntime.Decode(bytes,info,PropSignalKind.PitonBreak,view.ViewID)==null){pendingCrack=bytes;pendingCrackInfo=info;return;}
   ApplyCrack();
  }
- void ApplyCrack(){if(NativePiton==null)NativePiton=GetComponentInChildren<ShittyPiton>(true);crackSent=true;NativePropBindings.StartPitonCrack(NativePiton);}
+ void ApplyCrack(){if(NativePiton==null)NativePiton=GetComponentInChildren<ShittyPiton>(true);cracking=true;NativePropBindings.StartPitonCrack(NativePiton);}
  [PunRPC] void HuntPitonBreak(byte[]bytes,PhotonMessageInfo info){
   if(broken)return;if(view==null)view=GetComponent<PhotonView>();
   if(Handle==null)Handle=GetComponentInChildren<ClimbHandle>(true);
   if(view==null||info.Sender==null||!info.Sender.IsMasterClient||!WireCodec.TryDecode(bytes,out var packet)||packet.Kind!=PacketKind.Prop||packet.Prop.Kind!=PropSignalKind.PitonBreak||packet.Prop.ViewId!=view.ViewID)return;
   if(HuntPropRuntime.Decode(bytes,info,PropSignalKind.PitonBreak,view.ViewID)==null){
-   pendingBreak=bytes;pendingInfo=info;return;
+   pendingBreak=bytes;pendingBreakInfo=info;return;
   }
   ApplyBreak();
  }
