@@ -39,44 +39,44 @@ internal static class HuntBallTrajectory
             return;
         }
 
-        var launch_direction = thrower.data.lookDirection;
-        if (launch_direction.sqrMagnitude < 0.0001f)
+        var launchDirection = thrower.data.lookDirection;
+        if (launchDirection.sqrMagnitude < 0.0001f)
         {
             HideAll();
             return;
         }
-        launch_direction.Normalize();
+        launchDirection.Normalize();
 
         // 按原生的 throwChargeLevel 在最小/最大投掷力之间插值。
         var items = thrower.refs.items;
         float charge = Mathf.Clamp01(items.throwChargeLevel);
         // Zero charge adds no throw force, so the arc follows only the ball's current velocity.
-        float charge_force = charge > 0f
+        float chargeForce = charge > 0f
             ? Mathf.Lerp(items.minThrowForce, items.maxThrowForce, charge)
             : 0f;
-        float item_multiplier = ball.throwForceMultiplier;
-        if (float.IsNaN(item_multiplier) || float.IsInfinity(item_multiplier)) item_multiplier = 1f;
+        float itemMultiplier = ball.throwForceMultiplier;
+        if (float.IsNaN(itemMultiplier) || float.IsInfinity(itemMultiplier)) itemMultiplier = 1f;
 
         var collider = ball.GetComponent<SphereCollider>();
-        Vector3 collider_center = collider == null ? ball.transform.position
+        Vector3 colliderCenter = collider == null ? ball.transform.position
             : ball.transform.TransformPoint(collider.center);
-        Vector3 simulation_origin = ball.transform.position + Vector3.down * 0.2f;
-        float launch_radius = Radius(ball);
+        Vector3 simulationOrigin = ball.transform.position + Vector3.down * 0.2f;
+        float launchRadius = Radius(ball);
 
         // Example: min force 10, max 30 and charge 0.5 give 20; half of that times a multiplier of
         // 1 adds 10 m/s along the look direction.
-        Vector3 initial_velocity = ball.rig.linearVelocity
-            + launch_direction * (charge_force * 0.5f * item_multiplier);
+        Vector3 initialVelocity = ball.rig.linearVelocity
+            + launchDirection * (chargeForce * 0.5f * itemMultiplier);
         Vector3 end;
         Vector3 normal;
 
-        bool hit = Simulate(thrower, ball, simulation_origin, initial_velocity, ball.rig.linearDamping, launch_radius, out end, out normal);
+        bool hit = Simulate(thrower, ball, simulationOrigin, initialVelocity, ball.rig.linearDamping, launchRadius, out end, out normal);
 
         EnsureVisuals();
         Color tint = ColorFor(kind);
         // The arc is drawn from the collider center, while the simulation starts 0.2 m below the
         // ball's pivot.
-        DrawArc(tint, collider_center, launch_direction, launch_radius + 0.04f);
+        DrawArc(tint, colliderCenter, launchDirection, launchRadius + 0.04f);
         // Without a hit the ring hides, but the arc still shows up to where the simulation
         // stopped.
         if (hit)
@@ -93,7 +93,7 @@ internal static class HuntBallTrajectory
         {
             nextLogAt = Time.unscaledTime + 2f;
             HuntItemLog.Info("[hunt-ball][aim] kind=" + kind + " charge=" + charge.ToString("0.00")
-                + " speed=" + initial_velocity.magnitude.ToString("0.0") + " endpoint=" + end.ToString("0.0")
+                + " speed=" + initialVelocity.magnitude.ToString("0.0") + " endpoint=" + end.ToString("0.0")
                 + " hit=" + hit);
         }
     }
@@ -181,8 +181,8 @@ internal static class HuntBallTrajectory
                     // NonAlloc results are not sorted by distance.
                     if (collider.GetComponentInParent<Item>() == ball) continue;
 
-                    var owned_by = collider.GetComponentInParent<Character>();
-                    if (owned_by == thrower) continue;
+                    var hitCharacter = collider.GetComponentInParent<Character>();
+                    if (hitCharacter == thrower) continue;
                     if (hits[i].distance < best) { best = hits[i].distance; hit = hits[i]; }
                 }
 
@@ -248,9 +248,9 @@ internal static class HuntBallTrajectory
 
         if (arc == null)
         {
-            var arc_go = new GameObject("DashedArc");
-            arc_go.transform.SetParent(root.transform, false);
-            arc = arc_go.AddComponent<LineRenderer>();
+            var arcObject = new GameObject("DashedArc");
+            arcObject.transform.SetParent(root.transform, false);
+            arc = arcObject.AddComponent<LineRenderer>();
             Configure(arc, 0.045f, arcMaterial);
             // Tile mode repeats the texture by world length, so dashes keep their size however
             // long the arc is.
@@ -258,9 +258,9 @@ internal static class HuntBallTrajectory
         }
         if (landing == null)
         {
-            var ring_go = new GameObject("LandingRing");
-            ring_go.transform.SetParent(root.transform, false);
-            landing = ring_go.AddComponent<LineRenderer>();
+            var ringObject = new GameObject("LandingRing");
+            ringObject.transform.SetParent(root.transform, false);
+            landing = ringObject.AddComponent<LineRenderer>();
             Configure(landing, 0.035f, landingMaterial);
             landing.loop = true;
             // Fixed count; PlaceLanding writes exactly RingSegments positions each frame.
@@ -304,7 +304,7 @@ internal static class HuntBallTrajectory
 
     private static Color ColorFor(HuntPropKind kind)
     {
-        if (kind == default(HuntPropKind)) return new Color(0.77f, 0.3f, 0.86f);
+        if (kind == HuntPropKind.PoisonBall) return new Color(0.77f, 0.3f, 0.86f);
         if (kind == HuntPropKind.SoilBall) return new Color(0.9f, 0.7f, 0.28f);
         return new Color(0.38f, 0.78f, 0.98f);
     }

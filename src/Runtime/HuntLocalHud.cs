@@ -58,9 +58,9 @@ namespace HuntMod.Runtime
         private static readonly Color SurvivorAuraColor = new Color(0.43f, 0.86f, 0.54f, 1f);
         private readonly List<Sprite> auraSprites = new List<Sprite>();
         private GameObject root, knife, dart, hunterAura, survivorAura;
-        private TextMeshProUGUI knifeCountdown, countdown, slowed, climbCost;
+        private TextMeshProUGUI knifeCountdown, dartCountdown, slowed, climbCost;
         private TextMeshProUGUI hunterAuraLabel, survivorAuraLabel;
-        private Image knifeRemaining, remaining, hunterAuraProgress, survivorAuraProgress;
+        private Image knifeRemaining, dartRemaining, hunterAuraProgress, survivorAuraProgress;
         private Texture2D ringTexture;
         private Sprite ringSprite;
         private bool warned;
@@ -92,7 +92,7 @@ namespace HuntMod.Runtime
                 hunterAura.SetActive(view.HunterAura); survivorAura.SetActive(view.SurvivorAura);
                 // Text is assigned only when it changes, so steady frames leave the labels alone.
                 if (view.Knife) { knifeRemaining.fillAmount = view.KnifeProgress; if (knifeCountdown.text != view.KnifeText) knifeCountdown.text = view.KnifeText; }
-                if (view.Dart) { remaining.fillAmount = view.DartProgress; if (countdown.text != view.DartText) countdown.text = view.DartText; }
+                if (view.Dart) { dartRemaining.fillAmount = view.DartProgress; if (dartCountdown.text != view.DartText) dartCountdown.text = view.DartText; }
                 if (view.HunterAura) hunterAuraProgress.fillAmount = view.HunterAuraProgress;
                 if (view.SurvivorAura) survivorAuraProgress.fillAmount = view.SurvivorAuraProgress;
                 slowed.gameObject.SetActive(view.Slowed);
@@ -129,11 +129,11 @@ namespace HuntMod.Runtime
             // parent to dart, so dart must already exist.
             MakeRing();
             Ring("ObsidianTrack", new Color(Obsidian.r, Obsidian.g, Obsidian.b, 40f / 255f));
-            remaining = Ring("CooldownRemaining", Obsidian);
-            remaining.type = Image.Type.Filled; remaining.fillMethod = Image.FillMethod.Radial360; remaining.fillOrigin = (int)Image.Origin360.Top; remaining.fillClockwise = true;
+            dartRemaining = Ring("CooldownRemaining", Obsidian);
+            dartRemaining.type = Image.Type.Filled; dartRemaining.fillMethod = Image.FillMethod.Radial360; dartRemaining.fillOrigin = (int)Image.Origin360.Top; dartRemaining.fillClockwise = true;
             // Top-centre anchor with y -48 centres the label on the 96 px ring.
-            countdown = Label(dart.transform, "Seconds", new Vector2(.5f, 1f), new Vector2(0f, -48f), new Vector2(96f, 44f), RingFontSize);
-            countdown.color = Color.white;
+            dartCountdown = Label(dart.transform, "Seconds", new Vector2(.5f, 1f), new Vector2(0f, -48f), new Vector2(96f, 44f), RingFontSize);
+            dartCountdown.color = Color.white;
 
             knife = new GameObject("KnifeCooldown", typeof(RectTransform));
             knife.transform.SetParent(root.transform, false);

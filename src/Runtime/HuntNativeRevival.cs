@@ -1,5 +1,4 @@
 using System;
-using Photon;
 using Photon.Pun;
 using HarmonyLib;
 using HuntMod.Core;
@@ -16,8 +15,6 @@ namespace HuntMod.Runtime
         private readonly RevivalHost host = new RevivalHost();
         private readonly RevivalOwner owner = new RevivalOwner();
         private Character local;
-
-        public NativeRevival() { }
 
         private static HuntPosition Position(Vector3 p)
         {

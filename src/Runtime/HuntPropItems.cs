@@ -75,7 +75,7 @@ internal static class HuntPropDefinitions {
     internal static IEnumerator Register(BepInEx.BepInPlugin metadata) {
         if(registering) yield break;
         registering=true;
-        float note=0;
+        float nextNoteAt=0;
         while(!Ready) {
             try {
                 Item snow=null,berry=null,beans=null,pitonSource=null;
@@ -95,9 +95,9 @@ internal static class HuntPropDefinitions {
                     if(pitonSource==null&&IsNativeSpikeSource(item)) pitonSource=item;
                 }
                 brittlePitonTemplate=FindBrittlePitonTemplate();
-                // If no beans are found, scale stays 0. Balls and medicines then wait, while the
+                // If no beans are found, beanDiameter stays 0. Balls and medicines then wait, while the
                 // piton does not need a scale.
-                float scale=beans==null?0:HuntHerbalModel.WorldDiameter(beans);
+                float beanDiameter=beans==null?0:HuntHerbalModel.WorldDiameter(beans);
                 if(snow!=null) SnowSource=snow;
                 if(berry!=null) BerrySource=berry;
                 if(pitonSource!=null) PitonSource=pitonSource;
@@ -107,18 +107,18 @@ internal static class HuntPropDefinitions {
                     // The piton is attempted only once a brittle template exists, because Create
                     // falls back to it when the spike's own hammered prefab has no ShittyPiton.
                     Item source=index<3?snow:index<5?berry:brittlePitonTemplate==null?null:pitonSource;
-                    if(source==null||(index==5?false:scale<=.001f)) continue;
-                    prefabs[index]=Create(source,kind,scale,metadata);
+                    if(source==null||(index==5?false:beanDiameter<=.001f)) continue;
+                    prefabs[index]=Create(source,kind,beanDiameter,metadata);
                 }
                 // Status is logged at most every 10 seconds.
-                if(!Ready&&Time.unscaledTime>=note) {
-                    note=Time.unscaledTime+10;
+                if(!Ready&&Time.unscaledTime>=nextNoteAt) {
+                    nextNoteAt=Time.unscaledTime+10;
                     if(HuntApi.Plugin!=null) HuntApi.Plugin.Note("[hunt-prop] waiting native templates: snowball="+(snow!=null)+", green crispberry="+(berry!=null)+", magic bean="+(beans!=null)+", piton item="+(pitonSource!=null)+", brittle placed model="+(brittlePitonTemplate!=null));
                 }
             } catch(System.Exception exception) {
                 // Failures, including those rethrown by Create, share the same throttle and are
                 // retried on the next pass.
-                if(Time.unscaledTime>=note) { note=Time.unscaledTime+10; if(HuntApi.Plugin!=null) HuntApi.Plugin.Note("[hunt-prop] registration waiting: "+exception.Message); }
+                if(Time.unscaledTime>=nextNoteAt) { nextNoteAt=Time.unscaledTime+10; if(HuntApi.Plugin!=null) HuntApi.Plugin.Note("[hunt-prop] registration waiting: "+exception.Message); }
             }
             // Exits before waiting so a finished pass adds no extra second.
             if(Ready) break;
@@ -150,8 +150,7 @@ internal static class HuntPropDefinitions {
             if(kind==HuntPropKind.BrittlePiton) {
                 ClimbingSpikeComponent originalSpike=copy.GetComponentInChildren<ClimbingSpikeComponent>(true);
                 GameObject nativePlaced=originalSpike.hammeredVersionPrefab;
-                ShittyPiton nativePitonCheck=nativePlaced.GetComponentInChildren<ShittyPiton>(true);
-                if(nativePitonCheck==null) nativePlaced=brittlePitonTemplate;
+                if(nativePlaced.GetComponentInChildren<ShittyPiton>(true)==null) nativePlaced=brittlePitonTemplate;
                 if(nativePlaced==null) throw new System.InvalidOperationException("Native brittle piton placement model missing");
                 // The placed model is copied, so the shared native prefab is never edited.
                 placed=Object.Instantiate(nativePlaced,shelf.transform);
@@ -195,7 +194,7 @@ internal static class HuntPropDefinitions {
                         float originalThreshold=breakable.minBreakVelocity;
                         // Keep the native impact visuals; only raise the threshold so an
                         // ordinary held/dropped ball is not shattered the instant it is spawned.
-                        breakable.minBreakVelocity=15f;
+                        breakable.minBreakVelocity=NativeBallCollision.BreakVelocity;
                         List<GameObject> impactPrefabs=new List<GameObject>();
                         // Impact prefabs are cloned so zeroing cold here leaves the native
                         // snowball's impacts untouched. Null entries are dropped from the new
@@ -306,17 +305,16 @@ internal static class HuntPropDefinitions {
     }
     static bool BlockedCrateItem(Item item,out Item native) {
         native=null;if(item==null) return false;
-        // default(HuntPropKind) is value 0, the first ball slot. The piton is absent, so crates
-        // keep it.
-        HuntPropKind[] props={default(HuntPropKind),HuntPropKind.SoilBall,HuntPropKind.IceBall,HuntPropKind.RecoveryPill,HuntPropKind.StonePill};
+        // The three balls and both pills; the piton is absent, so crates keep it.
+        HuntPropKind[] props={HuntPropKind.PoisonBall,HuntPropKind.SoilBall,HuntPropKind.IceBall,HuntPropKind.RecoveryPill,HuntPropKind.StonePill};
         foreach(HuntPropKind kind in props) {
             if(item!=HuntPropDefinitions.Prefab(kind)) continue;
             native=kind==HuntPropKind.RecoveryPill||kind==HuntPropKind.StonePill?HuntPropDefinitions.BerrySource:HuntPropDefinitions.SnowSource;
             return true;
         }
         // If the ID lookup fails, native stays null and the item is dropped from the crate.
-        if(item==HuntWeaponDefinitions.Prefab(HuntMod.Core.HuntWeapon.Knife)) { ItemDatabase.TryGetItem(173,out native); return true; }
-        if(item==HuntWeaponDefinitions.Prefab(HuntMod.Core.HuntWeapon.Dart)) { ItemDatabase.TryGetItem(70,out native); return true; }
+        if(item==HuntWeaponDefinitions.Prefab(HuntWeapon.Knife)) { ItemDatabase.TryGetItem(173,out native); return true; }
+        if(item==HuntWeaponDefinitions.Prefab(HuntWeapon.Dart)) { ItemDatabase.TryGetItem(70,out native); return true; }
         if(item==HuntSpecialDefinitions.Prefab(HuntSpecialKind.Cannon)) { native=HuntSpecialDefinitions.Source(HuntSpecialKind.Cannon); return true; }
         return false;
     }

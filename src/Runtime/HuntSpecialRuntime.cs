@@ -84,10 +84,10 @@ namespace HuntMod.Runtime
             if (consumption.Witness(HuntPropRuntime.State, witness, true, PhotonNetwork.Time)) Resolve(witness.ItemIdentity);
         }
 
-        private void Resolve(Guid item)
+        private void Resolve(Guid itemIdentity)
         {
             HuntSnapshot state = HuntPropRuntime.State; double now = PhotonNetwork.Time;
-            HuntSpecialSignal request = consumption.Take(state, item, now);
+            HuntSpecialSignal request = consumption.Take(state, itemIdentity, now);
             if (request == null) return;
             List<Character> candidates = new List<Character>();
             foreach (HuntPlayer p in state.Players)
@@ -96,11 +96,11 @@ namespace HuntMod.Runtime
                 // A hunter already in an open transfer is skipped, so one actor is never targeted
                 // twice at once.
                 bool transferred = false; foreach (RegressionTransfer t in transfers.Values) if (t.Warp.Actor == p.Actor) transferred = true;
-                Character c = SpecialNative.Alive(p.Actor);
-                if (!transferred && c != null) candidates.Add(c);
+                Character body = SpecialNative.Alive(p.Actor);
+                if (!transferred && body != null) candidates.Add(body);
             }
             // By this point Take has already removed the request, so it is not retried.
-            if (candidates.Count == 0) { HuntItemLog.Info("[hunt-regression] consumed=" + item + "; no live loaded false hunter"); return; }
+            if (candidates.Count == 0) { HuntItemLog.Info("[hunt-regression] consumed=" + itemIdentity + "; no live loaded false hunter"); return; }
             Character target = candidates[UnityEngine.Random.Range(0, candidates.Count)];
             HuntPlayer player = state.Find(target.photonView.OwnerActorNr);
             HuntSpecialSignal warp = request.Clone();
@@ -110,7 +110,7 @@ namespace HuntMod.Runtime
             warp.BodyView = target.photonView.ViewID; warp.ReviveVersion = player.ReviveVersion; warp.At = now; warp.Due = now + 15d;
             transfers.Add(warp.Operation, new RegressionTransfer(warp));
             HuntApi.Plugin.SendSpecial(warp, warp.Actor);
-            HuntItemLog.Info("[hunt-regression] consumed=" + item + "; waiting owner warp actor=" + warp.Actor + " operation=" + warp.Operation);
+            HuntItemLog.Info("[hunt-regression] consumed=" + itemIdentity + "; waiting owner warp actor=" + warp.Actor + " operation=" + warp.Operation);
         }
 
         private void BeginOwnerWarp(HuntSpecialSignal warp)

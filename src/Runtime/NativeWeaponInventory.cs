@@ -229,10 +229,10 @@ namespace HuntMod.Runtime
 
         public bool IsEmpty(byte slot)
         {
-            ItemSlot item = Slot(slot);
+            ItemSlot itemSlot = Slot(slot);
             // A slot index out of range reads as not empty, so TrySet never writes outside the
             // array.
-            return item != null && item.IsEmpty();
+            return itemSlot != null && itemSlot.IsEmpty();
         }
 
         public bool Matches(BoundWeaponSlot expected)
